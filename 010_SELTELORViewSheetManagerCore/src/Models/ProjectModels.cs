@@ -1,0 +1,1 @@
+namespace SELTELOR.ViewSheetManager.Core.Models;

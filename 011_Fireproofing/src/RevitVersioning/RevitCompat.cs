@@ -1,0 +1,14 @@
+using Autodesk.Revit.DB;
+
+namespace Fireproofing.RevitVersioning
+{
+    public static class RevitCompat
+    {
+        public const int TargetRevitVersion = 2026;
+
+        /// <summary>
+        /// A null id maps to -1.
+        /// </summary>
+        public static long ToLong(this ElementId id) => id?.Value ?? -1;
+    }
+}
