@@ -60,10 +60,9 @@ public static class KingStudGenerator
                 // Removing the matched entry leaves in earlier only the placements with no current
                 // opening, which the orphan pass below then considers.
                 earlier.Remove(key);
-                // A match only counts as unchanged in ReplaceExisting mode; in any other mode an
-                // earlier placement is always deleted and recreated even when its signature is the
-                // same.
-                var unchanged = request.Mode == ReplaceMode.ReplaceExisting && old.Signature == placement.Signature()
+                // A match only counts as unchanged in Update mode; in Rebuild mode an earlier
+                // placement is always deleted and recreated even when its signature is the same.
+                var unchanged = request.Mode == RerunMode.Update && old.Signature == placement.Signature()
                     && old.Ids.Count == placement.ElementCount;
                 if (unchanged) { plan.Unchanged++; continue; }
                 placement.Replaces.AddRange(old.Ids);

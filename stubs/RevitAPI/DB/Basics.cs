@@ -192,6 +192,11 @@ namespace Autodesk.Revit.DB
             else if (element?.Location is LocationCurve lc) lc.Curve = lc.Curve.CreateTransformed(rotation);
         }
 
+        public static void RotateElements(Document document, ICollection<ElementId> ids, Line axis, double angle)
+        {
+            foreach (ElementId id in ids) RotateElement(document, id, axis, angle);
+        }
+
         public static ICollection<ElementId> CopyElement(Document document, ElementId id, XYZ translation)
         {
             document.RequireTransaction();

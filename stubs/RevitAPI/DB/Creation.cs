@@ -17,10 +17,18 @@ namespace Autodesk.Revit.Creation
             Place(location, symbol, null, level, structuralType, 0);
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) =>
-            Place(location, symbol, host, null, structuralType, 0);
+            Place(location, symbol, host, null, structuralType, AlongHost(host));
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) =>
-            Place(location, symbol, host, level, structuralType, 0);
+            Place(location, symbol, host, level, structuralType, AlongHost(host));
+
+        /// <summary>An instance hosted by a straight wall turns with the wall: its hand runs along the wall.</summary>
+        private static double AlongHost(Element host)
+        {
+            if (!(host?.Location is LocationCurve lc)) return 0;
+            XYZ d = lc.Curve.GetEndPoint(1) - lc.Curve.GetEndPoint(0);
+            return Math.Atan2(d.Y, d.X);
+        }
 
         /// <summary>Placed with its hand direction along the reference direction.</summary>
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host, StructuralType structuralType) =>
@@ -172,7 +180,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string SubVersionNumber => VersionNumber + ".0";
         public string LoginUserId { get; set; } = string.Empty;
         public string Username { get; set; } = Environment.UserName;
-        public double ShortCurveTolerance => 1.0 / 256;
+        public double ShortCurveTolerance => 1.0 / 32 / 12;
         public double VertexTolerance => 0.0005233832795;
         public double AngleTolerance => Math.PI / 1800;
         public LanguageType Language => LanguageType.English_USA;
@@ -180,8 +188,17 @@ namespace Autodesk.Revit.ApplicationServices
         public string SharedParametersFilename { get; set; } = string.Empty;
         public DocumentSet Documents { get; } = new DocumentSet();
 
+        /// <summary>Family files open as family documents described by their placeholder lines.</summary>
         public DB.Document OpenDocumentFile(string path)
         {
+            if (path.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase))
+            {
+                if (!File.Exists(path)) throw new Autodesk.Revit.Exceptions.FileNotFoundException("The file does not exist: " + path);
+                FamilyDefinition definition = FamilyDefinition.Read(path);
+                var doc = new DB.Document(Path.GetFileNameWithoutExtension(path), true) { PathName = path };
+                foreach (FamilyParameterDefinition p in definition.Parameters) doc.FamilyManager.Define(p);
+                return doc;
+            }
             throw new Autodesk.Revit.Exceptions.FileNotFoundException("Project files cannot be opened by the stand-in: " + path);
         }
     }

@@ -7,11 +7,8 @@ namespace Autodesk.Revit.DB
     {
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
         public int Id { get; internal set; }
-        public Visibility Visibility { get; set; } = Visibility.Visible;
         public bool IsElementGeometry => true;
     }
-
-    public enum Visibility { Visible, Invisible }
 
     public enum SetComparisonResult { Disjoint = 1, Overlap = 2, Subset = 4, Superset = 8, Equal = 16, BothEmpty = 32, LeftEmpty = 64, RightEmpty = 128 }
 

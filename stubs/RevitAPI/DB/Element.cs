@@ -233,6 +233,7 @@ namespace Autodesk.Revit.DB
     public class Parameter
     {
         private object _value;
+        private Func<object> _compute;
 
         internal Parameter(Element element, Definition definition, StorageType storage, bool readOnly)
         {
@@ -252,14 +253,17 @@ namespace Autodesk.Revit.DB
         public Guid GUID { get; internal set; } = Guid.Empty;
         public ElementId Id => Definition is InternalDefinition d && d.BuiltInParameter != BuiltInParameter.INVALID
             ? new ElementId(d.BuiltInParameter) : Definition.SharedElementId ?? new ElementId(-Math.Abs((long)Definition.Name.GetHashCode()) - 100000000);
-        public bool HasValue => _value != null && !(_value is ElementId id && id == ElementId.InvalidElementId && StorageType != StorageType.ElementId);
+        public bool HasValue => Value != null;
         public ForgeTypeId GetUnitTypeId() => UnitTypeId.Feet;
         public bool IsShareable => true;
 
-        public string AsString() => StorageType == StorageType.String ? (string)_value : null;
-        public double AsDouble() => _value is double d ? d : _value is int i ? i : 0.0;
-        public int AsInteger() => _value is int i ? i : 0;
-        public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
+        /// <summary>The value: computed from the element for read-only measured parameters, else stored.</summary>
+        private object Value => _compute != null ? _compute() : _value;
+
+        public string AsString() => StorageType == StorageType.String ? (string)Value : null;
+        public double AsDouble() => Value is double d ? d : Value is int i ? i : 0.0;
+        public int AsInteger() => Value is int i ? i : 0;
+        public ElementId AsElementId() => Value as ElementId ?? ElementId.InvalidElementId;
 
         public string AsValueString()
         {
@@ -310,11 +314,14 @@ namespace Autodesk.Revit.DB
         /// <summary>Sets the value at build time, without recording it.</summary>
         internal Parameter Init(object value) { _value = value; return this; }
 
-        internal object RawValue => _value;
+        /// <summary>Makes the parameter read-only, its value measured from the element on each read.</summary>
+        internal Parameter Computed(Func<object> compute) { _compute = compute; IsReadOnly = true; return this; }
+
+        internal object RawValue => Value;
 
         internal Parameter CopyTo(Element owner) => new Parameter(owner, Definition, StorageType, IsReadOnly) { GUID = GUID }.Init(_value);
 
-        public override string ToString() => Definition.Name + "=" + (_value ?? "null");
+        public override string ToString() => Definition.Name + "=" + (Value ?? "null");
     }
 
     internal interface IParameterListener

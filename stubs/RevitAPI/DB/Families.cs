@@ -57,6 +57,28 @@ namespace Autodesk.Revit.DB
         public bool IsType;
         public object Default;
 
+        /// <summary>Door and window Width and Height are the built-in size parameters, Sill Height the built-in sill.</summary>
+        public BuiltInParameter BuiltIn(BuiltInCategory category)
+        {
+            bool opening = category == BuiltInCategory.OST_Doors || category == BuiltInCategory.OST_Windows;
+            if (!opening) return BuiltInParameter.INVALID;
+            return Name switch
+            {
+                "Width" => BuiltInParameter.FAMILY_WIDTH_PARAM,
+                "Height" => BuiltInParameter.FAMILY_HEIGHT_PARAM,
+                "Sill Height" => BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM,
+                _ => BuiltInParameter.INVALID
+            };
+        }
+
+        /// <summary>The parameter on an element of a family of this category.</summary>
+        internal Parameter On(Element element, BuiltInCategory category)
+        {
+            BuiltInParameter bip = BuiltIn(category);
+            Parameter p = bip == BuiltInParameter.INVALID ? element.AddParameter(Name, Storage, Spec) : element.Parameter(bip, Storage, Name, Spec);
+            return p.Init(Default ?? FamilySymbol.DefaultValue(Storage));
+        }
+
         public StorageType Storage => Spec == SpecTypeId.String.Text ? StorageType.String
             : Spec == SpecTypeId.Int.Integer || Spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer
             : Spec == SpecTypeId.Reference.Material ? StorageType.ElementId : StorageType.Double;
@@ -126,7 +148,7 @@ namespace Autodesk.Revit.DB
         {
             Category = Family.Category;
             foreach (FamilyParameterDefinition p in Family.Definition.Parameters.Where(p => p.IsType))
-                AddParameter(p.Name, p.Storage, p.Spec).Init(p.Default ?? DefaultValue(p.Storage));
+                p.On(this, Family.Definition.Category);
             Parameter(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, StorageType.String, "Type Comments");
         }
 
@@ -176,7 +198,7 @@ namespace Autodesk.Revit.DB
             Category = Symbol.Category;
             DefineInstanceParameters();
             foreach (FamilyParameterDefinition p in Symbol.Family.Definition.Parameters.Where(p => !p.IsType))
-                AddParameter(p.Name, p.Storage, p.Spec).Init(p.Default ?? FamilySymbol.DefaultValue(p.Storage));
+                p.On(this, Symbol.Family.Definition.Category);
             Parameter(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM, StorageType.ElementId, "Reference Level").Init(LevelId);
             Parameter(BuiltInParameter.FAMILY_LEVEL_PARAM, StorageType.ElementId, "Level").Init(LevelId);
             Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM, StorageType.Double, "Elevation from Level").Init(0.0);

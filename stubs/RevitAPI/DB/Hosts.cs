@@ -62,6 +62,7 @@ namespace Autodesk.Revit.DB
         public int GetLastCoreLayerIndex() => _layers.Count - 1 - _interiorShells;
         public int GetCoreBoundaryLayerIndex(ShellLayerType side) => side == ShellLayerType.Exterior ? GetFirstCoreLayerIndex() : GetLastCoreLayerIndex();
         public bool IsVerticallyCompound => false;
+        public bool IsVerticallyHomogeneous() => true;
         public int StructuralMaterialIndex => Math.Max(0, _layers.FindIndex(l => l.Function == MaterialFunctionAssignment.Structure));
         internal CompoundStructure Copy() => new CompoundStructure { _layers = _layers.Select(l => l.Copy()).ToList(), _exteriorShells = _exteriorShells, _interiorShells = _interiorShells };
     }
@@ -109,7 +110,7 @@ namespace Autodesk.Revit.DB
         protected override void OnAttached()
         {
             Category = Category.GetCategory(Document, BuiltInCategory.OST_Walls);
-            Parameter(BuiltInParameter.WALL_ATTR_WIDTH_PARAM, StorageType.Double, "Width", readOnly: true);
+            Parameter(BuiltInParameter.WALL_ATTR_WIDTH_PARAM, StorageType.Double, "Width").Computed(() => Width);
             Parameter(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, StorageType.String, "Type Comments");
         }
 
@@ -186,18 +187,9 @@ namespace Autodesk.Revit.DB
             Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM, StorageType.Double, "Unconnected Height").Init(_height);
             Parameter(BuiltInParameter.WALL_HEIGHT_TYPE, StorageType.ElementId, "Top Constraint").Init(ElementId.InvalidElementId);
             Parameter(BuiltInParameter.WALL_TOP_OFFSET, StorageType.Double, "Top Offset").Init(0.0);
-            Parameter(BuiltInParameter.CURVE_ELEM_LENGTH, StorageType.Double, "Length", readOnly: true);
-            Parameter(BuiltInParameter.HOST_AREA_COMPUTED, StorageType.Double, "Area", SpecTypeId.Area, readOnly: true);
-            Parameter(BuiltInParameter.HOST_VOLUME_COMPUTED, StorageType.Double, "Volume", SpecTypeId.Volume, readOnly: true);
-            Refresh();
-        }
-
-        /// <summary>Keeps the computed parameters in step with the geometry.</summary>
-        internal void Refresh()
-        {
-            get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH).Init(Curve.Length);
-            get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).Init(Curve.Length * Height);
-            get_Parameter(BuiltInParameter.HOST_VOLUME_COMPUTED).Init(Volume());
+            Parameter(BuiltInParameter.CURVE_ELEM_LENGTH, StorageType.Double, "Length").Computed(() => Curve.Length);
+            Parameter(BuiltInParameter.HOST_AREA_COMPUTED, StorageType.Double, "Area", SpecTypeId.Area).Computed(() => Curve.Length * Height);
+            Parameter(BuiltInParameter.HOST_VOLUME_COMPUTED, StorageType.Double, "Volume", SpecTypeId.Volume).Computed(() => Volume());
         }
 
         public WallType WallType => (WallType)Document.GetElement(TypeId);
@@ -262,7 +254,6 @@ namespace Autodesk.Revit.DB
             return Referenced(faces);
         }
 
-        internal override void Move(XYZ translation) { base.Move(translation); }
     }
 
     public class CurtainGrid
