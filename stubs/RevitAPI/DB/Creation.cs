@@ -187,6 +187,10 @@ namespace Autodesk.Revit.ApplicationServices
         public ProductType Product => ProductType.Revit;
         public string SharedParametersFilename { get; set; } = string.Empty;
         public DocumentSet Documents { get; } = new DocumentSet();
+        public Creation.Application Create { get; } = new Creation.Application();
+
+        public DefinitionFile OpenSharedParameterFile() =>
+            string.IsNullOrEmpty(SharedParametersFilename) ? null : DefinitionFile.Open(SharedParametersFilename);
 
         /// <summary>Family files open as family documents described by their placeholder lines.</summary>
         public DB.Document OpenDocumentFile(string path)

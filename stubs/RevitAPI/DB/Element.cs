@@ -100,7 +100,12 @@ namespace Autodesk.Revit.DB
 
         // ---- parameters ----
 
-        public Parameter get_Parameter(BuiltInParameter parameter) => Params.FirstOrDefault(p => p.Definition.Bip == parameter && parameter != BuiltInParameter.INVALID);
+        public Parameter get_Parameter(BuiltInParameter parameter)
+        {
+            // Views answer both discipline parameters with the one they hold.
+            if (parameter == BuiltInParameter.VIEWER_DISCIPLINE) parameter = BuiltInParameter.VIEW_DISCIPLINE;
+            return Params.FirstOrDefault(p => p.Definition.Bip == parameter && parameter != BuiltInParameter.INVALID);
+        }
 
         public Parameter get_Parameter(Guid guid) => Params.FirstOrDefault(p => p.IsShared && p.GUID == guid);
 

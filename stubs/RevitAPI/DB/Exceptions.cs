@@ -65,6 +65,11 @@ namespace Autodesk.Revit.Exceptions
         public FileNotFoundException(string message) : base(message) { }
     }
 
+    public class OptionalFunctionalityNotAvailableException : ApplicationException
+    {
+        public OptionalFunctionalityNotAvailableException(string message) : base(message) { }
+    }
+
     public class FileAccessException : ApplicationException
     {
         public FileAccessException(string message) : base(message) { }

@@ -96,6 +96,7 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
 
         public TransactionStatus Start()
         {

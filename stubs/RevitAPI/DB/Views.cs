@@ -120,6 +120,14 @@ namespace Autodesk.Revit.DB
             set { Document.RequireTransaction(); ElementId old = _templateId; _templateId = value; Document.Changed(() => _templateId = old); get_Parameter(BuiltInParameter.VIEW_TEMPLATE).Write(value); }
         }
 
+        /// <summary>A template controls every parameter of its own but the name.</summary>
+        public ICollection<ElementId> GetTemplateParameterIds() =>
+            IsTemplate ? Params.Where(p => p.Definition.Bip != BuiltInParameter.VIEW_NAME).Select(p => p.Id).ToList() : new List<ElementId>();
+
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => _nonControlled.ToList();
+        public void SetNonControlledTemplateParameterIds(ICollection<ElementId> ids) { _nonControlled.Clear(); _nonControlled.AddRange(ids); }
+        private readonly List<ElementId> _nonControlled = new();
+
         public bool IsValidViewTemplate(ElementId templateId) => Document.GetElement(templateId) is View t && t.IsTemplate && t.ViewType == ViewType;
 
         internal bool IsHidden(ElementId id) => _hidden.Contains(id.Value);
@@ -184,10 +192,21 @@ namespace Autodesk.Revit.DB
             return new View3D(document, "3D View " + (document.Collect<View3D>().Count() + 1), true) { TypeId = viewFamilyTypeId };
         }
 
+        /// <summary>Turning the section box on in a view without one gives a box around the whole model.</summary>
         public bool IsSectionBoxActive
         {
             get => _sectionBoxActive;
-            set { bool old = _sectionBoxActive; _sectionBoxActive = value; Document.Changed(() => _sectionBoxActive = old); }
+            set
+            {
+                Document.RequireTransaction();
+                bool old = _sectionBoxActive;
+                BoundingBoxXYZ oldBox = _sectionBox;
+                _sectionBoxActive = value;
+                if (value && _sectionBox == null)
+                    _sectionBox = BoundingBoxXYZ.Around(Document.Elements.Where(e => !(e is ElementType) && e.Category?.CategoryType == CategoryType.Model)
+                        .SelectMany(e => e.GeometryPoints())) ?? new BoundingBoxXYZ { Min = new XYZ(-50, -50, -50), Max = new XYZ(50, 50, 50) };
+                Document.Changed(() => { _sectionBoxActive = old; _sectionBox = oldBox; });
+            }
         }
 
         public void SetSectionBox(BoundingBoxXYZ box)
@@ -375,5 +394,57 @@ namespace Autodesk.Revit.DB
         public DimensionSegment get_Item(int index) => _items[index];
         public IEnumerator<DimensionSegment> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public static class OptionalFunctionalityUtils
+    {
+        /// <summary>The stand-in has no Navisworks exporter installed.</summary>
+        public static bool IsNavisworksExporterAvailable() => false;
+    }
+
+    public enum NavisworksExportScope { Model, View, SelectedElements }
+    public enum NavisworksCoordinates { Shared, Internal }
+
+    public class NavisworksExportOptions
+    {
+        public NavisworksExportScope ExportScope { get; set; }
+        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
+        public bool ExportLinks { get; set; }
+        public NavisworksCoordinates Coordinates { get; set; }
+    }
+
+    /// <summary>Stand-in builder: a scope box, an element of the Scope Boxes category drawn as twelve model lines.</summary>
+    public class ScopeBox : Element
+    {
+        private readonly XYZ _min, _max;
+        private readonly double _rotation;
+
+        public ScopeBox(Document document, string name, XYZ min, XYZ max, double rotation = 0)
+        {
+            _min = min; _max = max; _rotation = rotation;
+            InitName(name);
+            document.Add(this);
+        }
+
+        protected override void OnAttached() => Category = Category.GetCategory(Document, BuiltInCategory.OST_VolumeOfInterest);
+
+        private IEnumerable<XYZ> Corners()
+        {
+            var t = Transform.CreateRotationAtPoint(XYZ.BasisZ, _rotation, (_min + _max) / 2);
+            for (int i = 0; i < 8; i++)
+                yield return t.OfPoint(new XYZ((i & 1) == 0 ? _min.X : _max.X, (i & 2) == 0 ? _min.Y : _max.Y, (i & 4) == 0 ? _min.Z : _max.Z));
+        }
+
+        internal override IEnumerable<XYZ> GeometryPoints() => Corners();
+
+        public override GeometryElement get_Geometry(Options options)
+        {
+            var c = Corners().ToList();
+            var edges = new[] { (0, 1), (1, 3), (3, 2), (2, 0), (4, 5), (5, 7), (7, 6), (6, 4), (0, 4), (1, 5), (2, 6), (3, 7) };
+            return new GeometryElement(edges.Select(e => (GeometryObject)Line.CreateBound(c[e.Item1], c[e.Item2])));
+        }
     }
 }

@@ -24,16 +24,6 @@ namespace Autodesk.Revit.UI
         bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
     }
 
-    public class CategorySet : IEnumerable<Category>
-    {
-        private readonly List<Category> _items = new();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Insert(Category category) => _items.Add(category);
-        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
     public class ElementSet : IEnumerable<Element>
     {
         private readonly List<Element> _items = new();

@@ -37,7 +37,7 @@ public partial class BrowserGroupingInput : UserControl
             choices.AddRange(items);
             ParameterBox.ItemsSource = choices;
             TextValue = textValue ?? string.Empty;
-            ParameterBox.SelectedItem = choices.OfType<BrowserGroupingParameter>().FirstOrDefault(p => parameterKey is not null ? p.Key == parameterKey : p.Name == legacyParameterName)
+            ParameterBox.SelectedItem = (object?)choices.OfType<BrowserGroupingParameter>().FirstOrDefault(p => parameterKey is not null ? p.Key == parameterKey : p.Name == legacyParameterName)
                 ?? NoParameter;
         }
         finally
@@ -57,7 +57,7 @@ public partial class BrowserGroupingInput : UserControl
         try
         {
             var parameter = SelectedParameter;
-            bool choice = parameter is { Kind: not BrowserGroupingParameterKind.Text };
+            bool choice = parameter is { Kind: not BrowserParameterKind.Text };
             ParameterValueBox.Visibility = choice ? Visibility.Collapsed : Visibility.Visible;
             ParameterValueBox.IsEnabled = parameter is not null;
             ParameterChoiceBox.Visibility = choice ? Visibility.Visible : Visibility.Collapsed;

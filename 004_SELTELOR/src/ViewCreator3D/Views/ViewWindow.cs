@@ -210,7 +210,7 @@ public partial class ViewWindow : Window
         var browserChoice = GroupingInput.SelectedChoice;
         // Text parameters take GroupingInput.TextValue, which may be empty; all other kinds need a
         // choice from the list.
-        if (browserParameter is { Kind: not ParameterKind.String } && browserChoice == null)
+        if (browserParameter is { Kind: not BrowserParameterKind.Text } && browserChoice == null)
         {
             error = "Choose a value for " + browserParameter.Name + ".";
             return false;
@@ -329,9 +329,10 @@ public partial class ViewWindow : Window
         s.ParameterKey = request.BrowserParameter?.Key;
         s.ParameterValue = request.BrowserValue;
         s.ParameterChoiceKey = request.BrowserChoice?.Key;
-        s.MatchOrientation = MatchOrientationBox.IsChecked == true;
+        // Disabled boxes keep the stored preference, as in SaveInputs.
+        if (MatchOrientationBox.IsEnabled) s.MatchOrientation = MatchOrientationBox.IsChecked == true;
         s.UpdateExisting = request.UpdateExisting;
-        s.Export = request.Export != null;
+        if (ExportBox.IsEnabled) s.Export = request.Export != null;
         s.ExportFolder = ExportFolderBox.Text.Trim();
         s.ExportLinks = ExportLinksBox.IsChecked == true;
         s.Save();
