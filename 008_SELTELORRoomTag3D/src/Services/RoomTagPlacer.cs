@@ -90,7 +90,7 @@ public static class RoomTagPlacer
                 FamilyInstance tag;
                 // Moving in place needs a point-based location; a tag without one falls through to
                 // delete-and-recreate.
-                if (mine is not null && request.ExistingTags == ExistingTagMode.UpdatePosition
+                if (mine is not null && request.ExistingTags == ExistingTagMode.Update
                     && mine[0].Location is LocationPoint)
                 {
                     tag = mine[0];

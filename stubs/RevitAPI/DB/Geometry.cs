@@ -77,6 +77,7 @@ namespace Autodesk.Revit.DB
         public static UV operator +(UV a, UV b) => a.Add(b);
         public static UV operator -(UV a, UV b) => a.Subtract(b);
         public static UV operator *(UV a, double f) => a.Multiply(f);
+        public static UV operator /(UV a, double f) => new UV(a.U / f, a.V / f);
         public override string ToString() => FormattableString.Invariant($"({U:0.######}, {V:0.######})");
     }
 
