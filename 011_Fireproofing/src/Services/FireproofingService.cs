@@ -14,8 +14,8 @@ namespace Fireproofing.Services
     public sealed class FireproofingService
     {
         // The own-element tag: ApplicationId identifies the add-in, ApplicationDataId
-        // names the source (host elements get the fixed HostKey, linked elements
-        // "{instanceId}|{elementId}").
+        // names the source: "{HostKey}|{element UniqueId}" for host elements,
+        // "{link instance UniqueId}|{element UniqueId}" for linked ones.
         public const string ApplicationId = "SELTELOR.Fireproofing";
         public const string HostKey = "host";
         public const string MaterialName = "EZ Fireproofing (SFRM)";
@@ -441,7 +441,7 @@ namespace Fireproofing.Services
                 // Any difference between the live member's signature and the recorded one marks
                 // the coating as changed.
                 entry.State = target.Signature() == record.Signature
-                    ? ShapeState.UpToDate
+                    ? ShapeState.Current
                     : ShapeState.Changed;
             }
             return entries;
@@ -525,9 +525,7 @@ namespace Fireproofing.Services
                     {
                         continue;
                     }
-                    memberVolume += Math.Max(0, solid.Volume);
-                    lateral += LateralArea(solid, axisLocal, link, topOfSteel);
-
+                    int coatedBefore = built.Solids.Count;
                     List<(CurveLoop lower, CurveLoop upper)> sections;
                     if (spec.IfcWorkflow)
                     {
@@ -560,6 +558,12 @@ namespace Fireproofing.Services
                             Log.Debug($"Blend failed for element {element.Id}: {ex.Message}");
                         }
                     }
+                    // Only a solid that got a coating counts toward the steel volume and area.
+                    if (built.Solids.Count > coatedBefore)
+                    {
+                        memberVolume += Math.Max(0, solid.Volume);
+                        lateral += LateralArea(solid, axisLocal, link, topOfSteel);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -573,7 +577,7 @@ namespace Fireproofing.Services
             // A shell coating follows the steel surface, so its area is the steel's own lateral
             // area; for other profiles it is the outer area of the coating solids, which are
             // already in host coordinates.
-            built.Area = spec.Profile == FireproofProfile.Shell ? lateral
+            built.Area = spec.Profile == FireproofProfile.Contour ? lateral
                 : areaAxis == null ? 0 : built.Solids.Sum(s => LateralArea(s, link.OfVector(areaAxis), Transform.Identity, topOfSteel));
             return built;
         }

@@ -299,10 +299,39 @@ namespace Autodesk.Revit.DB
 
         public bool IsCounterclockwise(XYZ normal) => Normal().DotProduct(normal) > 0;
 
-        /// <summary>The loop's area-weighted normal (Newell's method over its tessellation).</summary>
-        internal XYZ Normal()
+        /// <summary>
+        /// The loop moved sideways in its plane: each edge by the distance along (edge direction x
+        /// normal), so a positive distance grows a loop that runs counter-clockwise about the normal.
+        /// Arcs are followed by their tessellation.
+        /// </summary>
+        public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal)
         {
-            List<XYZ> pts = Points();
+            List<XYZ> pts = original.Points();
+            int n = pts.Count;
+            var shifted = new List<(XYZ p, XYZ d)>();
+            for (int i = 0; i < n; i++)
+            {
+                XYZ d = (pts[(i + 1) % n] - pts[i]).Normalize();
+                shifted.Add((pts[i] + d.CrossProduct(normal).Normalize() * offsetDist, d));
+            }
+            var corners = new List<XYZ>();
+            for (int i = 0; i < n; i++)
+            {
+                var (p1, d1) = shifted[(i + n - 1) % n];
+                var (p2, d2) = shifted[i];
+                XYZ cross = d1.CrossProduct(d2);
+                if (cross.GetLength() < 1e-9) { corners.Add(p2); continue; }
+                double t = (p2 - p1).CrossProduct(d2).DotProduct(cross) / cross.DotProduct(cross);
+                corners.Add(p1 + d1 * t);
+            }
+            return Create(corners.Select((p, i) => (Curve)Line.CreateBound(p, corners[(i + 1) % n])).ToList());
+        }
+
+        /// <summary>The loop's area-weighted normal (Newell's method over its tessellation).</summary>
+        internal XYZ Normal() => Normal(Points());
+
+        internal static XYZ Normal(IList<XYZ> pts)
+        {
             double x = 0, y = 0, z = 0;
             for (int i = 0; i < pts.Count; i++)
             {

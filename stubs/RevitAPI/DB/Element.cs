@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         private string _name = string.Empty;
         private Location _location;
         internal List<Parameter> Params = new();
+        private Dictionary<Guid, ExtensibleStorage.Entity> _entities = new();
         internal ElementId TypeId = ElementId.InvalidElementId;
 
         protected Element() { }
@@ -73,6 +74,7 @@ namespace Autodesk.Revit.DB
             Id = ElementId.InvalidElementId;
             UniqueId = null;
             Params = new List<Parameter>();
+            _entities = new Dictionary<Guid, ExtensibleStorage.Entity>();
         }
 
         internal void Attach(Document document, ElementId id)
@@ -192,6 +194,31 @@ namespace Autodesk.Revit.DB
                 .Where(e => filter == null || filter.Passes(e)).Select(e => e.Id).ToList();
 
         public virtual ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => new List<ElementId>();
+
+        // ---- extensible storage ----
+
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) =>
+            _entities.TryGetValue(schema.GUID, out var entity) ? entity.Copy() : new ExtensibleStorage.Entity();
+
+        public void SetEntity(ExtensibleStorage.Entity entity)
+        {
+            Document.RequireTransaction();
+            Guid key = entity.Schema.GUID;
+            _entities.TryGetValue(key, out var old);
+            _entities[key] = entity.Copy();
+            Document.Changed(() => { if (old == null) _entities.Remove(key); else _entities[key] = old; });
+        }
+
+        public bool DeleteEntity(ExtensibleStorage.Schema schema)
+        {
+            Document.RequireTransaction();
+            if (!_entities.TryGetValue(schema.GUID, out var old)) return false;
+            _entities.Remove(schema.GUID);
+            Document.Changed(() => _entities[schema.GUID] = old);
+            return true;
+        }
+
+        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
 
         public void Dispose() { }
 

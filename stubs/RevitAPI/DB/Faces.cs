@@ -194,6 +194,36 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<PlanarFace> _faces;
         internal Solid(IEnumerable<PlanarFace> faces, double volume) { _faces = faces.ToList(); Volume = volume; }
+
+        /// <summary>For a solid made between two loops: those loops (kept for boolean cuts).</summary>
+        internal (CurveLoop first, CurveLoop second)? Ends { get; private set; }
+        internal ElementId MaterialId { get; private set; } = ElementId.InvalidElementId;
+
+        /// <summary>
+        /// The solid between two planar loops with the same number of vertices: both caps and a
+        /// quad side between each pair of matching edges; its volume is that of a frustum.
+        /// </summary>
+        internal static Solid Loft(CurveLoop first, CurveLoop second, ElementId materialId)
+        {
+            List<XYZ> a = first.Points(), b = second.Points();
+            XYZ ca = Centroid(a), cb = Centroid(b), centre = (ca + cb) / 2;
+            PlanarFace Face(IList<XYZ> pts)
+            {
+                XYZ n = CurveLoop.Normal(pts);
+                XYZ c = Centroid(pts);
+                if ((c - centre).DotProduct(n) < 0) n = n.Negate();
+                return new PlanarFace(pts[0], pts[1] - pts[0], n, new[] { pts }) { MaterialElementId = materialId ?? ElementId.InvalidElementId };
+            }
+            var faces = new List<PlanarFace> { Face(a), Face(b) };
+            for (int i = 0; i < a.Count; i++)
+                faces.Add(Face(new[] { a[i], a[(i + 1) % a.Count], b[(i + 1) % b.Count], b[i] }));
+            double areaA = Math.Abs(faces[0].Area), areaB = Math.Abs(faces[1].Area);
+            double h = Math.Abs((cb - ca).DotProduct(faces[0].FaceNormal));
+            double volume = h / 3 * (areaA + areaB + Math.Sqrt(areaA * areaB));
+            return new Solid(faces, volume) { Ends = (first, second), MaterialId = materialId ?? ElementId.InvalidElementId };
+        }
+
+        private static XYZ Centroid(IList<XYZ> pts) => new XYZ(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z));
         public FaceArray Faces => new FaceArray(_faces);
         public EdgeArray Edges => new EdgeArray(_faces.SelectMany(f => f.GetEdgesAsCurveLoops()).SelectMany(l => l).Select(c => new Edge(c)));
         public double Volume { get; }
@@ -205,7 +235,9 @@ namespace Autodesk.Revit.DB
             return pts.Count == 0 ? XYZ.Zero : new XYZ(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z));
         }
         internal IEnumerable<XYZ> Points => _faces.SelectMany(f => f.Loops.SelectMany(l => l));
-        internal Solid Transformed(Transform t) => new Solid(_faces.Select(f => f.Transformed(t)), Volume * Math.Pow(t.Scale, 3));
+        internal Solid Transformed(Transform t) => Ends is var (a, b)
+            ? Loft(CurveLoop.CreateViaTransform(a, t), CurveLoop.CreateViaTransform(b, t), MaterialId)
+            : new Solid(_faces.Select(f => f.Transformed(t)), Volume * Math.Pow(t.Scale, 3));
     }
 
     public class Options

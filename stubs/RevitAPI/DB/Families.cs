@@ -16,6 +16,9 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory Category = BuiltInCategory.OST_GenericModel;
         public FamilyPlacementType Placement = FamilyPlacementType.OneLevelBased;
         public int AdaptivePoints;
+
+        /// <summary>A rectangular member section (width, depth), for structural framing and columns.</summary>
+        public (double Width, double Depth)? Section;
         public List<FamilyParameterDefinition> Parameters = new();
         public List<string> Types = new();
 
@@ -36,6 +39,10 @@ namespace Autodesk.Revit.DB
                     case "adaptivePoints": d.AdaptivePoints = int.Parse(value, CultureInfo.InvariantCulture); d.Placement = FamilyPlacementType.Adaptive; break;
                     case "parameter": d.Parameters.Add(FamilyParameterDefinition.Parse(value)); break;
                     case "type": d.Types.Add(value); break;
+                    case "section":
+                        double[] wd = value.Split(',').Select(v => double.Parse(v.Trim(), CultureInfo.InvariantCulture)).ToArray();
+                        d.Section = (wd[0], wd[1]);
+                        break;
                 }
             }
             if (d.Types.Count == 0) d.Types.Add(d.Name);
@@ -121,9 +128,8 @@ namespace Autodesk.Revit.DB
 
         internal FamilyDefinition Definition { get; }
 
-        protected override void OnAttached() => Category = Category.GetCategory(Document, Definition.Category);
-
-        public Category FamilyCategory => Category;
+        /// <summary>As in Revit, the family element itself has no category; its types and instances do.</summary>
+        public Category FamilyCategory => Category.GetCategory(Document, Definition.Category);
         public bool IsEditable => true;
         public bool IsInPlace => false;
         public FamilyPlacementType FamilyPlacementType => Definition.Placement;
@@ -146,7 +152,7 @@ namespace Autodesk.Revit.DB
 
         protected override void OnAttached()
         {
-            Category = Family.Category;
+            Category = Family.FamilyCategory;
             foreach (FamilyParameterDefinition p in Family.Definition.Parameters.Where(p => p.IsType))
                 p.On(this, Family.Definition.Category);
             Parameter(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, StorageType.String, "Type Comments");
@@ -257,14 +263,58 @@ namespace Autodesk.Revit.DB
         public bool flipHand() { HandFlipped = !HandFlipped; return true; }
 
         internal List<ElementId> PlacementPoints => _points;
-        internal override IEnumerable<ElementId> Dependents() => _points.ToList();
-        internal override bool DependsOn(ElementId id) => Host != null && Host.Id == id;
+
+        /// <summary>A member with a section: the rectangle swept along its line, or up a column's height.</summary>
+        internal override IEnumerable<Solid> Solids()
+        {
+            var section = Symbol?.Family.Definition.Section;
+            if (section == null) return Enumerable.Empty<Solid>();
+            var (w, d) = section.Value;
+            XYZ start, end, across, up;
+            if (Location is LocationCurve lc)
+            {
+                start = lc.Curve.GetEndPoint(0);
+                end = lc.Curve.GetEndPoint(1);
+                XYZ axis = (end - start).Normalize();
+                across = Math.Abs(axis.Z) > 0.999 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(axis).Normalize();
+                up = axis.CrossProduct(across).Normalize();
+            }
+            else if (Location is LocationPoint lp)
+            {
+                double height = LookupParameter("Height")?.AsDouble() ?? 10;
+                start = lp.Point;
+                end = lp.Point + XYZ.BasisZ * height;
+                across = HandOrientation;
+                up = FacingOrientation;
+            }
+            else return Enumerable.Empty<Solid>();
+            CurveLoop Rect(XYZ c)
+            {
+                var pts = new[] { c - across * (w / 2) - up * (d / 2), c + across * (w / 2) - up * (d / 2), c + across * (w / 2) + up * (d / 2), c - across * (w / 2) + up * (d / 2) };
+                return CurveLoop.Create(pts.Select((p, i) => (Curve)Line.CreateBound(p, pts[(i + 1) % 4])).ToList());
+            }
+            return new[] { Solid.Loft(Rect(start), Rect(end), GetMaterialIds(false).FirstOrDefault()) };
+        }
+
         internal override IEnumerable<XYZ> GeometryPoints()
         {
-            var pts = _points.Select(p => (Document.GetElement(p) as ReferencePoint)?.Position).Where(p => p != null).ToList();
-            if (pts.Count > 0) return pts;
-            return base.GeometryPoints();
+            var solids = Solids().ToList();
+            return solids.Count > 0 ? solids.SelectMany(s => s.Points) : GeometryPointsBase();
         }
+
+        private IEnumerable<XYZ> GeometryPointsBase()
+        {
+            var pts = _points.Select(p => (Document.GetElement(p) as ReferencePoint)?.Position).Where(p => p != null).ToList();
+            return pts.Count > 0 ? pts : base.GeometryPoints();
+        }
+
+        /// <summary>The materials its material parameters (its own and its type's) name.</summary>
+        public override ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) =>
+            Params.Concat(Symbol?.Params ?? new List<Parameter>())
+                .Where(p => p.StorageType == StorageType.ElementId && p.Definition.GetDataType() == SpecTypeId.Reference.Material)
+                .Select(p => p.AsElementId()).Where(id => id != ElementId.InvalidElementId).Distinct().ToList();
+        internal override IEnumerable<ElementId> Dependents() => _points.ToList();
+        internal override bool DependsOn(ElementId id) => Host != null && Host.Id == id;
     }
 
     public class ReferencePoint : Element
