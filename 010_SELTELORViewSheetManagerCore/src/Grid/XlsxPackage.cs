@@ -110,18 +110,22 @@ internal static class XlsxPackage
             {
                 string range = Column(column) + "2:" + Column(column) + "10000";
                 xml.Append($"<dataValidation type=\"list\" allowBlank=\"1\" showErrorMessage=\"{(strict ? 1 : 0)}\" errorStyle=\"{(strict ? "stop" : "warning")}\" sqref=\"{range}\">" +
-                           $"<formula1>{Escape(ListFormula(choices))}</formula1></dataValidation>");
+                           $"<formula1>{Escape(ListFormula(choices, column))}</formula1></dataValidation>");
             }
             xml.Append("</dataValidations>");
         }
         return xml.Append("</worksheet>").ToString();
     }
 
-    /// <summary>An inline list ("a,b,c") when it fits Excel's 255 characters, else a range of a "Lists" sheet the caller adds.</summary>
-    private static string ListFormula(IReadOnlyList<string> choices)
+    /// <summary>
+    /// An inline list ("a,b,c") when it fits Excel's 255 characters, else the same column of a
+    /// "Lists" sheet, which the caller adds.
+    /// </summary>
+    private static string ListFormula(IReadOnlyList<string> choices, int column)
     {
         string inline = "\"" + string.Join(",", choices.Select(c => c.Replace("\"", "\"\""))) + "\"";
-        return inline.Length <= 255 ? inline : "Lists!$A$1:$A$" + Math.Max(1, choices.Count);
+        string letter = Column(column);
+        return inline.Length <= 255 ? inline : $"Lists!${letter}$1:${letter}${Math.Max(1, choices.Count)}";
     }
 
     /// <summary>The rows of the first worksheet as text, each as long as its last filled cell.</summary>

@@ -157,7 +157,7 @@ namespace SELTELOR.ViewSheetManager.Core.Planning
 			view.RequestedName = cleaned; view.Name = cleaned;
 		}
 		public static Rect2 UsableArea(Rect2 titleBlockOutline, LayoutOptions options) => titleBlockOutline.Deflate(options.MarginLeft, options.MarginTop, options.MarginRight, options.MarginBottom);
-		public static LayoutSettings LayoutSettingsFor(DocumentationRequest request, Rect2 titleBlockOutline) => new LayoutSettings { Area = UsableArea(titleBlockOutline, request.Layout), Spacing = request.Layout.Spacing, TitleAllowance = request.Layout.TitleAllowance, NextSmallerScale = request.Layout.Overflow == OverflowHandling.ReduceScale ? (int s) => ScaleCatalog.NextSmaller(s, request.IsMetric) : null };
+		public static LayoutSettings LayoutSettingsFor(DocumentationRequest request, Rect2 titleBlockOutline) => new LayoutSettings { Area = UsableArea(titleBlockOutline, request.Layout), Spacing = request.Layout.Spacing, TitleAllowance = request.Layout.TitleAllowance, NextSmallerScale = request.Layout.Overflow == OverflowStrategy.SmallerScaleThenNewSheet ? (int s) => ScaleCatalog.NextSmaller(s, request.IsMetric) : null };
 		private static void LayoutValue(DocumentationRequest request, Rect2 outline, ValuePlan value)
 		{
 			// Values whose views are all skipped get no sheets and are later passed over by

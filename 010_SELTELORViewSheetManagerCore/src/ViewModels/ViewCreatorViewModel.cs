@@ -68,7 +68,7 @@ public sealed class ViewCreatorViewModel : BulkCreatorViewModel
         column.Key != "view.linkedsheet" && column.Key != "view.scale";
 
     // Read-only reference lists for the template.
-    protected override IReadOnlyList<(string Title, IReadOnlyList<string> Items)> TemplateNotes(ProjectSnapshot snapshot) =>
+    protected override IReadOnlyList<(string sheet, IReadOnlyList<string> lines)> TemplateNotes(ProjectSnapshot snapshot) =>
         new[] { ("Sheet Name (same row as Linked Sheet)", (IReadOnlyList<string>)snapshot.Sheets.Select(s => s.Name).ToList()) };
 
     public IReadOnlyList<EnumOption<MissingSheetAction>> MissingSheetOptions { get; }
