@@ -61,20 +61,20 @@ public sealed class AppStoreLicensingService : ILicensingService
     {
         if (string.IsNullOrWhiteSpace(_appId))
         {
-            return new LicenseStatus(LicenseState.Misconfigured,
+            return new LicenseStatus(LicenseState.NotConfigured,
                 "Licensing is not configured (missing App Store app id).");
         }
 
         if (string.IsNullOrWhiteSpace(userId))
         {
-            return new LicenseStatus(LicenseState.NoUser,
+            return new LicenseStatus(LicenseState.NotSignedIn,
                 "Sign in to your Autodesk account in Revit and try again.");
         }
 
         // Ordinal string equality; a different signed-in user falls through to a fresh check.
         if (_validForUser == userId)
         {
-            return new LicenseStatus(LicenseState.Licensed, "Licensed.");
+            return new LicenseStatus(LicenseState.Valid, "Licensed.");
         }
 
         // With _lastFailedCheckUtc at DateTime.MinValue the difference is huge, so the first call
@@ -82,7 +82,7 @@ public sealed class AppStoreLicensingService : ILicensingService
         if (DateTime.UtcNow - _lastFailedCheckUtc < FailedCheckCooldown)
         {
             // Falls back to a generic CheckFailed only when no status has been produced yet.
-            return LastStatus ?? new LicenseStatus(LicenseState.CheckFailed,
+            return LastStatus ?? new LicenseStatus(LicenseState.VerificationFailed,
                 "License verification failed; try again shortly.");
         }
 
@@ -93,7 +93,7 @@ public sealed class AppStoreLicensingService : ILicensingService
             {
                 _validForUser = userId;
                 _cache.Save(userId!, DateTime.UtcNow);
-                return new LicenseStatus(LicenseState.Licensed, "Licensed.");
+                return new LicenseStatus(LicenseState.Valid, "Licensed.");
             }
 
             // A definite negative answer removes the offline record, so a lapsed entitlement
@@ -115,10 +115,10 @@ public sealed class AppStoreLicensingService : ILicensingService
                 DateTime.UtcNow - verifiedUtc < OfflineGrace)
             {
                 _validForUser = userId;
-                return new LicenseStatus(LicenseState.Licensed, "Licensed (offline grace period).");
+                return new LicenseStatus(LicenseState.Valid, "Licensed (offline grace period).");
             }
 
-            return new LicenseStatus(LicenseState.CheckFailed,
+            return new LicenseStatus(LicenseState.VerificationFailed,
                 "Could not verify your license with Autodesk (" +
                 ex.GetBaseException().Message + "). Check your internet connection.");
         }

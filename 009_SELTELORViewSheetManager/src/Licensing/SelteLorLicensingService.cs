@@ -1,4 +1,4 @@
-using SELTELOR.Licensing;
+using LicensePrompt = SELTELOR.Licensing.LicensePrompt;
 using SELTELOR.ViewSheetManager.Core.Services;
 
 namespace SELTELOR.ViewSheetManager.Licensing;
@@ -26,7 +26,7 @@ public sealed class SelteLorLicensingService : ILicensingService
         bool licensed = LicensePrompt.EnsureEntitled(ProductId, ProductName);
         // Empty messages make OpenManagerCommand skip its dialog, leaving any prompting to the
         // shared library.
-        LastStatus = licensed ? new LicenseStatus(LicenseState.Licensed, string.Empty) : new LicenseStatus(LicenseState.NoEntitlement, string.Empty);
+        LastStatus = licensed ? new LicenseStatus(LicenseState.Valid, string.Empty) : new LicenseStatus(LicenseState.NoEntitlement, string.Empty);
         return LastStatus;
     }
 }

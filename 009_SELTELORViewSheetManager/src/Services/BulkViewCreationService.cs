@@ -95,6 +95,7 @@ public sealed class BulkViewCreationService
                 case ViewFamily.FloorPlan:
                 case ViewFamily.CeilingPlan:
                 case ViewFamily.AreaPlan:
+                case ViewFamily.StructuralPlan:
                     if (request.LevelId is null)
                         throw new InvalidOperationException("Plan views need a level.");
                     view = ViewPlan.Create(doc, type.Id, RevitCompat.ToElementId(request.LevelId.Value));
@@ -152,7 +153,7 @@ public sealed class BulkViewCreationService
             {
                 // Views for a missing sheet stay created but unplaced, with a row warning and no
                 // failure.
-                if (options.MissingSheet != MissingSheetAction.Create)
+                if (options.MissingSheet != MissingSheetAction.CreateSheet)
                 {
                     foreach (var g in group) g.Row.Warnings.Add(
                         $"Sheet {group.Key} does not exist; not placed.");
@@ -196,7 +197,7 @@ public sealed class BulkViewCreationService
                 return new LayoutItem
                 {
                     Key = RevitCompat.ToLong(i.View.Id).ToString(),
-                    Role = i.View is ViewPlan ? LayoutRole.MainView : LayoutRole.Detail,
+                    Role = i.View is ViewPlan ? LayoutRole.Plan : LayoutRole.Section,
                     ModelWidth = (outline.Max.U - outline.Min.U) * scale,
                     ModelHeight = (outline.Max.V - outline.Min.V) * scale,
                     PreferredScale = scale

@@ -42,7 +42,7 @@ public sealed class DocumentationExecutor
                     // A skipped value reports only its blocking issues; non-blocking ones do not
                     // explain the skip.
                     report.Warnings.Add(new ReportEntry(value.Value,
-                        "Skipped: " + string.Join("; ", value.Issues.Where(i => i.Severity == IssueSeverity.Blocking).Select(i => i.Message))));
+                        "Skipped: " + string.Join("; ", value.Issues.Where(i => i.Severity == IssueSeverity.Error).Select(i => i.Message))));
                     continue;
                 }
 
@@ -90,7 +90,7 @@ public sealed class DocumentationExecutor
         try
         {
             // 1. Views first, since sheets reference them.
-            foreach (var planned in value.Views.Where(v => v.Action != PlannedAction.Skipped))
+            foreach (var planned in value.Views.Where(v => v.Action != PlannedAction.Skip))
             {
                 // A failed view is recorded as a failure and rolled back on its own
                 // sub-transaction, so the remaining views and sheets of this value still proceed.
@@ -106,7 +106,7 @@ public sealed class DocumentationExecutor
             foreach (var planned in value.Sheets)
             {
                 ViewSheet sheet = null;
-                if (planned.Action == PlannedAction.Skipped)
+                if (planned.Action == PlannedAction.Skip)
                 {
                     valueWarnings.Add($"Sheet {planned.Number} skipped: " +
                                       string.Join("; ", planned.Issues.Select(i => i.Message)));
@@ -182,7 +182,7 @@ public sealed class DocumentationExecutor
         try
         {
             bool replacedOne = false;
-            if (planned.Action == PlannedAction.ReplaceExisting && live.Views.TryGetValue(planned.Name, out var existingId))
+            if (planned.Action == PlannedAction.Replace && live.Views.TryGetValue(planned.Name, out var existingId))
             {
                 doc.Delete(existingId);
                 live.Views.Remove(planned.Name);
@@ -200,7 +200,7 @@ public sealed class DocumentationExecutor
             }
 
             var discipline = plan.Request.Naming.SubDiscipline;
-            View view = planned.Kind == PlannedViewKind.Floor
+            View view = planned.Kind == PlannedViewKind.Plan
                 ? _plans.CreatePlan(doc, planned, discipline, warnings)
                 : _sections.Create(doc, planned, discipline, warnings);
 

@@ -52,7 +52,7 @@ public sealed class LevelResolver
             var hosted = FromElement(host, out var hostEvidence);
             // The source reports the host as the origin even when the host's level came from one
             // of its parameters.
-            if (hosted != null) return (hosted, LevelSource.HostElement);
+            if (hosted != null) return (hosted, LevelSource.Host);
         }
 
         // 3. The band the bounding box lands in.
@@ -60,10 +60,10 @@ public sealed class LevelResolver
         if (box != null)
         {
             var banded = AtOrBelow(box.Max.Z);
-            if (banded != null) return (banded, LevelSource.BoundingBox);
+            if (banded != null) return (banded, LevelSource.Geometry);
         }
 
-        return (null, LevelSource.Unresolved);
+        return (null, LevelSource.None);
     }
 
     /// <summary>The highest level at or below <paramref name="elevation"/>, allowing a small tolerance
@@ -79,7 +79,7 @@ public sealed class LevelResolver
     private LevelInfo FromElement(Element element, out LevelSource source)
     {
         // The source is set before each attempt, so on return it names the step that succeeded.
-        source = LevelSource.DirectLevel;
+        source = LevelSource.LevelProperty;
         var byProperty = ById(element.LevelId.ToLong());
         if (byProperty != null) return byProperty;
 
@@ -94,7 +94,7 @@ public sealed class LevelResolver
             if (level != null) return level;
         }
 
-        source = LevelSource.Unresolved;
+        source = LevelSource.None;
         return null;
     }
 

@@ -85,7 +85,7 @@ public sealed class ParameterService
 			descriptor.SharedGuid = p.GUID;
 		}
 		else
-			descriptor.Origin = ParameterOrigin.ProjectOrFamily;
+			descriptor.Origin = ParameterOrigin.Project;
 		return descriptor;
 	}
 

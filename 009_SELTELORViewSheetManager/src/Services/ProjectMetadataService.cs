@@ -134,7 +134,7 @@ public sealed class ProjectMetadataService {
                 Name = t.Name,
                 Kind = KindOf(t.ViewFamily)
             })
-            .Where(t => t.Kind != ViewKind.Unsupported)
+            .Where(t => t.Kind != ViewKind.Other)
             .OrderBy(t => t.Name)
             .ToList();
     }
@@ -202,7 +202,7 @@ public sealed class ProjectMetadataService {
         ViewFamily.Elevation => ViewKind.Elevation,
         ViewFamily.Drafting => ViewKind.Drafting,
         ViewFamily.ThreeDimensional => ViewKind.ThreeD,
-        _ => ViewKind.Unsupported
+        _ => ViewKind.Other
     };
 
     public static ViewKind KindOf(ViewType type) => type switch {
@@ -213,6 +213,6 @@ public sealed class ProjectMetadataService {
         ViewType.Elevation => ViewKind.Elevation,
         ViewType.DraftingView => ViewKind.Drafting,
         ViewType.ThreeD => ViewKind.ThreeD,
-        _ => ViewKind.Unsupported
+        _ => ViewKind.Other
     };
 }

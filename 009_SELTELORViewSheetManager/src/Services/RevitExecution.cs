@@ -117,7 +117,7 @@ public sealed class RevitDocumentationGateway : IDocumentationGateway {
                 // ModelLevelTag.
                 bool geometricMajority = group.LevelsFromGeometry * 2 > group.ElementCount;
                 result.LevelSource = geometricMajority
-                    ? LevelSource.Geometry : LevelSource.ModelLevelTag;
+                    ? LevelSource.Geometry : LevelSource.LevelProperty;
                 return result;
             }
         }

@@ -30,7 +30,7 @@ public sealed class RevitSheetGateway : ISheetGateway
 
     public Task<TableData> LoadSheetsAsync(string documentKey, IReadOnlyCollection<string> columnKeys) =>
         _queue.RunAsync(app =>
-            _table.Load(DocumentGuard.RequireDocument(app, documentKey), columnKeys));
+            _table.Load(DocumentGuard.RequireDocument(app, documentKey), columnKeys, false));
 
     public Task<ApplyResult> ApplySheetChangesAsync(string documentKey, IReadOnlyList<CellChange> changes) =>
         _queue.RunAsync(app => _table.Apply(DocumentGuard.RequireDocument(app, documentKey), changes));

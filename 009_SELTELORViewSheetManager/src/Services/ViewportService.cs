@@ -132,7 +132,7 @@ public sealed class ViewportService
             return string.Empty;
         }
         ViewKind kind = ProjectMetadataService.KindOf(view.ViewType);
-        return kind == ViewKind.None
+        return kind == ViewKind.Other
             ? view.ViewType.ToString()
             : Core.Planning.BulkValidation.KindLabel(kind);
     }

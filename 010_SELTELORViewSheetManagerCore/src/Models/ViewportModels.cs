@@ -9,7 +9,8 @@ public sealed class ViewportRecord
     public string SheetName { get; set; } = string.Empty;
     public long ViewId { get; set; }
     public string ViewName { get; set; } = string.Empty;
-    public ViewKind ViewType { get; set; }
+    /// <summary>The view's kind, as the tables show it.</summary>
+    public string ViewType { get; set; } = string.Empty;
     public string DetailNumber { get; set; } = string.Empty;
     public double CenterX { get; set; }
     public double CenterY { get; set; }

@@ -61,7 +61,7 @@ public sealed class ViewPlacementViewModel : GridViewModelBase
         row.Load(ColumnByKey(SheetKey)!.Id, record.SheetNumber);
         row.Load(ColumnByKey("viewport.sheetname")!.Id, record.SheetName);
         row.Load(ColumnByKey("viewport.view")!.Id, record.ViewName);
-        row.Load(ColumnByKey("viewport.type")!.Id, record.ViewType.ToString());
+        row.Load(ColumnByKey("viewport.type")!.Id, record.ViewType);
         row.Load(ColumnByKey(DetailKey)!.Id, record.DetailNumber);
         return row;
     }

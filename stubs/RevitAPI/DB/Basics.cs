@@ -275,3 +275,67 @@ namespace Autodesk.Revit.DB
         }
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public class PhaseFilter : Element
+    {
+        /// <summary>Stand-in builder.</summary>
+        public PhaseFilter(Document document, string name) { InitName(name); document.Add(this); }
+    }
+
+    /// <summary>A schedule placed on a sheet.</summary>
+    public class ScheduleSheetInstance : Element
+    {
+        /// <summary>Stand-in builder.</summary>
+        public ScheduleSheetInstance(Document document, ViewSheet sheet, View schedule)
+        {
+            ScheduleId = schedule.Id;
+            OwnerViewId = sheet.Id;
+            InitName(schedule.Name);
+            document.Add(this);
+        }
+
+        public ElementId ScheduleId { get; }
+        public bool IsTitleblockRevisionSchedule => false;
+    }
+
+    /// <summary>A wall's continuous footing.</summary>
+    public class WallFoundation : HostObject
+    {
+        /// <summary>Stand-in builder: a footing under the wall, as wide as given and as deep.</summary>
+        public WallFoundation(Document document, Wall wall, double width, double depth)
+        {
+            WallId = wall.Id;
+            Width = width;
+            Depth = depth;
+            LevelId = wall.LevelId;
+            document.Add(this);
+        }
+
+        protected override void OnAttached()
+        {
+            Category = Category.GetCategory(Document, BuiltInCategory.OST_StructuralFoundation);
+            DefineInstanceParameters();
+        }
+
+        public ElementId WallId { get; }
+        internal double Width { get; }
+        internal double Depth { get; }
+
+        private Wall Wall => (Wall)Document.GetElement(WallId);
+        internal override double Volume() => Wall.Curve.Length * Width * Depth;
+
+        internal override IList<PlanarFace> Faces()
+        {
+            XYZ a = Wall.Curve.GetEndPoint(0), b = Wall.Curve.GetEndPoint(1);
+            double z = Wall.BaseElevation;
+            XYZ d = (b - a).Normalize(), n = XYZ.BasisZ.CrossProduct(d) * (Width / 2);
+            var bottom = new[] { a - n, b - n, b + n, a + n }.Select(p => new XYZ(p.X, p.Y, z - Depth)).ToList();
+            var top = bottom.Select(p => new XYZ(p.X, p.Y, z)).ToList();
+            return Referenced(Solid.Loft(CurveLoop.Create(bottom.Select((p, i) => (Curve)Line.CreateBound(p, bottom[(i + 1) % 4])).ToList()),
+                CurveLoop.Create(top.Select((p, i) => (Curve)Line.CreateBound(p, top[(i + 1) % 4])).ToList()), ElementId.InvalidElementId)
+                .Faces.Cast<PlanarFace>().ToList());
+        }
+    }
+}

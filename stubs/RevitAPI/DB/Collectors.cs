@@ -69,6 +69,16 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
+    public class ElementSet : IEnumerable<Element>
+    {
+        private readonly List<Element> _items = new();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public void Insert(Element element) => _items.Add(element);
+        public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     public class FilteredElementIdIterator : IEnumerator<ElementId>
     {
         private readonly IEnumerator<ElementId> _inner;

@@ -90,12 +90,13 @@ namespace Autodesk.Revit.DB
 
         public virtual ElementId GetTypeId() => TypeId;
 
-        public virtual void ChangeTypeId(ElementId typeId)
+        public virtual ElementId ChangeTypeId(ElementId typeId)
         {
             Document.RequireTransaction();
             ElementId old = TypeId;
             TypeId = typeId;
             Document.Changed(() => TypeId = old);
+            return typeId;
         }
 
         public bool IsHidden(View view) => view != null && view.IsHidden(Id);
@@ -436,7 +437,8 @@ namespace Autodesk.Revit.DB
             {
                 ["GenericModel"] = "Generic Models", ["Elev"] = "Elevations", ["SpecialityEquipment"] = "Specialty Equipment",
                 ["IOSModelGroups"] = "Model Groups", ["RvtLinks"] = "RVT Links", ["Casework"] = "Casework", ["Furniture"] = "Furniture",
-                ["ProjectInformation"] = "Project Information", ["Site"] = "Site", ["Topography"] = "Topography"
+                ["ProjectInformation"] = "Project Information", ["Site"] = "Site", ["Topography"] = "Topography",
+                ["StructuralFoundation"] = "Structural Foundations"
             };
             if (known.TryGetValue(raw, out string name)) return name;
             string spaced = System.Text.RegularExpressions.Regex.Replace(raw, "(?<=[a-z])(?=[A-Z])", " ");

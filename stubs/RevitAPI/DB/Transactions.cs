@@ -137,6 +137,7 @@ namespace Autodesk.Revit.DB
         public bool IsFailureHandlingForcedModal { get; set; }
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
 
         public TransactionStatus Start()
         {

@@ -63,6 +63,8 @@ namespace Autodesk.Revit.DB
             Parameter(BuiltInParameter.VIEWER_SHEET_NUMBER, StorageType.String, "Sheet Number", readOnly: true).Init("---");
             Parameter(BuiltInParameter.VIEWER_DETAIL_NUMBER, StorageType.String, "Detail Number", readOnly: true).Init(string.Empty);
             Parameter(BuiltInParameter.VIEW_TEMPLATE, StorageType.ElementId, "View Template").Init(ElementId.InvalidElementId);
+            Parameter(BuiltInParameter.VIEWER_CROP_REGION, StorageType.Integer, "Crop View", SpecTypeId.Boolean.YesNo).Init(0);
+            Parameter(BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE, StorageType.Integer, "Annotation Crop", SpecTypeId.Boolean.YesNo).Init(0);
         }
 
         public override string Name
@@ -88,8 +90,40 @@ namespace Autodesk.Revit.DB
         public bool IsCallout => false;
         public SketchPlane SketchPlane { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ { Min = new XYZ(-50, -50, -50), Max = new XYZ(50, 50, 50) };
-        public bool CropBoxActive { get; set; }
+        private BoundingBoxXYZ _cropBox = new BoundingBoxXYZ { Min = new XYZ(-50, -50, -50), Max = new XYZ(50, 50, 50) };
+        internal ViewCropRegionShapeManager Shapes;
+
+        /// <summary>The crop box in the view's own frame (a copy: set it back to change it).</summary>
+        public BoundingBoxXYZ CropBox
+        {
+            get => new BoundingBoxXYZ { Min = _cropBox.Min, Max = _cropBox.Max, Transform = new Transform(_cropBox.Transform) };
+            set
+            {
+                Document.RequireTransaction();
+                BoundingBoxXYZ old = _cropBox;
+                _cropBox = new BoundingBoxXYZ { Min = value.Min, Max = value.Max, Transform = new Transform(value.Transform) };
+                Document.Changed(() => _cropBox = old);
+            }
+        }
+
+        public bool CropBoxActive
+        {
+            get => get_Parameter(BuiltInParameter.VIEWER_CROP_REGION).AsInteger() != 0;
+            set => get_Parameter(BuiltInParameter.VIEWER_CROP_REGION).Set(value ? 1 : 0);
+        }
+
+        /// <summary>The view's extent on paper, in feet: the crop at the view's scale, centred on the origin.</summary>
+        public BoundingBoxUV Outline
+        {
+            get
+            {
+                double w = (_cropBox.Max.X - _cropBox.Min.X) / Math.Max(1, Scale), h = (_cropBox.Max.Y - _cropBox.Min.Y) / Math.Max(1, Scale);
+                return new BoundingBoxUV(-w / 2, -h / 2, w / 2, h / 2);
+            }
+        }
+
+        public ViewCropRegionShapeManager GetCropRegionShapeManager() =>
+            ViewType is ViewType.DrawingSheet or ViewType.Schedule or ViewType.Legend or ViewType.DraftingView ? null : Shapes ??= new ViewCropRegionShapeManager(this);
         public bool CropBoxVisible { get; set; } = true;
         public XYZ Origin { get; internal set; } = XYZ.Zero;
         public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
@@ -254,6 +288,7 @@ namespace Autodesk.Revit.DB
             Parameter(BuiltInParameter.SHEET_NAME, StorageType.String, "Sheet Name");
         }
 
+        /// <summary>A new sheet with an instance of the title block type (if one is given) at its origin.</summary>
         public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
         {
             document.RequireTransaction();
@@ -261,8 +296,26 @@ namespace Autodesk.Revit.DB
             string number = "A" + n;
             while (document.Collect<ViewSheet>().Any(s => s.SheetNumber == number)) number = "A" + (++n);
             var sheet = new ViewSheet(document, number, "Unnamed");
+            if (titleBlockTypeId != ElementId.InvalidElementId && document.GetElement(titleBlockTypeId) is FamilySymbol titleBlock)
+            {
+                if (!titleBlock.IsActive) titleBlock.Activate();
+                document.Create.NewFamilyInstance(XYZ.Zero, titleBlock, sheet);
+            }
             return sheet;
         }
+
+        public static ViewSheet CreatePlaceholder(Document document)
+        {
+            document.RequireTransaction();
+            var sheet = Create(document, ElementId.InvalidElementId);
+            sheet.IsPlaceholder = true;
+            return sheet;
+        }
+
+        public bool IsPlaceholder { get; private set; }
+        public ISet<ElementId> GetAllViewports() => new HashSet<ElementId>(Document.Collect<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id));
+        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Document.Collect<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
+        internal override IEnumerable<ElementId> Dependents() => Document.Elements.Where(e => e.OwnerViewId == Id).Select(e => e.Id).ToList();
 
         public override string Name
         {
@@ -314,6 +367,19 @@ namespace Autodesk.Revit.DB
             for (int i = 1; document.Collect<View>().Any(v => v.Name == name); i++) name = level.Name + " (" + i + ")";
             return new ViewPlan(document, name, kind, level) { TypeId = viewFamilyTypeId };
         }
+
+        private PlanViewRange _range = new PlanViewRange();
+        public PlanViewRange GetViewRange() => _range.Copy();
+
+        public void SetViewRange(PlanViewRange range)
+        {
+            Document.RequireTransaction();
+            PlanViewRange old = _range;
+            _range = range.Copy();
+            Document.Changed(() => _range = old);
+        }
+
+        public ElementId GetUnderlayBaseLevel() => ElementId.InvalidElementId;
     }
 
     public class SketchPlane : Element

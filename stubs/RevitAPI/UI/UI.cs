@@ -19,19 +19,41 @@ namespace Autodesk.Revit.UI
         Result OnShutdown(UIControlledApplication application);
     }
 
+    public interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+
+    /// <summary>
+    /// An event the add-in raises to run code where Revit allows API calls. The stand-in has no
+    /// idle loop: a raise runs the handler at once, with the session's UIApplication.
+    /// </summary>
+    public class ExternalEvent : IDisposable
+    {
+        private readonly IExternalEventHandler _handler;
+        private readonly UIApplication _app;
+        /// <summary>Stand-in: the event belongs to the session it was created in.</summary>
+        private ExternalEvent(IExternalEventHandler handler) { _handler = handler; _app = UIApplication.Current; }
+
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+
+        public ExternalEventRequest Raise()
+        {
+            UIApplication app = _app ?? throw new Exceptions.InvalidOperationException("No Revit session is running.");
+            _handler.Execute(app);
+            return ExternalEventRequest.Accepted;
+        }
+
+        public bool IsPending => false;
+        public void Dispose() { }
+    }
+
     public interface IExternalCommandAvailability
     {
         bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
-    }
-
-    public class ElementSet : IEnumerable<Element>
-    {
-        private readonly List<Element> _items = new();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Insert(Element element) => _items.Add(element);
-        public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class ExternalCommandData
@@ -48,9 +70,13 @@ namespace Autodesk.Revit.UI
         /// <summary>Stand-in builder: a session with the document active (or none).</summary>
         public UIApplication(Document activeDocument)
         {
+            Current = this;
             Application = activeDocument?.Application ?? new ApplicationServices.Application();
             if (activeDocument != null) ActiveUIDocument = new UIDocument(activeDocument);
         }
+
+        /// <summary>Stand-in: the session external events run in (the last one made).</summary>
+        internal static UIApplication Current { get; private set; }
 
         public UIDocument ActiveUIDocument { get; }
         public ApplicationServices.Application Application { get; }

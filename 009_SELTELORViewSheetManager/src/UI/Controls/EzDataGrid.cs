@@ -213,12 +213,10 @@ namespace SELTELOR.ViewSheetManager.UI.Controls
             icon.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
             icon.SetValue(TextBlock.FontWeightProperty, FontWeights.Bold);
             var iconStyle = new Style(typeof(TextBlock));
-            // The Protected state shares the error colour. Any state not listed keeps the default
-            // foreground.
+            // Any state not listed keeps the default foreground.
             foreach ((RowState state, Brush brush) in new[]
                      {
                          (RowState.Error, ErrorText),
-                         (RowState.Protected, ErrorText),
                          (RowState.Warning, WarningText),
                          (RowState.Done, DoneText)
                      })
