@@ -17,8 +17,9 @@ internal static class TestEnvironment
     {
         Root = Path.Combine(Path.GetTempPath(), "seltelor-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "roaming"));
+        // The folders must exist: the runtime answers an empty path for a user folder that is missing.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "local")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "roaming")).FullName);
         LicenseServer = new RefusingLicenseServer();
         Environment.SetEnvironmentVariable(SELTELOR.Licensing.LicenseManager.FunctionsUrlSetting, LicenseServer.BaseAddress);
     }

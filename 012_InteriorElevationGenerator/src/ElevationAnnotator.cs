@@ -219,6 +219,13 @@ internal sealed class ElevationAnnotator(Document doc, GeneratorOptions opts, Li
         return source?.ToHostReference(best);
     }
 
+    /// <summary>TagTypes is keyed by tag category, as the configuration window fills it.</summary>
+    static readonly Dictionary<BuiltInCategory, BuiltInCategory> TagCategories = new()
+    {
+        [BuiltInCategory.OST_Doors] = BuiltInCategory.OST_DoorTags, [BuiltInCategory.OST_Windows] = BuiltInCategory.OST_WindowTags,
+        [BuiltInCategory.OST_Casework] = BuiltInCategory.OST_CaseworkTags, [BuiltInCategory.OST_PlumbingFixtures] = BuiltInCategory.OST_PlumbingFixtureTags
+    };
+
     public int Tag(View view, List<WallContent> content)
     {
         // tags for the configured element categories
@@ -230,7 +237,7 @@ internal sealed class ElevationAnnotator(Document doc, GeneratorOptions opts, Li
             foreach (var item in content)
             {
                 if (item.IsPenetration) continue;
-                if (!_opts.TagTypes.TryGetValue(item.Category, out var typeId)) continue;
+                if (!TagCategories.TryGetValue(item.Category, out var tagCategory) || !_opts.TagTypes.TryGetValue(tagCategory, out var typeId)) continue;
                 var key = Key(item);
                 if (already.Contains(key)) continue;
                 using var sub = new SubTransaction(_doc);

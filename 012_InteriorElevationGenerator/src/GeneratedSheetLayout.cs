@@ -502,7 +502,7 @@ namespace InteriorElevationGenerator
                 SetDetailNumber(viewport, state.DetailNumber);
         }
 
-        private static void SetDetailNumber(Viewport viewport, string number)
+        internal static void SetDetailNumber(Viewport viewport, string number)
         {
             var parameter = viewport.get_Parameter(
                 BuiltInParameter.VIEWPORT_DETAIL_NUMBER);
@@ -521,7 +521,7 @@ namespace InteriorElevationGenerator
         /// Combined rectangle of viewport box and label. If the label outline cannot be obtained,
         /// the box alone is used.
         /// </summary>
-        private static SheetRect Bounds(Viewport viewport)
+        internal static SheetRect Bounds(Viewport viewport)
         {
             var box = viewport.GetBoxOutline();
             double minX = box.MinimumPoint.X, minY = box.MinimumPoint.Y;
@@ -544,7 +544,7 @@ namespace InteriorElevationGenerator
             return new SheetRect(minX, minY, maxX, maxY);
         }
 
-        private static SheetRect UsableArea(Document doc, ViewSheet sheet,
+        internal static SheetRect UsableArea(Document doc, ViewSheet sheet,
                                             GeneratorOptions opts)
         {
             // Exactly zero or one title block is allowed. With none, the sheet outline serves as

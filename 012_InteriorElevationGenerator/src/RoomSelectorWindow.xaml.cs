@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Text.RegularExpressions;
+using Grid = System.Windows.Controls.Grid;
 
 namespace InteriorElevationGenerator
 {

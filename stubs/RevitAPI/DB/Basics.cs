@@ -28,6 +28,9 @@ namespace Autodesk.Revit.DB
         }
 
         public double ProjectElevation => Elevation;
+
+        /// <summary>The level's horizontal plane.</summary>
+        public Reference GetPlaneReference() => new Reference(this) { GlobalPoint = new XYZ(0, 0, Elevation), Position = "Plane" };
         public ElementId FindAssociatedPlanViewId() =>
             Document.Collect<ViewPlan>().FirstOrDefault(v => v.GenLevel?.Id == Id && !v.IsTemplate)?.Id ?? ElementId.InvalidElementId;
         internal override bool CanBeDeleted => true;
@@ -190,6 +193,7 @@ namespace Autodesk.Revit.DB
                 document.Changed(() => lp.Rotation = old);
             }
             else if (element?.Location is LocationCurve lc) lc.Curve = lc.Curve.CreateTransformed(rotation);
+            (element as ElevationMarker)?.Turned(rotation);
         }
 
         public static void RotateElements(Document document, ICollection<ElementId> ids, Line axis, double angle)
@@ -237,6 +241,11 @@ namespace Autodesk.Revit.DB
         public bool IsNestedLink => false;
         public static bool IsLoaded(Document document, ElementId typeId) => (document.GetElement(typeId) as RevitLinkType)?.LinkedDocument != null;
         public void Unload(object callback) => LinkedDocument = null;
+
+        /// <summary>Each host phase mapped to the linked model's phase of the same name.</summary>
+        public IDictionary<ElementId, ElementId> GetPhaseMap() =>
+            Document.Phases.Select(h => (h.Id, link: LinkedDocument?.Phases.FirstOrDefault(p => p.Name == h.Name)))
+                .Where(m => m.link != null).ToDictionary(m => m.Id, m => m.link.Id);
     }
 
     public class RevitLinkInstance : Element

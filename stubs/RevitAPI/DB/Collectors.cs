@@ -90,8 +90,9 @@ namespace Autodesk.Revit.DB
         public void Dispose() => _inner.Dispose();
     }
 
-    public abstract class ElementFilter
+    public abstract class ElementFilter : IDisposable
     {
+        public void Dispose() { }
         internal abstract bool Passes(Element element);
         public bool PassesFilter(Element element) => Passes(element);
         public bool PassesFilter(Document document, ElementId id) => Passes(document.GetElement(id));

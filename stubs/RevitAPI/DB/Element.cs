@@ -100,6 +100,24 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsHidden(View view) => view != null && view.IsHidden(Id);
+        public bool CanBeHidden(View view) => view != null && !(this is View);
+
+        // ---- phases ----
+
+        public bool HasPhases() => get_Parameter(BuiltInParameter.PHASE_CREATED) != null;
+
+        /// <summary>New in its created phase, Existing after it, Demolished in its demolished phase, Past after that, Future before it was made.</summary>
+        public ElementOnPhaseStatus GetPhaseStatus(ElementId phaseId)
+        {
+            if (!HasPhases()) return ElementOnPhaseStatus.None;
+            var phases = Document.Phases.Select(p => p.Id).ToList();
+            int at = phases.IndexOf(phaseId), created = phases.IndexOf(CreatedPhaseId), demolished = phases.IndexOf(DemolishedPhaseId);
+            if (at < 0) throw new Exceptions.ArgumentException("phaseId is not a phase of the document.");
+            if (created > at) return ElementOnPhaseStatus.Future;
+            if (demolished >= 0 && demolished < at) return ElementOnPhaseStatus.Past;
+            if (demolished == at) return ElementOnPhaseStatus.Demolished;
+            return created == at ? ElementOnPhaseStatus.New : ElementOnPhaseStatus.Existing;
+        }
 
         // ---- parameters ----
 
@@ -225,6 +243,8 @@ namespace Autodesk.Revit.DB
 
         public override string ToString() => GetType().Name + " " + Id;
     }
+
+    public enum ElementOnPhaseStatus { None, Past, Existing, Demolished, New, Future, Temporary, NotApplicable }
 
     public class ElementType : Element
     {

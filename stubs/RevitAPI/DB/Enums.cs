@@ -17,7 +17,8 @@ namespace Autodesk.Revit.DB
         OST_CaseworkTags = -2002000, OST_PlumbingFixtureTags = -2008020, OST_Materials = -2000700, OST_RvtLinks = -2001352,
         OST_ProjectInformation = -2003101, OST_Phases = -2000520, OST_IOSModelGroups = -2000095, OST_Lines = -2000051,
         OST_SectionBox = -2000301, OST_Topography = -2001340, OST_Site = -2001260, OST_Parts = -2009000,
-        OST_ReferencePoints = -2000710, OST_AdaptivePoints = -2000711, OST_StructuralFoundation = -2001300
+        OST_ReferencePoints = -2000710, OST_AdaptivePoints = -2000711, OST_StructuralFoundation = -2001300,
+        OST_MultiCategoryTags = -2008222
     }
 
     public enum BuiltInParameter : long

@@ -235,9 +235,43 @@ namespace Autodesk.Revit.DB
             return pts.Count == 0 ? XYZ.Zero : new XYZ(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z));
         }
         internal IEnumerable<XYZ> Points => _faces.SelectMany(f => f.Loops.SelectMany(l => l));
+
+        /// <summary>The part of a line inside the (convex) solid: between its first and last crossing of a face.</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
+        {
+            var hits = _faces.SelectMany(f => { f.Intersect(curve, out IntersectionResultArray r); return r.Select(h => h.XYZPoint); })
+                .OrderBy(p => (p - curve.GetEndPoint(0)).GetLength()).ToList();
+            return new SolidCurveIntersection(hits.Count >= 2 && hits[0].DistanceTo(hits[^1]) > 1e-9
+                ? new List<Curve> { Line.CreateBound(hits[0], hits[^1]) } : new List<Curve>());
+        }
         internal Solid Transformed(Transform t) => Ends is var (a, b)
             ? Loft(CurveLoop.CreateViaTransform(a, t), CurveLoop.CreateViaTransform(b, t), MaterialId)
             : new Solid(_faces.Select(f => f.Transformed(t)), Volume * Math.Pow(t.Scale, 3));
+    }
+
+    public class SolidCurveIntersectionOptions { }
+
+    public class SolidCurveIntersection
+    {
+        private readonly List<Curve> _segments;
+        internal SolidCurveIntersection(List<Curve> segments) { _segments = segments; }
+        public int SegmentCount => _segments.Count;
+        public Curve GetCurveSegment(int index) => _segments[index];
+    }
+
+    public class Point : GeometryObject
+    {
+        private Point(XYZ coord) { Coord = coord; }
+        public static Point Create(XYZ coord) => new Point(coord);
+        public XYZ Coord { get; }
+    }
+
+    public class PolyLine : GeometryObject
+    {
+        private readonly List<XYZ> _points;
+        private PolyLine(IEnumerable<XYZ> points) { _points = points.ToList(); }
+        public static PolyLine Create(IList<XYZ> points) => new PolyLine(points);
+        public IList<XYZ> GetCoordinates() => _points.ToList();
     }
 
     public class Options

@@ -21,6 +21,8 @@ namespace Autodesk.Revit.DB
         public (double Width, double Depth)? Section;
         public List<FamilyParameterDefinition> Parameters = new();
         public List<string> Types = new();
+        /// <summary>For a tag family: what its label shows, each a parameter name or a shared parameter GUID.</summary>
+        public List<string> Labels = new();
 
         public static FamilyDefinition Read(string path)
         {
@@ -39,6 +41,7 @@ namespace Autodesk.Revit.DB
                     case "adaptivePoints": d.AdaptivePoints = int.Parse(value, CultureInfo.InvariantCulture); d.Placement = FamilyPlacementType.Adaptive; break;
                     case "parameter": d.Parameters.Add(FamilyParameterDefinition.Parse(value)); break;
                     case "type": d.Types.Add(value); break;
+                    case "label": d.Labels.Add(value); break;
                     case "section":
                         double[] wd = value.Split(',').Select(v => double.Parse(v.Trim(), CultureInfo.InvariantCulture)).ToArray();
                         d.Section = (wd[0], wd[1]);
@@ -184,6 +187,8 @@ namespace Autodesk.Revit.DB
             Document.Collect<FamilyInstance>().Where(i => i.GetTypeId() == Id).Select(i => i.Id).ToList();
     }
 
+    public enum FamilyInstanceReferenceType { Left, CenterLeftRight, Right, Front, CenterFrontBack, Back, Bottom, CenterElevation, Top }
+
     public class FamilyInstance : Element, IParameterListener
     {
         private readonly List<ElementId> _points = new();
@@ -263,6 +268,16 @@ namespace Autodesk.Revit.DB
         public bool flipHand() { HandFlipped = !HandFlipped; return true; }
 
         internal List<ElementId> PlacementPoints => _points;
+
+        /// <summary>The instance's reference planes of a kind, through its box: centre planes through the middle, Bottom and Top at its ends.</summary>
+        public IList<Reference> GetReferences(FamilyInstanceReferenceType type)
+        {
+            BoundingBoxXYZ box = get_BoundingBox(null);
+            if (box == null) return new List<Reference>();
+            XYZ middle = (box.Min + box.Max) / 2;
+            double z = type == FamilyInstanceReferenceType.Bottom ? box.Min.Z : type == FamilyInstanceReferenceType.Top ? box.Max.Z : middle.Z;
+            return new List<Reference> { new Reference(this) { GlobalPoint = new XYZ(middle.X, middle.Y, z), Position = type.ToString() } };
+        }
 
         /// <summary>A member with a section: the rectangle swept along its line, or up a column's height.</summary>
         internal override IEnumerable<Solid> Solids()

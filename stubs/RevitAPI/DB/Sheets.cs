@@ -81,6 +81,24 @@ namespace Autodesk.Revit.DB
         public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) =>
             Create(document, viewFamilyTypeId, sectionBox, ViewFamily.Section, ViewType.Section, "Section");
 
+        /// <summary>An elevation from a marker: its plane through the point, looking along look, 20 ft wide and 10 ft high.</summary>
+        internal static ViewSection Elevation(Document document, ElementId typeId, XYZ point, XYZ look, int scale)
+        {
+            int n = document.Collect<ViewSection>().Count(v => v.ViewType == ViewType.Elevation) + 1;
+            string name = "Elevation " + n;
+            while (document.Collect<View>().Any(v => v.Name == name)) name = "Elevation " + (++n);
+            var view = new ViewSection(document, name, ViewType.Elevation) { TypeId = typeId };
+            XYZ toward = look.Negate().Normalize();
+            var frame = Transform.Identity;
+            frame.Origin = point;
+            frame.BasisX = XYZ.BasisZ.CrossProduct(toward);
+            frame.BasisY = XYZ.BasisZ;
+            frame.BasisZ = toward;
+            view.Place(new BoundingBoxXYZ { Transform = frame, Min = new XYZ(-10, -point.Z, -20), Max = new XYZ(10, 10 - point.Z, 0) });
+            view.Scale = scale;
+            return view;
+        }
+
         public static ViewSection CreateDetail(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) =>
             Create(document, viewFamilyTypeId, sectionBox, ViewFamily.Detail, ViewType.Detail, "Detail");
 
@@ -123,6 +141,8 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public enum ViewportRotation { None, Clockwise, Counterclockwise }
+
     /// <summary>A view placed on a sheet, centred at a point of the sheet (feet).</summary>
     public class Viewport : Element
     {
@@ -163,6 +183,10 @@ namespace Autodesk.Revit.DB
             if (!CanAddViewToSheet(document, sheetId, viewId)) throw new Exceptions.ArgumentException("The view cannot be added to the sheet.");
             return new Viewport(document, (ViewSheet)document.GetElement(sheetId), (View)document.GetElement(viewId), point);
         }
+
+        public ViewportRotation Rotation { get; set; }
+        public XYZ LabelOffset { get; set; } = XYZ.Zero;
+        public double LabelLineLength { get; set; }
 
         public XYZ GetBoxCenter() => _center;
 

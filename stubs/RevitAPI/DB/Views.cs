@@ -106,6 +106,19 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        /// <summary>Moves or turns the view's plane and its crop with it (an elevation's marker or viewer being moved).</summary>
+        internal void TransformFrame(Transform t)
+        {
+            XYZ origin = Origin, right = RightDirection, up = UpDirection, direction = ViewDirection;
+            BoundingBoxXYZ crop = _cropBox;
+            Origin = t.OfPoint(Origin);
+            RightDirection = t.OfVector(RightDirection);
+            UpDirection = t.OfVector(UpDirection);
+            ViewDirection = t.OfVector(ViewDirection);
+            _cropBox = new BoundingBoxXYZ { Min = crop.Min, Max = crop.Max, Transform = t.Multiply(crop.Transform) };
+            Document.Changed(() => { Origin = origin; RightDirection = right; UpDirection = up; ViewDirection = direction; _cropBox = crop; });
+        }
+
         public bool CropBoxActive
         {
             get => get_Parameter(BuiltInParameter.VIEWER_CROP_REGION).AsInteger() != 0;
@@ -187,6 +200,15 @@ namespace Autodesk.Revit.DB
         public bool GetCategoryHidden(ElementId categoryId) => _hiddenCategories.Contains(categoryId.Value);
         public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _hiddenCategories.Add(categoryId.Value); else _hiddenCategories.Remove(categoryId.Value); }
         private readonly HashSet<long> _hiddenCategories = new();
+
+        /// <summary>A new template with this view's settings.</summary>
+        public View CreateViewTemplate()
+        {
+            Document.RequireTransaction();
+            string name = Name + " Template";
+            for (int n = 2; Document.Collect<View>().Any(v => v.Name == name); n++) name = Name + " Template " + n;
+            return new View(Document, name, ViewType, GenLevel) { IsTemplate = true };
+        }
 
         public ElementId Duplicate(ViewDuplicateOption option)
         {
