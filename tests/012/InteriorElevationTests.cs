@@ -77,6 +77,41 @@ public class InteriorElevationTests
     }
 
     [Fact]
+    public void TagsATrackedPenetrationWithTheBuiltInTagShowingItsIdAndSize()
+    {
+        var (doc, room, options) = Model();
+        Wall north = All<Wall>(doc).Single(w => ((LocationCurve)w.Location).Curve.GetEndPoint(0).Y > 12);
+        FamilySymbol sleeve = LoadFamily(doc, "Wall_Round_Penetration", "category=OST_GenericModel", "parameter=Sleeve_Diameter:Length=0.5");
+        // The record EZ Wall Penetrations keeps on the openings it tracks.
+        var builder = new Autodesk.Revit.DB.ExtensibleStorage.SchemaBuilder(PenetrationIdentityReader.RecordSchemaId);
+        builder.SetSchemaName("EZ_WallPenetration");
+        builder.AddSimpleField(PenetrationIdentityReader.RecordField, typeof(string));
+        var schema = builder.Finish();
+        FamilyInstance opening = Change(doc, () =>
+        {
+            FamilyInstance instance = doc.Create.NewFamilyInstance(new XYZ(5, 12.25, 4), sleeve, north, All<Level>(doc)[0], Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            var record = new Autodesk.Revit.DB.ExtensibleStorage.Entity(schema);
+            record.Set(PenetrationIdentityReader.RecordField, $"{{\"HostUid\":\"{north.UniqueId}\",\"SourceKey\":\"duct\",\"SourceUid\":\"d-7\",\"PenetrationId\":\"P-1\"}}");
+            instance.SetEntity(record);
+            return instance;
+        });
+        var generator = new ElevationSheetGenerator(doc, options);
+
+        generator.Generate(new List<Room> { room }, null);
+
+        RoomResult result = generator.Results.Single();
+        Assert.Equal(1, result.PenetrationTags);
+        IndependentTag tag = All<IndependentTag>(doc).Single(t => t.GetTaggedElementIds().Single().HostElementId == opening.Id);
+        Assert.Equal("101 - Interior Elevation A (North)", doc.GetElement(tag.OwnerViewId).Name);
+        string size = opening.get_Parameter(SelteLorPenetrationTagContent.SizeParameterGuid).AsString();
+        Assert.StartsWith("Ø ", size);
+        Assert.Equal("P-1 " + size, tag.TagText);
+        // The built-in tag shows the size itself, so no size note is added beside it.
+        Assert.Equal(0, result.PenetrationSizes);
+        Assert.Empty(All<TextNote>(doc));
+    }
+
+    [Fact]
     public void SkipsBlankWallsAndSkipsUpdatesOrAddsToRoomsThatHaveViews()
     {
         var (doc, room, options) = Model();
