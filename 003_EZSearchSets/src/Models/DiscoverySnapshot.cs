@@ -58,4 +58,20 @@ namespace EZSearchSets.Models
         public List<CategorySnapshot> Categories { get; set; } = new List<CategorySnapshot>();
         public int ItemsScanned { get; set; }
     }
+
+    /// <summary>One discovered property category in the cache file.</summary>
+    public sealed class CategorySnapshot
+    {
+        public string Name { get; set; } = string.Empty;
+        public string DisplayName { get; set; } = string.Empty;
+        public List<PropertySnapshot> Properties { get; set; } = new List<PropertySnapshot>();
+    }
+
+    /// <summary>One discovered property with the number of items that carry it.</summary>
+    public sealed class PropertySnapshot
+    {
+        public string Name { get; set; } = string.Empty;
+        public string DisplayName { get; set; } = string.Empty;
+        public int Count { get; set; }
+    }
 }

@@ -40,4 +40,21 @@ namespace EZSearchSets.Models
         public List<GenerationResultItem> Items { get; } = new List<GenerationResultItem>();
         public string FolderDisplay { get; set; } = string.Empty;
     }
+
+    /// <summary>What happened to one planned Search Set.</summary>
+    public sealed class GenerationResultItem
+    {
+        public string Name { get; set; } = string.Empty;
+        public GenerationOutcome Outcome { get; set; }
+        public string Message { get; set; }
+
+        /// <summary>Items the scan counted; -1 when unknown.</summary>
+        public int ExpectedCount { get; set; } = -1;
+
+        /// <summary>Items the saved search finds; -1 when not counted.</summary>
+        public int FoundCount { get; set; } = -1;
+
+        /// <summary>Only two known counts can disagree.</summary>
+        public bool HasCountMismatch => ExpectedCount >= 0 && FoundCount >= 0 && ExpectedCount != FoundCount;
+    }
 }

@@ -228,7 +228,8 @@ namespace EZSearchSets.Navisworks
         public void CenterOnNavisworks()
         {
             Form host = _root?.FindForm();
-            if (host is null)
+            // A docked pane's form is the Navisworks main window; leave it where it is.
+            if (host is null || host.Handle == global::Autodesk.Navisworks.Api.Application.Gui.MainWindow.Handle)
                 return;
 
             System.Windows.Forms.Screen screen = System.Windows.Forms.Screen.FromHandle(

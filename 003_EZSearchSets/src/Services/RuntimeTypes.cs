@@ -62,6 +62,15 @@ namespace EZSearchSets.Services
         public int Count { get; }
     }
 
+    /// <summary>Values that become one Search Set, under one name.</summary>
+    public sealed class Bundle
+    {
+        public string Name { get; set; } = string.Empty;
+        public List<string> Values { get; } = new List<string>();
+        public int ExpectedCount { get; set; }
+        public bool IsBundle => Values.Count > 1;
+    }
+
     /// <summary>
     /// Pure grouping logic for bundle selections, kept free of Navisworks types so it
     /// can be covered by plain unit tests.

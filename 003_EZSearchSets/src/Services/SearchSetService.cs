@@ -129,7 +129,7 @@ namespace EZSearchSets.Services
                             {
                                 string note = Apply(doc, request.FolderPath, planned, search);
                                 row.Outcome = planned.Action == PlannedAction.Create
-                                    ? GenerationOutcome.Added
+                                    ? GenerationOutcome.Created
                                     : planned.Action == PlannedAction.Update
                                         ? GenerationOutcome.Updated
                                         : GenerationOutcome.Replaced;
