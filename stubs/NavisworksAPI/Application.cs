@@ -11,6 +11,7 @@ namespace Autodesk.Navisworks.Api
         private static Document _active;
 
         public static Document ActiveDocument => _active;
+        public static Document MainDocument => _active;
         public static event EventHandler<EventArgs> ActiveDocumentChanged;
         public static event EventHandler<EventArgs> Idle;
         public static ApplicationParts.ApplicationPlugins Plugins { get; } = new ApplicationParts.ApplicationPlugins();
@@ -24,6 +25,9 @@ namespace Autodesk.Navisworks.Api
             _active = document;
             ActiveDocumentChanged?.Invoke(null, EventArgs.Empty);
         }
+
+        public static Progress BeginProgress(string title, string message) => new Progress();
+        public static void EndProgress() { }
 
         /// <summary>Stand-in: the host's idle loop turning once.</summary>
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
@@ -42,7 +46,24 @@ namespace Autodesk.Navisworks.Api
         }
 
         public string Title { get; }
-        public string FileName { get; }
+        public string FileName { get; private set; }
+        public string CurrentFileName => FileName;
+        public event EventHandler<EventArgs> FileNameChanged;
+        public event EventHandler<EventArgs> FileSaving;
+        public event EventHandler<EventArgs> FileSaved;
+
+        /// <summary>Stand-in: the document is saved, under a new name when one is given.</summary>
+        public void SaveFile(string fileName = null)
+        {
+            FileSaving?.Invoke(this, EventArgs.Empty);
+            if (fileName != null && fileName != FileName) { FileName = fileName; FileNameChanged?.Invoke(this, EventArgs.Empty); }
+            FileSaved?.Invoke(this, EventArgs.Empty);
+        }
+
+        public DocumentParts.DocumentCurrentSelection CurrentSelection { get; } = new DocumentParts.DocumentCurrentSelection();
+        public DocumentParts.DocumentTool Tool { get; } = new DocumentParts.DocumentTool();
+        public DocumentParts.DocumentSavedViewpoints SavedViewpoints { get; } = new DocumentParts.DocumentSavedViewpoints();
+        public View ActiveView { get; } = new View();
         public bool IsClear => Models.Count == 0;
         public DocumentModels Models { get; }
         public DocumentParts.DocumentSelectionSets SelectionSets { get; }
@@ -61,6 +82,34 @@ namespace Autodesk.Navisworks.Api
 
         public int Count => _models.Count;
         public event EventHandler<EventArgs> CollectionChanged;
+
+        /// <summary>What the views show now: hidden items and temporary colours and transparencies.</summary>
+        internal ModelAppearance Appearance { get; } = new ModelAppearance();
+
+        public void SetHidden(IEnumerable<ModelItem> items, bool hidden)
+        {
+            foreach (ModelItem item in items)
+                if (hidden) Appearance.Hidden.Add(item); else Appearance.Hidden.Remove(item);
+        }
+
+        public void ResetAllHidden() => Appearance.Hidden.Clear();
+
+        public void ResetAllTemporaryMaterials()
+        {
+            Appearance.Colors.Clear();
+            Appearance.Transparencies.Clear();
+        }
+
+        public void OverrideTemporaryColor(IEnumerable<ModelItem> items, Color color)
+        {
+            foreach (ModelItem item in items) Appearance.Colors[item] = color;
+        }
+
+        /// <summary>0 is opaque, 1 fully transparent.</summary>
+        public void OverrideTemporaryTransparency(IEnumerable<ModelItem> items, double transparency)
+        {
+            foreach (ModelItem item in items) Appearance.Transparencies[item] = transparency;
+        }
 
         /// <summary>Stand-in builder: appends a model file whose tree starts at the root item given.</summary>
         public Model Append(string fileName, ModelItem root, string sourceFileName = "")
@@ -99,10 +148,13 @@ namespace Autodesk.Navisworks.Api
 
         public string DisplayName { get; }
         public ModelItem Parent { get; private set; }
+        /// <summary>Stand-in builder: a collection (a group of the tree) or a composite object.</summary>
+        public bool IsCollection { get; set; }
+        public bool IsComposite { get; set; }
         public ModelItemEnumerableCollection Children => new ModelItemEnumerableCollection(_children);
         public PropertyCategoryCollection PropertyCategories { get; } = new PropertyCategoryCollection();
 
-        internal IEnumerable<ModelItem> DescendantsAndSelf => new[] { this }.Concat(_children.SelectMany(c => c.DescendantsAndSelf));
+        public ModelItemEnumerableCollection DescendantsAndSelf => new ModelItemEnumerableCollection(new[] { this }.Concat(_children.SelectMany(c => c.DescendantsAndSelf)));
 
         /// <summary>Stand-in builder: adds a child and returns it.</summary>
         public ModelItem Add(ModelItem child)
@@ -156,5 +208,86 @@ namespace Autodesk.Navisworks.Api
         public bool IsCommitted { get; private set; }
         public void Commit() => IsCommitted = true;
         public void Dispose() { }
+    }
+
+    /// <summary>A colour with components from 0 to 1.</summary>
+    public class Color : IEquatable<Color>
+    {
+        public Color(double r, double g, double b) { R = r; G = g; B = b; }
+        public double R { get; }
+        public double G { get; }
+        public double B { get; }
+        public static Color FromByteRGB(byte r, byte g, byte b) => new Color(r / 255.0, g / 255.0, b / 255.0);
+        public bool Equals(Color other) => other != null && Math.Abs(other.R - R) < 1e-9 && Math.Abs(other.G - G) < 1e-9 && Math.Abs(other.B - B) < 1e-9;
+        public override bool Equals(object obj) => Equals(obj as Color);
+        public override int GetHashCode() => (R, G, B).GetHashCode();
+    }
+
+    /// <summary>What a view shows of the models: hidden items and temporary colours and transparencies.</summary>
+    internal sealed class ModelAppearance
+    {
+        public readonly HashSet<ModelItem> Hidden = new HashSet<ModelItem>();
+        public readonly Dictionary<ModelItem, Color> Colors = new Dictionary<ModelItem, Color>();
+        public readonly Dictionary<ModelItem, double> Transparencies = new Dictionary<ModelItem, double>();
+
+        public ModelAppearance Copy()
+        {
+            var copy = new ModelAppearance();
+            copy.Hidden.UnionWith(Hidden);
+            foreach (var kv in Colors) copy.Colors[kv.Key] = kv.Value;
+            foreach (var kv in Transparencies) copy.Transparencies[kv.Key] = kv.Value;
+            return copy;
+        }
+    }
+
+    /// <summary>A saved view: its name and what it hides and colours.</summary>
+    public class SavedViewpoint : SavedItem
+    {
+        internal ModelAppearance Appearance { get; set; } = new ModelAppearance();
+
+        /// <summary>Stand-in inspection: whether the view hides the item.</summary>
+        public bool Hides(ModelItem item) => Appearance.Hidden.Contains(item);
+
+        /// <summary>Stand-in inspection: the item's temporary colour in the view, or null.</summary>
+        public Color ColorOf(ModelItem item) => Appearance.Colors.TryGetValue(item, out Color c) ? c : null;
+
+        public override SavedItem CreateCopy() => new SavedViewpoint { DisplayName = DisplayName, Guid = Guid, Appearance = Appearance.Copy() };
+    }
+
+    public class View
+    {
+        public void FocusOnCurrentSelection() { }
+    }
+
+    public enum Tool { None, Select, SelectBox }
+
+    public class Progress
+    {
+        public bool IsCanceled { get; private set; }
+        public void BeginSubOperation(double weight, string message) { }
+        public bool Update(double fraction) => !IsCanceled;
+        public void EndSubOperation(bool succeeded) { }
+        public void EndSubOperation() { }
+    }
+}
+
+namespace Autodesk.Navisworks.Api.DocumentParts
+{
+    public class DocumentCurrentSelection
+    {
+        public ModelItemCollection SelectedItems { get; private set; } = new ModelItemCollection();
+        public void Clear() => SelectedItems = new ModelItemCollection();
+        public void CopyFrom(IEnumerable<ModelItem> items) { var copy = new ModelItemCollection(); copy.AddRange(items); SelectedItems = copy; }
+    }
+
+    public class DocumentTool
+    {
+        public Tool Value { get; set; } = Tool.Select;
+    }
+
+    public class DocumentSavedViewpoints
+    {
+        public FolderItem RootItem { get; } = new FolderItem { DisplayName = "Saved Viewpoints" };
+        public SavedItem CurrentSavedViewpoint { get; set; }
     }
 }

@@ -60,12 +60,13 @@ namespace Autodesk.Navisworks.Api.Plugins
         public bool IsEnabled { get; set; } = true;
         public Plugin LoadedPlugin { get; private set; }
         public bool IsLoaded => LoadedPlugin != null;
-        public void LoadPlugin() => LoadedPlugin ??= (Plugin)Activator.CreateInstance(_type);
+        public Plugin LoadPlugin() => LoadedPlugin ??= (Plugin)Activator.CreateInstance(_type);
     }
 
     public class DockPanePluginRecord : PluginRecord
     {
         internal DockPanePluginRecord(Type type) : base(type) { }
+        public new DockPanePlugin LoadPlugin() => (DockPanePlugin)base.LoadPlugin();
     }
 }
 

@@ -91,6 +91,9 @@ namespace Autodesk.Navisworks.Api
     {
         internal PropertyCategory(NamedConstant name) { CombinedName = name; }
 
+        /// <summary>A tab people added (through the COM bridge), not one read from the model file.</summary>
+        internal bool UserDefined { get; set; }
+
         public NamedConstant CombinedName { get; }
         public string Name => CombinedName.Name;
         public string DisplayName => CombinedName.DisplayName;
@@ -108,6 +111,7 @@ namespace Autodesk.Navisworks.Api
     {
         private readonly List<PropertyCategory> _items = new List<PropertyCategory>();
         internal void Add(PropertyCategory category) => _items.Add(category);
+        internal List<PropertyCategory> Items => _items;
 
         public PropertyCategory FindCategoryByName(string name) => _items.FirstOrDefault(c => c.Name == name);
         public PropertyCategory FindCategoryByDisplayName(string displayName) => _items.FirstOrDefault(c => c.DisplayName == displayName);

@@ -40,12 +40,21 @@ namespace Autodesk.Windows
     public class RibbonPanelSource
     {
         public string Id { get; set; }
+        public object Tag { get; set; }
         public string Title { get; set; }
         public string Name { get; set; }
         public ObservableCollection<RibbonItem> Items { get; } = new ObservableCollection<RibbonItem>();
     }
 
     public enum RibbonItemSize { Standard, Large }
+
+    [Flags]
+    public enum RibbonItemResizeStyles { NoResize = 0, HideText = 1, ChangeSize = 2, Collapse = 4, ImageAndText = 8 }
+
+    public class UIElementActivatedEventArgs : EventArgs
+    {
+        public RibbonItem Item { get; set; }
+    }
 
     public class RibbonItem
     {
@@ -59,6 +68,8 @@ namespace Autodesk.Windows
         public bool IsVisible { get; set; } = true;
         public string KeyTip { get; set; }
         public object ToolTip { get; set; }
+        public Uri HelpSource { get; set; }
+        public RibbonItemResizeStyles ResizeStyle { get; set; }
         public ImageSource Image { get; set; }
         public ImageSource LargeImage { get; set; }
     }

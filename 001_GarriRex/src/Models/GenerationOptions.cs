@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
 using Autodesk.Navisworks.Api;
+using Color = System.Windows.Media.Color;
 
 namespace GarriRex.Models
 {

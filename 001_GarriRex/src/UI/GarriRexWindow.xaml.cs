@@ -755,7 +755,7 @@ namespace GarriRex.UI
 
         // ---- Sort buttons (direction from toggle) ---
 
-        private SortDirection Direction => TglDesc.IsChecked == true ? SortDirection.Desc : SortDirection.Asc;
+        private SortDirection Direction => TglDesc.IsChecked == true ? SortDirection.Descending : SortDirection.Ascending;
 
         private void BtnSortAlpha_Click(object sender, RoutedEventArgs e) => _sorter.Sort(SortStrategy.Alpha, Direction);
         private void BtnSortNumeric_Click(object sender, RoutedEventArgs e) => _sorter.Sort(SortStrategy.Numeric, Direction);

@@ -1,0 +1,187 @@
+// Stand-in for the Navisworks COM API and its bridge: the state of the active document, user-defined
+// property tabs, and saved views and their folders (the same saved viewpoints the .NET API shows).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Autodesk.Navisworks.Api.Interop.ComApi;
+
+namespace Autodesk.Navisworks.Api.ComApi
+{
+    public static class ComApiBridge
+    {
+        private static readonly ConditionalWeakTable<Document, InwOpState3> States = new ConditionalWeakTable<Document, InwOpState3>();
+
+        /// <summary>The COM state of the active document.</summary>
+        public static InwOpState3 State =>
+            Application.ActiveDocument == null ? null : States.GetValue(Application.ActiveDocument, d => new InwOpState3(d));
+
+        public static InwOaPath ToInwOaPath(ModelItem item) => new InwOaPath(item);
+        public static ModelItem ToModelItem(InwOaPath path) => path.Item;
+    }
+}
+
+namespace Autodesk.Navisworks.Api.Interop.ComApi
+{
+    public enum nwEObjectType { eObjectType_nwOaProperty, eObjectType_nwOaPropertyVec, eObjectType_nwOpFolderView, eObjectType_nwOpView }
+
+    public class InwOpState
+    {
+        internal InwOpState(Document document) { Document = document; }
+        internal Document Document { get; }
+
+        public object ObjectFactory(nwEObjectType type, object iid = null, object clsid = null)
+        {
+            switch (type)
+            {
+                case nwEObjectType.eObjectType_nwOaProperty: return new InwOaProperty();
+                case nwEObjectType.eObjectType_nwOaPropertyVec: return new InwOaPropertyVec();
+                case nwEObjectType.eObjectType_nwOpFolderView: return new InwOpFolderView(new FolderItem());
+                default: return new InwOpView(new SavedViewpoint());
+            }
+        }
+
+        public InwSavedViewsColl SavedViews() => new InwSavedViewsColl(Document.SavedViewpoints.RootItem);
+
+        /// <summary>What the view shows now: the hidden items and the temporary colours and transparencies.</summary>
+        public InwOpAnonView CurrentView => new InwOpAnonView(Document.Models.Appearance.Copy());
+
+        /// <summary>Resets the permanent overrides (the stand-in keeps only temporary ones).</summary>
+        public void OverrideResetAll() { }
+    }
+
+    public class InwOpState3 : InwOpState
+    {
+        internal InwOpState3(Document document) : base(document) { }
+        public int EditDepth { get; private set; }
+        public void BeginEdit(string name) => EditDepth++;
+        public void EndEdit() => EditDepth = Math.Max(0, EditDepth - 1);
+        public object GetGUIPropertyNode(InwOaPath path, bool includeUserDefined) => new InwGUIPropertyNode2(path.Item);
+    }
+
+    public class InwOaPath
+    {
+        internal InwOaPath(ModelItem item) { Item = item; }
+        internal ModelItem Item { get; }
+    }
+
+    public class InwOaProperty
+    {
+        public string name { get; set; }
+        public string UserName { get; set; }
+        public object value { get; set; }
+    }
+
+    public class InwOaPropertyColl : IEnumerable
+    {
+        private readonly List<InwOaProperty> _items = new List<InwOaProperty>();
+        public int Count => _items.Count;
+        public void Add(InwOaProperty property) => _items.Add(property);
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        internal IEnumerable<InwOaProperty> Items => _items;
+    }
+
+    public class InwOaPropertyVec
+    {
+        private readonly InwOaPropertyColl _properties = new InwOaPropertyColl();
+        public InwOaPropertyColl Properties() => _properties;
+    }
+
+    /// <summary>One property tab of an item.</summary>
+    public class InwGUIAttribute2
+    {
+        private readonly PropertyCategory _category;
+        internal InwGUIAttribute2(PropertyCategory category) { _category = category; }
+        public bool UserDefined => _category.UserDefined;
+        public string ClassUserName => _category.DisplayName;
+        public string ClassName => _category.Name;
+        public string name => _category.Name;
+
+        public InwOaPropertyColl Properties()
+        {
+            var properties = new InwOaPropertyColl();
+            foreach (DataProperty p in _category.Properties)
+                properties.Add(new InwOaProperty { name = p.Name, UserName = p.DisplayName, value = p.Value?.ToDisplayString() });
+            return properties;
+        }
+    }
+
+    /// <summary>An item's property tabs; user-defined tabs are numbered from 1 in their order.</summary>
+    public class InwGUIPropertyNode2
+    {
+        private readonly ModelItem _item;
+        internal InwGUIPropertyNode2(ModelItem item) { _item = item; }
+
+        public IEnumerable GUIAttributes() => _item.PropertyCategories.Select(c => new InwGUIAttribute2(c)).ToList();
+
+        /// <summary>Index 0 adds a tab; 1..n replaces that user-defined tab with the properties given.</summary>
+        public void SetUserDefined(int index, string userName, string internalName, InwOaPropertyVec properties)
+        {
+            var tab = new PropertyCategory(new NamedConstant(internalName, userName)) { UserDefined = true };
+            foreach (InwOaProperty p in properties.Properties().Items)
+                tab.Properties.Add(new DataProperty(new NamedConstant(p.name, p.UserName), VariantData.FromDisplayString(Convert.ToString(p.value))));
+            List<PropertyCategory> all = _item.PropertyCategories.Items;
+            if (index == 0) all.Add(tab);
+            else all[all.IndexOf(UserTab(index))] = tab;
+        }
+
+        public void RemoveUserDefined(int index) => _item.PropertyCategories.Items.Remove(UserTab(index));
+
+        private PropertyCategory UserTab(int index) =>
+            _item.PropertyCategories.Items.Where(c => c.UserDefined).ElementAtOrDefault(index - 1)
+            ?? throw new ArgumentOutOfRangeException(nameof(index), "No user-defined tab " + index + ".");
+    }
+
+    /// <summary>The saved views of a folder (1-based for Replace), folders and views alike.</summary>
+    public class InwSavedViewsColl : IEnumerable
+    {
+        private readonly GroupItem _folder;
+        internal InwSavedViewsColl(GroupItem folder) { _folder = folder; }
+
+        public int Count => _folder.Children.Count;
+
+        public void Add(object item)
+        {
+            SavedItem saved = Saved(item);
+            saved.Parent = _folder;
+            _folder.Children.Add(saved);
+        }
+
+        public void Replace(int index, object item)
+        {
+            SavedItem saved = Saved(item);
+            saved.Parent = _folder;
+            _folder.Children.Set(index - 1, saved);
+        }
+
+        private static SavedItem Saved(object item) => item is InwOpFolderView f ? (SavedItem)f.Folder : ((InwOpView)item).Viewpoint;
+
+        public IEnumerator GetEnumerator() =>
+            _folder.Children.Select(c => c is FolderItem f ? new InwOpFolderView(f) : c is SavedViewpoint v ? (object)new InwOpView(v) : c).ToList().GetEnumerator();
+    }
+
+    public class InwOpFolderView
+    {
+        internal InwOpFolderView(FolderItem folder) { Folder = folder; }
+        internal FolderItem Folder { get; }
+        public string name { get => Folder.DisplayName; set => Folder.DisplayName = value; }
+        public InwSavedViewsColl SavedViews() => new InwSavedViewsColl(Folder);
+    }
+
+    public class InwOpView
+    {
+        internal InwOpView(SavedViewpoint viewpoint) { Viewpoint = viewpoint; }
+        internal SavedViewpoint Viewpoint { get; }
+        public string name { get => Viewpoint.DisplayName; set => Viewpoint.DisplayName = value; }
+        public InwOpAnonView anonview { get => new InwOpAnonView(Viewpoint.Appearance); set => Viewpoint.Appearance = value.Appearance; }
+    }
+
+    /// <summary>A view without a name: what it hides and how it colours.</summary>
+    public class InwOpAnonView
+    {
+        internal InwOpAnonView(ModelAppearance appearance) { Appearance = appearance; }
+        internal ModelAppearance Appearance { get; }
+        public InwOpAnonView Copy() => new InwOpAnonView(Appearance.Copy());
+    }
+}
