@@ -27,15 +27,26 @@ public class SearchSetTests
         return doc;
     }
 
+    /// <summary>
+    /// The services give the WPF dispatcher a turn after each 35 ms of work, and there is none on Linux: a first pass
+    /// compiles their code, so the pass that counts stays well inside one slice even on a busy machine.
+    /// </summary>
+    private static async Task<T> Warm<T>(Func<Task<T>> run)
+    {
+        try { await run(); }
+        catch (Exception e) when (e is TypeLoadException or FileNotFoundException) { }
+        return await run();
+    }
+
     [Fact]
     public async Task ScansAPropertyAndBuildsASearchPerValueThatFindsItsItems()
     {
         Document doc = Model();
         var model = new NavisworksModelService();
 
-        DiscoveryResult discovery = await model.DiscoverAsync(10, null, CancellationToken.None, force: true, useCache: false);
+        DiscoveryResult discovery = await Warm(() => model.DiscoverAsync(10, null, CancellationToken.None, force: true, useCache: false));
         PropertyDefinition category = discovery.AllProperties.Single(p => p.DisplayPath == "Element > Category");
-        ValueScanResult scan = await new PropertyScanService(model).ScanAsync(category, false, 10, false, null, CancellationToken.None);
+        ValueScanResult scan = await Warm(() => new PropertyScanService(model).ScanAsync(category, false, 10, false, null, CancellationToken.None));
         Assert.Equal(new[] { ("Ducts", 2), ("Pipes", 1), ("Walls", 3) }, scan.Values.Select(v => (v.Value, v.ElementCount)));
 
         // The definitions as the Create button builds them from the selected rows.
