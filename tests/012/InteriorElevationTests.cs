@@ -146,6 +146,31 @@ public class InteriorElevationTests
     }
 
     [Fact]
+    public void UpdatingWithReflowLaysTheRoomsSheetOutAgainAndRefusesASheetWithHandAddedContent()
+    {
+        var (doc, room, options) = Model();
+        new ElevationSheetGenerator(doc, options).Generate(new List<Room> { room }, null);
+        options.ReflowGeneratedSheets = true;
+
+        var generator = new ElevationSheetGenerator(doc, options);
+        generator.Generate(new List<Room> { room }, null);
+
+        RoomResult result = generator.Results.Single();
+        Assert.True(result.Updated, result.Reason);
+        Assert.Equal((0, 1), (result.Sheets, result.SheetsUpdated));
+        Assert.DoesNotContain(result.Warnings, w => w.StartsWith("Sheet positions preserved"));
+        Assert.Equal(5, All<Viewport>(doc).Count);
+
+        // A note someone put on the sheet keeps it as it is.
+        ViewSheet sheet = All<ViewSheet>(doc).Single();
+        var noteType = new TextNoteType(doc, "3/32\" Arial");
+        Change(doc, () => TextNote.Create(doc, sheet.Id, XYZ.Zero, "Issued for review", new TextNoteOptions(noteType.Id)));
+        var again = new ElevationSheetGenerator(doc, options);
+        again.Generate(new List<Room> { room }, null);
+        Assert.Contains(again.Results.Single().Warnings, w => w.StartsWith("Sheet positions preserved") && w.Contains("by hand"));
+    }
+
+    [Fact]
     public void ALongRoomSplitsItsLongWallsAndItsPlanTakesAScaleThatFits()
     {
         var (doc, _, options) = Model();
