@@ -13,6 +13,9 @@ namespace Autodesk.Navisworks.Api
         public static Document ActiveDocument => _active;
         public static Document MainDocument => _active;
         public static event EventHandler<EventArgs> ActiveDocumentChanged;
+        public static event EventHandler<EventArgs> MainDocumentChanged;
+        /// <summary>Whether the host runs without its window (automation); the stand-in has a window.</summary>
+        public static bool IsAutomated => false;
         public static event EventHandler<EventArgs> Idle;
         public static ApplicationParts.ApplicationPlugins Plugins { get; } = new ApplicationParts.ApplicationPlugins();
         private static ApplicationParts.ApplicationGui _gui;
@@ -24,6 +27,7 @@ namespace Autodesk.Navisworks.Api
         {
             _active = document;
             ActiveDocumentChanged?.Invoke(null, EventArgs.Empty);
+            MainDocumentChanged?.Invoke(null, EventArgs.Empty);
         }
 
         public static Progress BeginProgress(string title, string message) => new Progress();
@@ -43,19 +47,26 @@ namespace Autodesk.Navisworks.Api
             FileName = fileName;
             Models = new DocumentModels(this);
             SelectionSets = new DocumentParts.DocumentSelectionSets();
+            Clash = new Clash.DocumentClash();
         }
 
         public string Title { get; }
+        /// <summary>Stand-in builder: the document's length unit.</summary>
+        public Units Units { get; set; } = Units.Meters;
+        internal Clash.DocumentClash Clash { get; }
+        public DocumentParts.DocumentGrids Grids { get; } = new DocumentParts.DocumentGrids();
+        public Data.DocumentDatabase Database => _database ??= new Data.DocumentDatabase();
+        private Data.DocumentDatabase _database;
         public string FileName { get; private set; }
         public string CurrentFileName => FileName;
         public event EventHandler<EventArgs> FileNameChanged;
-        public event EventHandler<EventArgs> FileSaving;
+        public event EventHandler<FileSaveEventArgs> FileSaving;
         public event EventHandler<EventArgs> FileSaved;
 
         /// <summary>Stand-in: the document is saved, under a new name when one is given.</summary>
         public void SaveFile(string fileName = null)
         {
-            FileSaving?.Invoke(this, EventArgs.Empty);
+            FileSaving?.Invoke(this, new FileSaveEventArgs(fileName ?? FileName));
             if (fileName != null && fileName != FileName) { FileName = fileName; FileNameChanged?.Invoke(this, EventArgs.Empty); }
             FileSaved?.Invoke(this, EventArgs.Empty);
         }
@@ -63,7 +74,10 @@ namespace Autodesk.Navisworks.Api
         public DocumentParts.DocumentCurrentSelection CurrentSelection { get; } = new DocumentParts.DocumentCurrentSelection();
         public DocumentParts.DocumentTool Tool { get; } = new DocumentParts.DocumentTool();
         public DocumentParts.DocumentSavedViewpoints SavedViewpoints { get; } = new DocumentParts.DocumentSavedViewpoints();
-        public View ActiveView { get; } = new View();
+        public View ActiveView => _activeView ??= new View(this);
+        private View _activeView;
+        public DocumentCurrentViewpoint CurrentViewpoint => _currentViewpoint ??= new DocumentCurrentViewpoint();
+        private DocumentCurrentViewpoint _currentViewpoint;
         public bool IsClear => Models.Count == 0;
         public DocumentModels Models { get; }
         public DocumentParts.DocumentSelectionSets SelectionSets { get; }
@@ -81,7 +95,11 @@ namespace Autodesk.Navisworks.Api
         internal DocumentModels(Document document) { _document = document; }
 
         public int Count => _models.Count;
+        public Model this[int index] => _models[index];
         public event EventHandler<EventArgs> CollectionChanged;
+        public event EventHandler<EventArgs> ModelGeometryMaterialChanged;
+        public event EventHandler<EventArgs> ModelItemPropertiesChanged;
+        public ModelItemEnumerableCollection RootItems => new ModelItemEnumerableCollection(_models.Select(m => m.RootItem));
 
         /// <summary>What the views show now: hidden items and temporary colours and transparencies.</summary>
         internal ModelAppearance Appearance { get; } = new ModelAppearance();
@@ -98,6 +116,12 @@ namespace Autodesk.Navisworks.Api
         {
             Appearance.Colors.Clear();
             Appearance.Transparencies.Clear();
+        }
+
+        public void ResetTemporaryMaterials(IEnumerable<ModelItem> items)
+        {
+            foreach (ModelItem item in items) { Appearance.Colors.Remove(item); Appearance.Transparencies.Remove(item); }
+            ModelGeometryMaterialChanged?.Invoke(_document, EventArgs.Empty);
         }
 
         public void OverrideTemporaryColor(IEnumerable<ModelItem> items, Color color)
@@ -136,10 +160,13 @@ namespace Autodesk.Navisworks.Api
         public string FileName { get; }
         public string SourceFileName { get; }
         public ModelItem RootItem { get; }
+        public Units Units { get; set; } = Units.Meters;
+        /// <summary>Where the model file is placed in the document.</summary>
+        public Transform3D Transform { get; set; } = Transform3D.Identity;
     }
 
     /// <summary>A node of the model tree with its property categories.</summary>
-    public class ModelItem
+    public class ModelItem : NativeHandle
     {
         private readonly List<ModelItem> _children = new List<ModelItem>();
 
@@ -153,6 +180,14 @@ namespace Autodesk.Navisworks.Api
         public bool IsComposite { get; set; }
         public ModelItemEnumerableCollection Children => new ModelItemEnumerableCollection(_children);
         public PropertyCategoryCollection PropertyCategories { get; } = new PropertyCategoryCollection();
+        /// <summary>Stand-in builder: the item's own geometry box, when it has geometry.</summary>
+        public BoundingBox3D Geometry { get; set; }
+        public bool HasGeometry => Geometry != null;
+        public Guid InstanceGuid { get; set; } = Guid.NewGuid();
+
+        /// <summary>The box of the item's geometry and its descendants'; null without any.</summary>
+        public BoundingBox3D BoundingBox() => DescendantsAndSelf.Select(i => i.Geometry).Where(b => b != null)
+            .Aggregate((BoundingBox3D)null, (a, b) => a == null ? b : a.Extend(b));
 
         public ModelItemEnumerableCollection DescendantsAndSelf => new ModelItemEnumerableCollection(new[] { this }.Concat(_children.SelectMany(c => c.DescendantsAndSelf)));
 
@@ -196,6 +231,44 @@ namespace Autodesk.Navisworks.Api
         public void Add(ModelItem item) => _items.Add(item);
         public void AddRange(IEnumerable<ModelItem> items) => _items.AddRange(items);
         public bool Contains(ModelItem item) => _items.Contains(item);
+        public ModelItem this[int index] => _items[index];
+        public void Clear() => _items.Clear();
+        public void CopyFrom(IEnumerable<ModelItem> items) { var list = items.ToList(); _items.Clear(); _items.AddRange(list); }
+
+        /// <summary>Whether the item, or one of its ancestors, is in the collection.</summary>
+        public bool IsSelected(ModelItem item)
+        {
+            for (ModelItem node = item; node != null; node = node.Parent) if (_items.Contains(node)) return true;
+            return false;
+        }
+
+        public ModelItemEnumerableCollection DescendantsAndSelf => new ModelItemEnumerableCollection(_items.SelectMany(i => i.DescendantsAndSelf).Distinct());
+
+        /// <summary>Drops items whose ancestor is in the collection too.</summary>
+        public void Minimize()
+        {
+            List<ModelItem> kept = _items.Distinct().Where(i => i.Parent == null || !IsSelected(i.Parent)).ToList();
+            _items.Clear();
+            _items.AddRange(kept);
+        }
+
+        /// <summary>Becomes the fewest items that cover everything of the document this collection did not.</summary>
+        public void Invert(Document document)
+        {
+            var covered = new ModelItemCollection();
+            covered.AddRange(_items);
+            var inverse = new List<ModelItem>();
+            void Walk(ModelItem node)
+            {
+                if (covered.IsSelected(node)) return;
+                if (!node.Children.Any(c => c.DescendantsAndSelf.Any(covered.Contains))) { inverse.Add(node); return; }
+                foreach (ModelItem child in node.Children) Walk(child);
+            }
+            foreach (Model model in document.Models) Walk(model.RootItem);
+            _items.Clear();
+            _items.AddRange(inverse);
+        }
+
         public IEnumerator<ModelItem> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -241,7 +314,7 @@ namespace Autodesk.Navisworks.Api
     }
 
     /// <summary>A saved view: its name and what it hides and colours.</summary>
-    public class SavedViewpoint : SavedItem
+    public partial class SavedViewpoint : SavedItem
     {
         internal ModelAppearance Appearance { get; set; } = new ModelAppearance();
 
@@ -251,15 +324,15 @@ namespace Autodesk.Navisworks.Api
         /// <summary>Stand-in inspection: the item's temporary colour in the view, or null.</summary>
         public Color ColorOf(ModelItem item) => Appearance.Colors.TryGetValue(item, out Color c) ? c : null;
 
-        public override SavedItem CreateCopy() => new SavedViewpoint { DisplayName = DisplayName, Guid = Guid, Appearance = Appearance.Copy() };
+        public override SavedItem CreateCopy() => new SavedViewpoint { DisplayName = DisplayName, Guid = Guid, Appearance = Appearance.Copy(), Viewpoint = Viewpoint?.CreateCopy(), Comments = Comments.Copy(), Redlines = Redlines };
     }
 
-    public class View
+    public partial class View
     {
         public void FocusOnCurrentSelection() { }
     }
 
-    public enum Tool { None, Select, SelectBox }
+    public enum Tool { None, Select, SelectBox, NavigateWalk, NavigateOrbit, NavigateFreeOrbit, NavigatePan, NavigateZoom }
 
     public class Progress
     {
@@ -276,8 +349,9 @@ namespace Autodesk.Navisworks.Api.DocumentParts
     public class DocumentCurrentSelection
     {
         public ModelItemCollection SelectedItems { get; private set; } = new ModelItemCollection();
-        public void Clear() => SelectedItems = new ModelItemCollection();
-        public void CopyFrom(IEnumerable<ModelItem> items) { var copy = new ModelItemCollection(); copy.AddRange(items); SelectedItems = copy; }
+        public event EventHandler<EventArgs> Changed;
+        public void Clear() { SelectedItems = new ModelItemCollection(); Changed?.Invoke(this, EventArgs.Empty); }
+        public void CopyFrom(IEnumerable<ModelItem> items) { var copy = new ModelItemCollection(); copy.AddRange(items); SelectedItems = copy; Changed?.Invoke(this, EventArgs.Empty); }
     }
 
     public class DocumentTool
@@ -285,7 +359,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
         public Tool Value { get; set; } = Tool.Select;
     }
 
-    public class DocumentSavedViewpoints
+    public partial class DocumentSavedViewpoints
     {
         public FolderItem RootItem { get; } = new FolderItem { DisplayName = "Saved Viewpoints" };
         public SavedItem CurrentSavedViewpoint { get; set; }

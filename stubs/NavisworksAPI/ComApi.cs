@@ -24,7 +24,7 @@ namespace Autodesk.Navisworks.Api.ComApi
 
 namespace Autodesk.Navisworks.Api.Interop.ComApi
 {
-    public enum nwEObjectType { eObjectType_nwOaProperty, eObjectType_nwOaPropertyVec, eObjectType_nwOpFolderView, eObjectType_nwOpView }
+    public enum nwEObjectType { eObjectType_nwOaProp = 0, eObjectType_nwOaProperty = 0, eObjectType_nwOaPropertyVec, eObjectType_nwOpFolderView, eObjectType_nwOpView }
 
     public class InwOpState
     {
@@ -47,6 +47,26 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
         /// <summary>What the view shows now: the hidden items and the temporary colours and transparencies.</summary>
         public InwOpAnonView CurrentView => new InwOpAnonView(Document.Models.Appearance.Copy());
 
+        /// <summary>
+        /// Runs an export plugin. The image export (lcodpimage) writes a blank image of the size asked for: the
+        /// stand-in has no renderer.
+        /// </summary>
+        public nwEExportStatus DriveIOPlugin(string plugin, string path, InwOaPropertyVec options)
+        {
+            if (plugin != "lcodpimage") return nwEExportStatus.nwEXPORT_FAILED;
+            int Option(string name, int fallback) => options?.Properties().Items.FirstOrDefault(p => p.name == name) is InwOaProperty p ? Convert.ToInt32(p.value) : fallback;
+            int width = Option("export.image.width", 640), height = Option("export.image.height", 480);
+            int stride = (width * 3 + 3) & ~3;
+            using (var writer = new System.IO.BinaryWriter(System.IO.File.Create(path)))
+            {
+                writer.Write((byte)'B'); writer.Write((byte)'M'); writer.Write(54 + stride * height); writer.Write(0); writer.Write(54);
+                writer.Write(40); writer.Write(width); writer.Write(height); writer.Write((short)1); writer.Write((short)24);
+                writer.Write(0); writer.Write(stride * height); writer.Write(2835); writer.Write(2835); writer.Write(0); writer.Write(0);
+                writer.Write(Enumerable.Repeat((byte)255, stride * height).ToArray());
+            }
+            return nwEExportStatus.nwEXPORT_OK;
+        }
+
         /// <summary>Resets the permanent overrides (the stand-in keeps only temporary ones).</summary>
         public void OverrideResetAll() { }
     }
@@ -64,6 +84,62 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
     {
         internal InwOaPath(ModelItem item) { Item = item; }
         internal ModelItem Item { get; }
+
+        /// <summary>The item's geometry pieces: one for each item at or below it that has geometry.</summary>
+        public IEnumerable Fragments() => Item.DescendantsAndSelf.Where(i => i.Geometry != null).Select(i => new InwOaFragment3(i.Geometry)).ToList();
+    }
+
+    public enum nwEVertexProperty { eNORMAL = 1, eCOLOR = 2, eTEX_COORD = 4 }
+
+    public enum nwEExportStatus { nwEXPORT_OK, nwEXPORT_FAILED, nwEXPORT_CANCELLED }
+
+    public class InwSimpleVertex
+    {
+        internal InwSimpleVertex(double x, double y, double z) { coord = new float[] { (float)x, (float)y, (float)z }; }
+        /// <summary>The position, as the COM array of three numbers.</summary>
+        public object coord { get; }
+    }
+
+    /// <summary>Receives the primitives of a fragment.</summary>
+    public interface InwSimplePrimitivesCB
+    {
+        void Triangle(InwSimpleVertex v1, InwSimpleVertex v2, InwSimpleVertex v3);
+        void Line(InwSimpleVertex v1, InwSimpleVertex v2);
+        void Point(InwSimpleVertex v1);
+        void SnapPoint(InwSimpleVertex v1);
+    }
+
+    public class InwLTransform3f3
+    {
+        internal InwLTransform3f3(double[] matrix) { Matrix = matrix; }
+        /// <summary>Sixteen numbers, column by column, the translation at 12 to 14.</summary>
+        public object Matrix { get; }
+    }
+
+    /// <summary>A piece of geometry: the stand-in's items are boxes, given in local coordinates about their centre.</summary>
+    public class InwOaFragment3
+    {
+        private readonly BoundingBox3D _box;
+        internal InwOaFragment3(BoundingBox3D box) { _box = box; }
+
+        public object GetLocalToWorldMatrix()
+        {
+            Point3D c = _box.Center;
+            return new InwLTransform3f3(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, c.X, c.Y, c.Z, 1 });
+        }
+
+        /// <summary>The box's twelve triangles, two to a face.</summary>
+        public void GenerateSimplePrimitives(nwEVertexProperty properties, InwSimplePrimitivesCB callback)
+        {
+            Vector3D h = _box.Size.Multiply(0.5);
+            InwSimpleVertex V(int i) => new InwSimpleVertex((i & 1) == 0 ? -h.X : h.X, (i & 2) == 0 ? -h.Y : h.Y, (i & 4) == 0 ? -h.Z : h.Z);
+            int[][] faces = { new[] { 0, 1, 3, 2 }, new[] { 4, 6, 7, 5 }, new[] { 0, 4, 5, 1 }, new[] { 2, 3, 7, 6 }, new[] { 0, 2, 6, 4 }, new[] { 1, 5, 7, 3 } };
+            foreach (int[] f in faces)
+            {
+                callback.Triangle(V(f[0]), V(f[1]), V(f[2]));
+                callback.Triangle(V(f[0]), V(f[2]), V(f[3]));
+            }
+        }
     }
 
     public class InwOaProperty

@@ -79,8 +79,10 @@ namespace Autodesk.Navisworks.Api.ApplicationParts
         /// <summary>Stand-in builder: the host discovers a plugin class.</summary>
         public Plugins.PluginRecord Register(Type pluginType)
         {
-            Plugins.PluginRecord record = typeof(Plugins.DockPanePlugin).IsAssignableFrom(pluginType)
-                ? new Plugins.DockPanePluginRecord(pluginType) : new Plugins.PluginRecord(pluginType);
+            Plugins.PluginRecord record = typeof(Plugins.DockPanePlugin).IsAssignableFrom(pluginType) ? new Plugins.DockPanePluginRecord(pluginType)
+                : typeof(Plugins.InputPlugin).IsAssignableFrom(pluginType) ? new Plugins.InputPluginRecord(pluginType)
+                : typeof(Plugins.RenderPlugin).IsAssignableFrom(pluginType) ? new Plugins.RenderPluginRecord(pluginType)
+                : new Plugins.PluginRecord(pluginType);
             _records.Add(record);
             return record;
         }
@@ -92,6 +94,8 @@ namespace Autodesk.Navisworks.Api.ApplicationParts
     public class ApplicationGui
     {
         public System.Windows.Forms.IWin32Window MainWindow { get; } = new HostWindow();
+        /// <summary>The cloud account signed in to the host; none in the stand-in.</summary>
+        public string SignInUserId { get; set; } = string.Empty;
 
         private sealed class HostWindow : System.Windows.Forms.IWin32Window
         {

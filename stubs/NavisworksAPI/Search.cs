@@ -147,11 +147,13 @@ namespace Autodesk.Navisworks.Api
     }
 
     /// <summary>An item of the Sets tree: a folder, or a saved selection or search.</summary>
-    public abstract class SavedItem
+    public abstract class SavedItem : NativeHandle
     {
         public string DisplayName { get; set; } = string.Empty;
         public Guid Guid { get; set; }
         public GroupItem Parent { get; internal set; }
+        public virtual bool IsGroup => this is GroupItem;
+        public virtual CommentCollection Comments { get; set; } = new CommentCollection();
         public abstract SavedItem CreateCopy();
     }
 
@@ -160,7 +162,13 @@ namespace Autodesk.Navisworks.Api
         private readonly List<SavedItem> _items = new List<SavedItem>();
         public int Count => _items.Count;
         public SavedItem this[int index] => _items[index];
-        internal void Add(SavedItem item) => _items.Add(item);
+        public void Add(SavedItem item) => _items.Add(item);
+        public void Insert(int index, SavedItem item) => _items.Insert(index, item);
+        public bool Remove(SavedItem item) => _items.Remove(item);
+        public void RemoveAt(int index) => _items.RemoveAt(index);
+        public int IndexOf(SavedItem item) => _items.IndexOf(item);
+        public bool Contains(SavedItem item) => _items.Contains(item);
+        public void Clear() => _items.Clear();
         internal void Set(int index, SavedItem item) => _items[index] = item;
         public IEnumerator<SavedItem> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -196,6 +204,8 @@ namespace Autodesk.Navisworks.Api
         public bool HasSearch => Search != null;
         public ModelItemCollection ExplicitItems { get; private set; } = new ModelItemCollection();
         public bool HasExplicitItems => !HasSearch && ExplicitItems.Count > 0;
+        public ModelItemCollection ExplicitModelItems => ExplicitItems;
+        public bool HasExplicitModelItems => HasExplicitItems;
 
         public void CopyFrom(Search search) { Search = search.Copy(); ExplicitItems = new ModelItemCollection(); }
 
@@ -215,7 +225,12 @@ namespace Autodesk.Navisworks.Api.DocumentParts
     /// <summary>The Sets tree of a document. Items are added and replaced as copies.</summary>
     public class DocumentSelectionSets
     {
-        public FolderItem RootItem { get; } = new FolderItem { DisplayName = "Sets" };
+        public event EventHandler<EventArgs> Changed;
+        internal void RaiseChanged() => Changed?.Invoke(this, EventArgs.Empty);
+        public GroupItem RootItem { get; } = new FolderItem { DisplayName = "Sets" };
+        public GroupItem Value => RootItem;
+
+        public SelectionSource CreateSelectionSource(SavedItem set) => new SelectionSource(set);
 
         public void AddCopy(GroupItem parent, SavedItem item)
         {
@@ -230,5 +245,20 @@ namespace Autodesk.Navisworks.Api.DocumentParts
             copy.Parent = parent;
             parent.Children.Set(index, copy);
         }
+    }
+}
+
+namespace Autodesk.Navisworks.Api
+{
+    /// <summary>Internal names of the host's own property categories.</summary>
+    public static class PropertyCategoryNames
+    {
+        public const string Item = "LcOaNode";
+    }
+
+    /// <summary>Internal names of the host's own properties.</summary>
+    public static class DataPropertyNames
+    {
+        public const string ItemHidden = "LcOaNodeHidden";
     }
 }

@@ -1,4 +1,3 @@
-using Aga.Controls.Tree.NodeControls;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 using Autodesk.Navisworks.Api.DocumentParts;
@@ -166,7 +165,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             RequireCurrentDocument(document, requestedPath);
             if (ClashManager.projectId == null || string.IsNullOrEmpty(ClashManager.accessToken)) return;
 
-            using (ProgressScope progress = null)
+            using (ProgressScope progress = new ProgressScope("Update linked issues", "Updating issues", showProgress: true))
             {
             IssueService issueService = new IssueService(ClashManager.accessToken);
             progress?.Report(0, ids.Count, "Updating issues");
@@ -200,7 +199,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             options = options ?? JsonConvert.DeserializeObject<SyncIssuesOptions>(Settings.Default.SyncIssuesPreferences) ?? new SyncIssuesOptions();
             options.Validate();
             using (ViewpointMarkupScope markup = new ViewpointMarkupScope())
-            using (ProgressScope progress = new ProgressScope("Sync linked issues", "Connecting to ACC...", allowCancel: true))
+            using (ProgressScope progress = new ProgressScope("Sync linked issues", "Connecting to ACC...", showProgress: true))
             {
             await AuthenticateAsync();
             RequireCurrentDocument(document, requestedPath);

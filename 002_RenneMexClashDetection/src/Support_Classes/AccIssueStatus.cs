@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Autodesk.Navisworks.Api;
-using Autodesk.Navisworks.Api.Controls;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using SELTELOR.UI;
 using RenneMex.Clash_Detection.Function_Classes;

@@ -83,7 +83,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 // A zero-length view direction cannot be normalised, so the camera falls back to
                 // looking along +X.
                 if (viewDir.Length < 1e-9) viewDir = new Vector3D(1, 0, 0);
-                viewDir.Normalize();
+                viewDir = viewDir.Normalize();
 
                 double standoff = 5.0;
                 // The standoff is 5 metres in document units; for example, 16.4 when the document
@@ -152,7 +152,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 var position = vp.Position;
                 var viewWorld = new Vector3D((double)view[0], (double)view[1], (double)view[2]);
                 if (viewWorld.Length < 1e-9) return null;
-                viewWorld.Normalize();
+                viewWorld = viewWorld.Normalize();
 
                 var upWorld = new[] { (double)up[0], (double)up[1], (double)up[2] };
 
@@ -1432,7 +1432,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 {
                     var projected = ViewpointService.ProjectClashPoint(view, circlePoint, null);
                     var circleBounds = ViewpointFocus.CircleScreenBounds(
-                        projected.X, projected.Y, view.Width, view.Height, viewpointOptions.CircleSizePercent);
+                        projected.screenX, projected.screenY, view.Width, view.Height, viewpointOptions.CircleSizePercent);
                     using (var graphics = System.Drawing.Graphics.FromImage(image))
                     using (var pen = new System.Drawing.Pen(System.Drawing.Color.Red, (float)System.Math.Max(1.5, 3 * scale)))
                     {

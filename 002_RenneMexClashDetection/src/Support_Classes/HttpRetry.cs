@@ -9,6 +9,10 @@ namespace RenneMex.Clash_Detection.Support_Classes
 {
     public static class HttpRetry
     {
+        /// <summary>The same, with no cancellation and the usual 100 seconds for each attempt.</summary>
+        public static Task<HttpResponseMessage> SendAsync(HttpClient client, HttpRequestMessage original) =>
+            SendAsync(client, original, CancellationToken.None, TimeSpan.FromSeconds(100));
+
         /// <summary>
         /// Retries transient statuses, timeouts and connection failures up to maxRetries attempts
         /// in total; each attempt gets its own timeout.

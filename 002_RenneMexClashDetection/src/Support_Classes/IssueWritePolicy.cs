@@ -248,6 +248,9 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 case "ft": case "feet": return 0.3048;
                 case "yd": case "yards": return 0.9144;
                 case "mi": case "miles": return 1609.344;
+                case "micrometers": return 0.000001;
+                case "mils": return 0.0000254;
+                case "microinches": return 0.0000000254;
                 default: throw new ArgumentException("Unsupported length unit: " + unit, "unit");
             }
         }

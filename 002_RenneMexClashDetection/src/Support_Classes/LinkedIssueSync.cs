@@ -77,7 +77,8 @@ namespace RenneMex.Clash_Detection.Support_Classes
             if (result == null) return;
 
             var desired = status == null ? null : AccIssueStatusPolicy.DesiredClashStatus(status, result.Status.ToString());
-            var statusChanged = desired != null && Enum.TryParse<ClashResultStatus>(desired, out var parsedStatus) &&
+            ClashResultStatus parsedStatus = result.Status;
+            var statusChanged = desired != null && Enum.TryParse<ClashResultStatus>(desired, out parsedStatus) &&
                                 parsedStatus != result.Status;
 
             // The transaction is opened only when status, assignee or title actually differ, so an

@@ -100,6 +100,9 @@ namespace RenneMex.Clash_Detection.Support_Classes
             Publish();
         }
 
+        /// <summary>One more item done of the same total.</summary>
+        public void Step() => Report(_state.Processed + 1, _state.Total);
+
         void Publish()
         {
             if (_disposed || _window == null) return;

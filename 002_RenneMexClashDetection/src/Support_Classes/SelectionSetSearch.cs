@@ -4,7 +4,6 @@ using System.Windows.Media.Imaging;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using Autodesk.Navisworks.Api;
-using Autodesk.Navisworks.Api.Controls;
 using Autodesk.Navisworks.Api.Clash;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using RenneMex.Clash_Detection.UI;

@@ -22,13 +22,13 @@ namespace RenneMex.Clash_Detection.Support_Classes {
         public SignOffPdfDocument(SignOffReport report) {
             _report = report ?? throw new ArgumentNullException(nameof(report));
             var e = new XPdfFontOptions(PdfFontEncoding.Unicode);
-            _title = new XFont("Segoe UI", 22, XFontStyle.Bold, e); _h2 = new XFont("Segoe UI", 11, XFontStyle.Bold, e);
-            _h2Note = new XFont("Segoe UI", 8, XFontStyle.Regular, e); _body = new XFont("Segoe UI", 8.5, XFontStyle.Regular, e);
-            _bodyBold = new XFont("Segoe UI", 8.5, XFontStyle.Bold, e); _small = new XFont("Segoe UI", 7.5, XFontStyle.Regular, e);
-            _smallBold = new XFont("Segoe UI", 7.5, XFontStyle.Bold, e); _label = new XFont("Segoe UI", 6, XFontStyle.Bold, e);
-            _kpi = new XFont("Segoe UI", 18, XFontStyle.Bold, e); _cardTitle = new XFont("Segoe UI", 8.5, XFontStyle.Bold, e);
-            _badge = new XFont("Segoe UI", 6, XFontStyle.Bold, e); _donut = new XFont("Segoe UI", 20, XFontStyle.Bold, e);
-            _bandText = new XFont("Segoe UI", 8.5, XFontStyle.Regular, e);
+            _title = new XFont("Segoe UI", 22, XFontStyleEx.Bold, e); _h2 = new XFont("Segoe UI", 11, XFontStyleEx.Bold, e);
+            _h2Note = new XFont("Segoe UI", 8, XFontStyleEx.Regular, e); _body = new XFont("Segoe UI", 8.5, XFontStyleEx.Regular, e);
+            _bodyBold = new XFont("Segoe UI", 8.5, XFontStyleEx.Bold, e); _small = new XFont("Segoe UI", 7.5, XFontStyleEx.Regular, e);
+            _smallBold = new XFont("Segoe UI", 7.5, XFontStyleEx.Bold, e); _label = new XFont("Segoe UI", 6, XFontStyleEx.Bold, e);
+            _kpi = new XFont("Segoe UI", 18, XFontStyleEx.Bold, e); _cardTitle = new XFont("Segoe UI", 8.5, XFontStyleEx.Bold, e);
+            _badge = new XFont("Segoe UI", 6, XFontStyleEx.Bold, e); _donut = new XFont("Segoe UI", 20, XFontStyleEx.Bold, e);
+            _bandText = new XFont("Segoe UI", 8.5, XFontStyleEx.Regular, e);
         }
         /// <summary>
         /// A null issue list is read as a new empty list on each access, so every section treats it

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Autodesk.Navisworks.Api;
-using Autodesk.Navisworks.Api.Controls;
 using Newtonsoft.Json;
 
 namespace RenneMex.Clash_Detection.Support_Classes

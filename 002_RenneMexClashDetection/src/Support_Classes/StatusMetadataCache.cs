@@ -51,7 +51,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
         // When a forced refresh begins, readers keep using the previous cached
         // value while exactly one refresh populates the replacement.
         public async Task<T> ReadAsync(string key, Func<Task<T>> read,
-            bool forceRefresh, CancellationToken cancellationToken)
+            bool forceRefresh = false, CancellationToken cancellationToken = default)
         {
             Entry beforeRefresh;
             // Snapshot taken before waiting on the gate, so a forced refresh can tell whether

@@ -58,5 +58,13 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 (Scope != "Selected clashes" || selectedClashes != null && selectedClashes.Contains(clashId));
         }
         public bool CanCreate(string status) { return CreateClosed || !ClashHistory.IsClosed(status); }
+        /// <summary>Whether a linked result found again after the sync's edits may stand for its gone group.</summary>
+        public bool RelinkClashResults { get; set; }
+        /// <summary>
+        /// Whether the status and assignee choices pass this clash by, so the sync neither counts it
+        /// in its progress nor reports it.
+        /// </summary>
+        public bool IsSelectedClash(SavedItem item) => item is Autodesk.Navisworks.Api.Clash.IClashResult clash &&
+            (!Statuses.Contains(clash.Status.ToString()) || string.IsNullOrWhiteSpace(AssigneeCompatibility.AssigneeName(clash.AssignedTo)) && !IncludeUnassigned);
     }
 }

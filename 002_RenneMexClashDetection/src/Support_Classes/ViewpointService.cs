@@ -162,8 +162,8 @@ namespace RenneMex.Clash_Detection.Support_Classes
                                 // section falls back to the clash bounds' own Z range.
                                 var levelBounds = ClashGeometry.GetTopBottomLevels(levels ?? new[] { level }, ClashManager.SortedLevels,
                                     Unit_Conversion.ConvertInputToInternal(6, "ft"));
-                                if (levelBounds.ITopZ != double.MinValue && levelBounds.IBottomZ != double.MaxValue)
-                                { top = levelBounds.ITopZ; bottom = levelBounds.IBottomZ; }
+                                if (levelBounds.Top != double.MinValue && levelBounds.Bottom != double.MaxValue)
+                                { top = levelBounds.Top; bottom = levelBounds.Bottom; }
                             }
                             // The top and bottom offsets are added to both Level and bounds
                             // sections. A negative bottom value lowers the cut below the floor.
@@ -178,9 +178,9 @@ namespace RenneMex.Clash_Detection.Support_Classes
                     if (!options.LockCamera && options.Camera != "Current")
                     {
                         var direction = options.Direction();
-                        var orientation = ViewpointExportOptions.Orientation(direction.x, direction.y, direction.z, options.Camera == "Custom" ? options.Rotation : 0);
-                        vp.AlignDirection(new Vector3D(orientation.direction[0], orientation.direction[1], orientation.direction[2]));
-                        vp.AlignUp(new Vector3D(orientation.up[0], orientation.up[1], orientation.up[2]));
+                        var orientation = ViewpointExportOptions.Orientation(direction.X, direction.Y, direction.Z, options.Camera == "Custom" ? options.Rotation : 0);
+                        vp.AlignDirection(new Vector3D(orientation.Direction[0], orientation.Direction[1], orientation.Direction[2]));
+                        vp.AlignUp(new Vector3D(orientation.Up[0], orientation.Up[1], orientation.Up[2]));
                     }
                     if (fit && !options.LockCamera && fitBounds != null)
                     {

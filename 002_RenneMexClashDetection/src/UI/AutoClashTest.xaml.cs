@@ -9,6 +9,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Application = Autodesk.Navisworks.Api.Application;
+using GroupItem = Autodesk.Navisworks.Api.GroupItem;
 
 namespace RenneMex.Clash_Detection.UI
 {

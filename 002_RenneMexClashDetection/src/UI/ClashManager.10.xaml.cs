@@ -19,14 +19,11 @@ using System.Windows.Media;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using UserControl = System.Windows.Controls.UserControl;
-using QuestPDF.Fluent;
-using QuestPDF.Previewer;
 using Application = Autodesk.Navisworks.Api.Application;
 using Color = Autodesk.Navisworks.Api.Color;
 using MessageBox = System.Windows.MessageBox;
 using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 using Aga.Controls.Tree;
-using Aga.Controls.Tree.NodeControls;
 using SELTELOR.UI;
 using LiveCharts.Wpf;
 namespace RenneMex.Clash_Detection.UI;
@@ -67,7 +64,7 @@ public partial class ClashManager : UserControl
 
             RequireSyncDocument(doc, authoredPath);
 
-            await btn_Issues_ClickAsync(sender, e, settings.Options, selectedClashes);
+            await syncIssues(settings.Options, selectedClashes);
         }
         catch (Exception ex)
         {

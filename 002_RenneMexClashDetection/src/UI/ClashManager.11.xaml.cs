@@ -14,7 +14,6 @@ using MessageBox = System.Windows.MessageBox;
 using System.Windows;
 using System.Windows.Media;
 using Autodesk.Navisworks.Api;
-using RenneMex.Clash_Detection.UI.Popups;
 using RenneMex.Properties;
 using SELTELOR.Licensing;
 using Application = Autodesk.Navisworks.Api.Application;
@@ -79,7 +78,7 @@ namespace RenneMex.Clash_Detection.UI
 
             // Forces validation so the fixed clash-focus settings apply whatever the saved
             // preferences hold.
-            options.ValidateView(force: true);
+            options.ValidateView(validateFocusOffsets: true);
 
             Settings.Default.ClashView = 2;
             clashView.IsChecked = true;

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Forms;
 using RenneMex.Clash_Detection.Add_ons;          // AppEvents (shared events/state)
-using RenneMex.Clash_Detection.Dashboards;       // DashboardRenderers (render logic managed there)
 using RenneMex.Clash_Detection.Support_Classes;  // data/support utilities
 using RenneMex.UI;
 using static RenneMex.Clash_Detection.Support_Classes.ClashItem;
@@ -24,12 +23,10 @@ using Document = Autodesk.Navisworks.Api.Document;
 using Autodesk.Navisworks.Api.Data;
 using System.Data;
 using System.Windows.Threading;
-using RenneMex.Assets;
 using LiveCharts;
 
 using System.Threading.Tasks;                 // Task.Run
 using System.Threading;                       // OperationCanceledException
-using Autodesk.Navisworks.Gui;
 using Button = System.Windows.Controls.Button;
 using ClashItem = RenneMex.Clash_Detection.Support_Classes.ClashItem;
 using Control = System.Windows.Forms.Control;

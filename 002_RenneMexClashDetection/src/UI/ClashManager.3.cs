@@ -643,6 +643,60 @@ namespace RenneMex.Clash_Detection.UI
             loadFunctions();
         }
 
+        private void btn_ViewSettings_Click(object sender, RoutedEventArgs e)
+        {
+            unloadFunctions();
+            UnRegisterChanges();
+            try
+            {
+                if (vlg == null)
+                {
+                    vlg = new ViewSettings();
+                    vlg.Closed += (sender1, args) => { vlg = null; };
+                    vlg.ShowDialog();
+                }
+                updateForm();
+            }
+            catch (Exception ex)
+            {
+                LogError(ex);
+            }
+            RegisterChanges();
+            loadFunctions();
+        }
+
+        /// <summary>
+        /// Edits the auto-assign rules: saved to the document with the after-run choice, and applied
+        /// at once when asked.
+        /// </summary>
+        private void btn_AssignRules_Click(object sender, RoutedEventArgs e)
+        {
+            unloadFunctions();
+            UnRegisterChanges();
+            try
+            {
+                ClashDatabaseService.EnsureAssignRulesTables();
+                QueryTable();
+                var window = new AssignRulesWindow(ClashDatabaseService.LoadAssignRules(), AutoAssignService.SelectionSetPaths(),
+                    dictionaryofAssignees.Keys.ToList(), ClashDatabaseService.GetSetting("auto_assign_after_run") == "1");
+                if (window.ShowDialog() == true)
+                {
+                    ClashDatabaseService.SaveAssignRules(window.Rules);
+                    ClashDatabaseService.SetSetting("auto_assign_after_run", window.ApplyAfterRun ? "1" : "0");
+                    if (window.ApplyRequested)
+                        AutoAssignService.Apply(Function_Classes.GroupingFunctions.GetClashTests(Autodesk.Navisworks.Api.Application.MainDocument.GetClash().TestsData).Keys,
+                            window.Rules, dictionaryofAssignees, window.OnlyUnassigned);
+                }
+                updateForm();
+            }
+            catch (Exception ex)
+            {
+                LogError(ex);
+            }
+            RegisterChanges();
+            loadFunctions();
+        }
+
         private void btn_tests_Click(object sender, RoutedEventArgs e)
         {
             unloadFunctions();

@@ -1,20 +1,10 @@
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 using Autodesk.Navisworks.Api.Plugins;
-using Autodesk.Navisworks.Api.Presenter;
 using RenneMex;
 using RenneMex.Clash_Detection.Function_Classes;
 using RenneMex.Clash_Detection.Support_Classes;
 using RenneMex.Clash_Detection.UI;
-using RenneMex.Functions;
-using RenneMex.Functions.ComApi;
-using RenneMex.Functions.DisplaySorting;
-using RenneMex.Functions.PropertyData;
-using RenneMex.Functions.PropertyDatalogic;
-using RenneMex.Functions.SelectionTactics;
-using RenneMex.Support_Classes;
-using RenneMex.Support_Classes.General.Logging;
-using RenneMex.Support_Classes.UI;
 using SELTELOR.Licensing;
 using LiveCharts;
 using LiveCharts.Wpf;
@@ -28,7 +18,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
-using System.Runtime.Remoting.Contexts;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
@@ -59,12 +48,8 @@ using TreeNode = Aga.Controls.Tree.TreeNode;
 using UserControl = System.Windows.Controls.UserControl;
 
 using WinForms = System.Windows.Forms;
-using Attribute = RenneMex.Functions.PropertyData.Attribute;
-using CategoryData = RenneMex.Functions.PropertyData.CategoryData;
 using Color = System.Windows.Media.Color;
-using LicenseViewer = SELTELOR.Licensing.LicenseViewer;
 using Point = System.Windows.Point;
-using Service = RenneMex.Functions.ComApi.Service;
 
 
 namespace RenneMex.Clash_Detection.UI
@@ -328,7 +313,7 @@ namespace RenneMex.Clash_Detection.UI
 
             // Sorting is applied once to the top-level list through _clashSort, so a refresh keeps
             // the user's chosen column.
-            ComparisonComparer<ClashItem> clashComparer = ClashComparer(_clashSort.Column);
+            IComparer<ClashItem> clashComparer = ClashComparer(_clashSort.Column);
 
             clashListView.Model = new ClashTreeModel(_clashSort.Apply(Clashes, clashComparer));
             // The node index must be rebuilt before FindClashNode runs, otherwise it would look up

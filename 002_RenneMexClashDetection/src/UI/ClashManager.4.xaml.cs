@@ -57,7 +57,7 @@ namespace RenneMex.Clash_Detection.UI
             mInverted = new ModelItemCollection();
             highlightAll_rerun = false;
             hiddenElements = null;
-            dictionaryofAssignees = new Dictionary<string, Autodesk.Navisworks.Api.Assignee>();
+            dictionaryofAssignees = new Dictionary<string, Assignee>();
             dictionaryofClashZones = new Dictionary<Guid, string>();
             assigneesfromIssues = new Dictionary<string, string>();
             appearanceClick = false;

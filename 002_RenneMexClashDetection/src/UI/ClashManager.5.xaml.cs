@@ -10,21 +10,14 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Aga.Controls.Tree;
-using Autodesk.Internal.Windows;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
-using Autodesk.Navisworks.Api.Controls;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using Autodesk.Navisworks.Api.Plugins;
-using Autodesk.Navisworks.Gui.Dialog;
 using RenneMex.Clash_Detection.Function_Classes;
 using RenneMex.Clash_Detection.Support_Classes;
-using RenneMex.Clash_Detection.Main_Functions;
-using MultiSelectTreeView;
 using LiveCharts;
 using LiveCharts.Wpf;
-using ExplorerToolViewPane = Autodesk.Internal.Windows.ToolViewPane;
-using TreeStructureExporter = RenneMex.Clash_Detection.Function_Classes.TreeStructureExporter;
 
 namespace RenneMex.Clash_Detection.UI
 {

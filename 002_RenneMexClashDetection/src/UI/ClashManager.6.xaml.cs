@@ -2,21 +2,14 @@ using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 using RenneMex.Clash_Detection.Support_Classes;
 using RenneMex.Clash_Detection.Function_Classes;
-using RenneMex.Clash_Detection.Workers;
-using RenneMex.Licensing;
 using SELTELOR.Licensing;
 using Newtonsoft.Json;
 using SELTELOR.UI;
 using LiveCharts;
-using LiveCharts.Defaults;
 using Microsoft.Win32;
 using Aga.Controls.Tree;
-using MultiSelectTreeView;
 using Newtonsoft.Json.Linq;
 using LiveCharts.Wpf;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -357,7 +350,7 @@ namespace RenneMex.Clash_Detection.UI
                         var test = TestsResultsDictionary.Keys.Where(x => x.Guid == ((ClashTestItem)testlistview.SelectedItem).Guid).FirstOrDefault();
 
 
-                        populateSelectedClashTest(test);
+                        populateClash(test);
 
                         // All clashes are highlighted only on the results tab, and only when
                         // ClashView setting 2 is chosen.
@@ -646,7 +639,7 @@ namespace RenneMex.Clash_Detection.UI
                         trans.Commit();
                         // This call is not awaited, so the linked-title push runs after the commit
                         // without blocking the UI. Its result is discarded here.
-                        _ = PushLinkedClashTitleAsync(((SavedItem)clashItem.ClashTest).Guid, clashItem.Guid, textBox.Text);
+                        _ = RenameLinkedIssueAsync(((SavedItem)clashItem.ClashTest).Guid, clashItem.Guid, textBox.Text);
                     }
 
                     catch (Exception ex)

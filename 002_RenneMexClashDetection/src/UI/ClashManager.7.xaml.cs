@@ -27,7 +27,6 @@ using RenneMex.Clash_Detection.Support_Classes;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using System.Resources;
 using System.Windows.Input;
-using static RenneMex.Clash_Detection.Function_Classes.CommonFunctions;
 
 namespace RenneMex.Clash_Detection.UI
 {
@@ -585,7 +584,7 @@ namespace RenneMex.Clash_Detection.UI
                                 .Where(x => x.Guid == (testlistview.SelectedItem as ClashTestItem).Guid)
                                 .FirstOrDefault();
 
-                            populateSelectedClashTest(selectedclashTest);
+                            populateClash(selectedclashTest);
                         }
                         catch (Exception e1)
                         {

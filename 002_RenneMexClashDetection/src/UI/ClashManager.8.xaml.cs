@@ -4,11 +4,9 @@ using Autodesk.Navisworks.Api.Data;
 using Autodesk.Navisworks.Api.DocumentParts;
 using Autodesk.Navisworks.Api.Interop.ComApi;
 using Autodesk.Navisworks.Api.Plugins;
-using Autodesk.Navisworks.Api.Presenter;
 using RenneMex.Clash_Detection.UI;
 using RenneMex.Clash_Detection.Support_Classes;
 using RenneMex.Clash_Detection.Issue_Classes;
-using SELTELOR.Ribbon_Classes;
 using LiveCharts;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -20,7 +18,6 @@ using System.Windows.Documents;
 using System.Collections.Generic;
 using System.Collections;
 using System.Timers;
-using Autodesk.Navisworks.Gui.Roamer;
 using System.Windows.Forms;
 using System.IO;
 using System.IO.Compression;
@@ -38,7 +35,6 @@ using Path = System.IO.Path;
 using Application = Autodesk.Navisworks.Api.Application;
 using TreeNode = Aga.Controls.Tree.TreeNode;
 using DataTable = System.Data.DataTable;
-using LiveCharts.Charts;
 using Autodesk.Navisworks.Api.Clash;
 
 namespace RenneMex.Clash_Detection.UI

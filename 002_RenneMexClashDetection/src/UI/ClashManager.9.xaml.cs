@@ -6,7 +6,6 @@ using RenneMex.Clash_Detection.Function_Classes;
 using RenneMex.Clash_Detection.Support_Classes;
 using LiveCharts;
 using LiveCharts.Wpf;
-using QuestPDF.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,10 +16,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using static RenneMex.Clash_Detection.Function_Classes.GroupingFunctions;
-using static RenneMex.Clash_Detection.Function_Classes.InputVector;
 using static RenneMex.Clash_Detection.Support_Classes.ClashDatabaseService;
 using Application = Autodesk.Navisworks.Api.Application;
-using LC = LiveCharts.Charts;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
 

@@ -123,7 +123,7 @@ namespace RenneMex.Clash_Detection.UI
                         doc.Commit();
                         // The title is pushed only after the commit, so it is sent only for a
                         // rename that reached the document.
-                        PushLinkedClashTitleAsync(clashItem.ClashTest.Guid, clashItem.Guid, textBox.Text);
+                        RenameLinkedIssueAsync(clashItem.ClashTest.Guid, clashItem.Guid, textBox.Text);
                     }
                     catch (Exception ex)
                     {

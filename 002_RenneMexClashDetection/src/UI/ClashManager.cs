@@ -18,6 +18,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Color = System.Windows.Media.Color;
 
 namespace RenneMex.Clash_Detection.UI
 {
@@ -46,9 +47,8 @@ namespace RenneMex.Clash_Detection.UI
                 // see the tests of the run that just ended.
                 List<ClashTest> flat = GroupingFunctions.GetClashTests(
                     Autodesk.Navisworks.Api.Application.MainDocument.GetClash().TestsData).Keys.ToList();
-                // force is set, so the rules apply as a post-run pass and not only as the setting
-                // gate above allows.
-                AutoAssignService.Apply(flat, rules, dictionaryofAssignees, force: true);
+                // The post-run pass may overwrite clashes that are already assigned.
+                AutoAssignService.Apply(flat, rules, dictionaryofAssignees, onlyUnassigned: false);
             }
             catch (Exception ex) { LogError(ex); }
         }
@@ -112,7 +112,7 @@ namespace RenneMex.Clash_Detection.UI
                     foreach (var child in row.Children) rows.Add(CsvRow(child, row.Name));
                 }
 
-                using (var progress = new ProgressScope("Export CSV", "Writing clash rows", allowCancel: true))
+                using (var progress = new ProgressScope("Export CSV", "Writing clash rows", showProgress: true))
                 {
                     // Cancelling from the progress scope ends the write with
                     // OperationCanceledException, which the first catch below handles.

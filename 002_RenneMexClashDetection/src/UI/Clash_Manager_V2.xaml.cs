@@ -17,6 +17,7 @@ using RenneMex.Clash_Detection.Issue_Classes;
 using RenneMex.Clash_Detection.Support_Classes;
 using RenneMex.Clash_Detection.UI;
 using Environment = System.Environment;
+using SelectedClashes = System.Collections.Generic.HashSet<System.Guid>;
 
 namespace RenneMex.Clash_Detection.UI {
     public partial class ClashManager : UserControl {
@@ -70,7 +71,7 @@ namespace RenneMex.Clash_Detection.UI {
                     Properties.Settings.Default.ClashView = 2;
                     Properties.Settings.Default.Save();
 
-                    progress = new ProgressScope("Sync Issues", "Connecting to ACC...", showPercentages: true);
+                    progress = new ProgressScope("Sync Issues", "Connecting to ACC...", showProgress: true);
                     progress.BeginSubOperation(0.05, "Connecting to ACC...");
                     await ACCAuth();
                     RequireSyncDocument(syncDocument, syncFileName);
@@ -250,7 +251,7 @@ namespace RenneMex.Clash_Detection.UI {
                                 // The link comment is written back into the clash so later syncs
                                 // find it directly. The file must be saved to keep it, as the
                                 // summary notes.
-                                WriteIssueLinkComment(doc_ClashTests, clash, rehomed.IssueId);
+                                AccSyncService.WriteIssueLink(doc_ClashTests, (IClashResult)clash, rehomed.IssueId);
                                 _relinkedThisSync++;
                             }
 
@@ -300,7 +301,7 @@ namespace RenneMex.Clash_Detection.UI {
                                             _createdThisSync++;
                                         // This runs even when clash_link is empty. Only a
                                         // non-empty link counts as created.
-                                        WriteIssueLinkComment(doc_ClashTests, clash, clash_link);
+                                        AccSyncService.WriteIssueLink(doc_ClashTests, (IClashResult)clash, clash_link);
                                     }
                                 }
                             }
@@ -361,7 +362,7 @@ namespace RenneMex.Clash_Detection.UI {
                                         updatedLocation = loc.Serialize();
                                     }
                                     await postQueue.AddAsync(() => {
-                                        return issueService.UpdateIssueAsyncMembs(accountId, projectId, issue_assignee, clashIssueId, issue_status, IssueName, null, null, null, pushpin, IssueDescription, false, false, updatedLocation);
+                                        return issueService.UpdateIssueAsyncMembs(accountId, projectId, issue_assignee, clashIssueId, issue_status, IssueName, updatedLocation, null, null, pushpin, IssueDescription, false);
                                     }, relinkClashResult);
                                     continue;
                                 }
@@ -419,7 +420,7 @@ namespace RenneMex.Clash_Detection.UI {
                         LogError(new Exception($"[link] {orphanedCount} open ACC issue(s) reference this file's clash tests but match no existing " +
                             $"clash result (test re-run or results deleted). They will not receive status/pin updates."));
                         if (options.CloseOrphans) {
-                            using var orphanProgress = new ProgressScope("Closing Orphaned Issues", "Updating ACC...", showPercentages: true);
+                            using var orphanProgress = new ProgressScope("Closing Orphaned Issues", "Updating ACC...", showProgress: true);
                             foreach (var issueKey in staleToClose) {
                                 if (orphanProgress.IsCanceled) break;
                                 // Each close re-checks the document, so switching files stops

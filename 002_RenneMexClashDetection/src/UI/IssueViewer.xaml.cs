@@ -564,8 +564,8 @@ namespace RenneMex.Clash_Detection.UI
         Task<object> BuildPinAsync(Point3D worldPoint, ModelItem item, Viewpoint capturedViewpoint)
         {
             return Issue_Classes.IssuePinBuilder.BuildAsync(new double[] { worldPoint.X, worldPoint.Y, worldPoint.Z },
-                item, projectId, ClashManager.accessToken, Properties.Settings.Default.IssuePinTransforms, isWorldSpace: false,
-                viewerViewpoint: capturedViewpoint);
+                item, projectId, ClashManager.accessToken, Properties.Settings.Default.IssuePinTransforms, deepScan: false,
+                capturedViewpoint: capturedViewpoint);
         }
 
         /// <summary>
@@ -602,7 +602,7 @@ namespace RenneMex.Clash_Detection.UI
                 }
                 // Statuses are read per issue (projectWide false), and the active-family status is
                 // chosen from what the project permits.
-                var permittedStatuses = await issueService.GetPermittedStatusesAsync(projectId, projectWide: false);
+                var permittedStatuses = await issueService.GetPermittedStatusesAsync(projectId, forceRefresh: false);
                 string newStatus = AccIssueStatusPolicy.ResolveForFamily(
                     AccIssueStatusFamily.Active, null, permittedStatuses);
                 RequireIssueGeneration(generation);
@@ -677,10 +677,10 @@ namespace RenneMex.Clash_Detection.UI
                 object linked = await BuildPinAsync(worldPoint, pickedItem, capturedViewpoint);
                 RequireIssueGeneration(generation);
                 string issueId = await issueService.CreateIssueAsyncMembs(
-                    accountId: accountId, projectId: projectId, linkedDocument: "",
-                    title: "New Issue", description: issueDescription, image: clashImage,
-                    assignedTo: "", assignedToType: "", level: null,
-                    locationString: locationstring, status: newStatus, linkedDocs: linked);
+                    accountId: accountId, projectId: projectId, userID: "",
+                    title: "New Issue", description: issueDescription, snapshot: clashImage,
+                    urn1: "", urn2: "", clashCenter: null,
+                    location: locationstring, status: newStatus, linkedDocuments: linked);
                 RequireIssueGeneration(generation);
                 // An empty id means ACC returned no created issue; throwing sends the flow to the
                 // catch, and the finally removes the placeholder.
@@ -840,7 +840,7 @@ namespace RenneMex.Clash_Detection.UI
                 var loadedStatusCodes = new List<string>();
                 // A failed status read keeps going with an empty project list; each issue's own
                 // permitted statuses are still used by RefreshStatusChoices.
-                try { loadedStatusCodes = await issueService.GetPermittedStatusesAsync(loadProjectId, projectWide: true); }
+                try { loadedStatusCodes = await issueService.GetPermittedStatusesAsync(loadProjectId, forceRefresh: true); }
                 catch (Exception ex) { ClashManager.LogError(ex); Toast.Show(RootGrid, "Project statuses could not be refreshed. Issue-specific choices will be used where available."); }
                 if (_disposed || gen != _modelGeneration || load != _issueLoadGeneration) return;
                 _projectStatusCodes = loadedStatusCodes;
@@ -1022,6 +1022,7 @@ namespace RenneMex.Clash_Detection.UI
                 // Publish last so painting never sees Enabled=true while the marker list is stale.
                 PinOverlayState.Enabled = true;
                 Navisworks.PinClickPlugin.EnsureLoaded();
+                Navisworks.PinOverlayRenderPlugin.EnsureLoaded();
                 StartPinHoverTimer();
                 RequestPinRedraw();
             }
@@ -1765,8 +1766,8 @@ namespace RenneMex.Clash_Detection.UI
                     try
                     {
                         bool saved = await service.UpdateIssueAsyncMembs(
-                            accountId: targetAccount, projectId: targetProject, linkedDocument: null, issueID: row.Guid, status: status,
-                            allowRead: true);
+                            accountId: targetAccount, projectId: targetProject, userID: null, issueId: row.Guid, status: status,
+                            exactStatus: true);
                         RequireIssueGeneration(generation);
                         if (load != _issueLoadGeneration || targetProject != projectId) return;
                         // A false result means the issue no longer exists in ACC; it counts as one
@@ -1909,9 +1910,9 @@ namespace RenneMex.Clash_Detection.UI
                             if (field == "level" || field == "zone")
                                 locationString = UpdateLocation(issue.Location_String, field, value);
                             saved = await service.UpdateIssueAsyncMembs(
-                                accountId: account, projectId: project, linkedDocument: null, issueID: id,
-                                status: null, title: field == "title" ? value : null,
-                                locationString: locationString, projectWide: null, allowRead: false);
+                                accountId: account, projectId: project, userID: null, issueId: id,
+                                status: null, name: field == "title" ? value : null,
+                                location: locationString, snapshot: null, exactStatus: false);
                         }
                         RequireIssueGeneration(generation);
                         if (load != _issueLoadGeneration || project != projectId) return;
@@ -2206,16 +2207,16 @@ namespace RenneMex.Clash_Detection.UI
                         bool updated = await issueService.UpdateIssueAsyncMembs(
                             accountId: accountId,
                             projectId: projectId,
-                            linkedDocument: null,
-                            issueID: issues.Key,
+                            userID: null,
+                            issueId: issues.Key,
                             status: issues.Value.Status,
-                            title: issues.Value.Title,
-                            locationString: clashHandle,
-                            projectWide: null,
+                            name: issues.Value.Title,
+                            location: clashHandle,
+                            snapshot: null,
                             watchers: issues.Value.Watchers,
-                            linkedDocs: linkedDocsAll,
+                            linkedDocuments: linkedDocsAll,
                             description: description,
-                            allowRead: false);
+                            exactStatus: false);
                         RequireIssueGeneration(generation);
                         if (!updated) throw new InvalidOperationException("The ACC issue no longer exists.");
                         // Only an acknowledged remote update replaces the stored viewpoint/location pair.
@@ -2469,7 +2470,7 @@ namespace RenneMex.Clash_Detection.UI
                         // watchers.
                         updated.Watchers = selectedIds;
                         issueDict[issues.Key] = updated;
-                        await issueService.UpdateIssueAsyncMembs(accountId: accountId, projectId: projectId, linkedDocument: null, issueID: issues.Key, status: null, projectWide: null, watchers: selectedIds, allowRead: false);
+                        await issueService.UpdateIssueAsyncMembs(accountId: accountId, projectId: projectId, userID: null, issueId: issues.Key, status: null, snapshot: null, watchers: selectedIds, exactStatus: false);
                     }
                 }
                 cb_watchers.Refresh();

@@ -78,7 +78,7 @@ namespace RenneMex.Clash_Detection.UI
                         var clashTestsReorderd = GroupingFunctions.GetClashTests(clashTests);
 
                         var test = clashTestsReorderd.Keys.Where(x => x.Guid == ((ClashTestItem)testlistview.SelectedItem).Guid).FirstOrDefault();
-                        populateSelectedClashTest(test);
+                        populateClash(test);
                     }
                 }
                 catch (Exception ex)
@@ -122,7 +122,7 @@ namespace RenneMex.Clash_Detection.UI
                         var clashTestsReorderd = GroupingFunctions.GetClashTests(clashTests);
 
                         var test = clashTestsReorderd.Keys.Where(x => x.Guid == ((ClashTestItem)testlistview.SelectedItem).Guid).FirstOrDefault();
-                        populateSelectedClashTest(test);
+                        populateClash(test);
                     }
                 }
                 catch (Exception ex)
@@ -159,7 +159,7 @@ namespace RenneMex.Clash_Detection.UI
                         var clashTestsReorderd = GroupingFunctions.GetClashTests(clashTests);
 
                         var test = clashTestsReorderd.Keys.Where(x => x.Guid == ((ClashTestItem)testlistview.SelectedItem).Guid).FirstOrDefault();
-                        populateSelectedClashTest(test);
+                        populateClash(test);
                     }
                 }
                 catch (Exception ex)

@@ -54,6 +54,9 @@ namespace RenneMex.Clash_Detection.UI
 
         public event EventHandler SelectionChanged;
 
+        /// <summary>What the values are, shown while none is chosen.</summary>
+        public string Header { get; set; }
+
         public IEnumerable<SelectableValue_CM> Items
         {
             get => D_FilterByVal.ItemsSource as IEnumerable<SelectableValue_CM>;
@@ -325,7 +328,7 @@ namespace RenneMex.Clash_Detection.UI
 
             if (selectedCount == 0)
             {
-                textBlock.Text = "Select values...";
+                textBlock.Text = Header ?? "Select values...";
                 textBlock.ToolTip = null;
                 textBlock.SetResourceReference(TextBlock.ForegroundProperty, "EZ.Brush.TextSecondary");
                 if (countBadge != null)

@@ -574,7 +574,7 @@ namespace RenneMex.Navisworks
         {
             try
             {
-                Autodesk.Navisworks.Api.Application.ActiveDocument?.ActiveView?.RequestDelayedRedraw(ViewRedrawRequests.Overlay);
+                Autodesk.Navisworks.Api.Application.ActiveDocument?.ActiveView?.RequestDelayedRedraw(ViewRedrawRequests.OverlayRender);
             }
             catch { }
         }
@@ -593,6 +593,7 @@ namespace RenneMex.Navisworks
                     inst._active = true;
                     _current = inst;
                     IsPicking = true;
+                    PinOverlayRenderPlugin.EnsureLoaded();
                     RequestOverlayRedraw();
                     // The Select tool is used so the click reaches this plugin rather than a
                     // navigation tool.

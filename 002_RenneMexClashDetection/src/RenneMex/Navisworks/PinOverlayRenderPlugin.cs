@@ -13,6 +13,23 @@ namespace RenneMex.Navisworks
     [Plugin("EZ Pin Overlay", "EZ")]
     public class PinOverlayRenderPlugin : RenderPlugin
     {
+        private static bool _loaded;
+
+        // Loads the plugin so the host renders the overlay: a render plugin is loaded only when asked for.
+        public static void EnsureLoaded()
+        {
+            if (_loaded) return;
+            try
+            {
+                if (Application.Plugins.FindPlugin("EZ Pin Overlay.EZ") is RenderPluginRecord record)
+                {
+                    record.LoadPlugin();
+                    _loaded = true;
+                }
+            }
+            catch (Exception ex) { ClashManager.LogError(ex); }
+        }
+
         private const double OuterRadius = 6;      // white dot, client pixels
         private const double InnerRadius = 5;      // marker-colored dot
         private const double HoverRadius = 10;     // cursor proximity for the text label (px)

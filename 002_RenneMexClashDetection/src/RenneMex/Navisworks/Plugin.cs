@@ -304,7 +304,7 @@ namespace RenneMex.Navisworks
                            ex.GetBaseException().Message + "\r\n\r\n" +
                            "Details: " + System.IO.Path.Combine(
                                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                               "EZTools", "error_log.txt")
+                               "SymeLia", "error_log.txt")
                 };
                 return _controlPane;
             }
@@ -592,6 +592,18 @@ namespace RenneMex.Navisworks
 
         public override Control CreateControlPane()
         {
+            if (!WalkthruAddIn.CheckWithoutPrompt())
+            {
+                _controlPane = new System.Windows.Forms.Label
+                {
+                    Dock = System.Windows.Forms.DockStyle.Fill,
+                    Padding = new System.Windows.Forms.Padding(12),
+                    Text = "EZ Issue Viewer needs an active license on this computer.\r\n\r\n" +
+                           "Click EZ Issue Viewer on the EZ Add-Ins ribbon to sign in, then reopen this panel."
+                };
+                return _controlPane;
+            }
+
             IssueViewer issueControl = new IssueViewer();
             issueControl.ParentDock = this;
 
