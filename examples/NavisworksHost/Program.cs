@@ -73,6 +73,8 @@ Console.WriteLine($"{args[0]} on \"{doc.Title}\": {Run(() => target.LoadPlugin()
 {
     // Called late-bound: the pane is a Windows Forms control, which this host cannot reference here.
     DockPanePlugin pane => "pane " + (typeof(DockPanePlugin).GetMethod(nameof(DockPanePlugin.CreateControlPane))!.Invoke(pane, null)?.GetType().Name ?? "none"),
+    // A ribbon command: the second argument names it, as the host passes the button's id.
+    CommandHandlerPlugin commands when args.Length > 1 => $"command {args[1]} returned {commands.ExecuteCommand(args[1])}",
     var plugin => "loaded " + plugin.GetType().Name
 })}");
 return 0;
