@@ -169,7 +169,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 if (!_rootFolderCache.TryGetValue(folderCacheKey, out rootFolderId))
                 {
                     using (var topFoldersReq = new HttpRequestMessage(HttpMethod.Get,
-                        $"https://developer.api.autodesk.com/project/v1/hubs/b.{accountId}/projects/b.{projectId}/topFolders"))
+                        $"{Properties.Settings.Default.ApsBaseUrl}/project/v1/hubs/b.{accountId}/projects/b.{projectId}/topFolders"))
                     {
                         topFoldersReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                         topFoldersReq.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.api+json"));
@@ -228,7 +228,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 string bucketKey;
 
                 using (var storageReq = new HttpRequestMessage(HttpMethod.Post,
-                    $"https://developer.api.autodesk.com/data/v1/projects/b.{projectId}/storage"))
+                    $"{Properties.Settings.Default.ApsBaseUrl}/data/v1/projects/b.{projectId}/storage"))
                 {
                     storageReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                     storageReq.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.api+json"));
@@ -254,7 +254,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 string uploadKey;
 
                 using (var s3Req = new HttpRequestMessage(HttpMethod.Get,
-                    $"https://developer.api.autodesk.com/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload"))
+                    $"{Properties.Settings.Default.ApsBaseUrl}/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload"))
                 {
                     s3Req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
 
@@ -275,7 +275,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
 
                 // ✅ Finalize upload
                 using (var finalizeReq = new HttpRequestMessage(HttpMethod.Post,
-                    $"https://developer.api.autodesk.com/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload"))
+                    $"{Properties.Settings.Default.ApsBaseUrl}/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload"))
                 {
                     finalizeReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                     // The uploadKey from the GET must be sent back unchanged for the finalize to
@@ -306,7 +306,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 };
 
                 using (var attachReq = new HttpRequestMessage(HttpMethod.Post,
-                    $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/attachments"))
+                    $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/attachments"))
                 {
                     attachReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                     attachReq.Content = new StringContent(JsonConvert.SerializeObject(attachmentBody), Encoding.UTF8, "application/json");
@@ -355,7 +355,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 string bucketKey;
 
                 using (var request = new HttpRequestMessage(HttpMethod.Post,
-                    $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}/attachments"))
+                    $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}/attachments"))
                 {
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.api+json"));
@@ -379,7 +379,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 string uploadUrl, uploadKey;
 
                 using (var request = new HttpRequestMessage(HttpMethod.Get,
-                    $"https://developer.api.autodesk.com/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload"))
+                    $"{Properties.Settings.Default.ApsBaseUrl}/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload"))
                 {
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
 
@@ -400,7 +400,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
 
                 // Finalize upload
                 using (var request = new HttpRequestMessage(HttpMethod.Post,
-                    $"https://developer.api.autodesk.com/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload"))
+                    $"{Properties.Settings.Default.ApsBaseUrl}/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload"))
                 {
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                     request.Content = new StringContent(JsonConvert.SerializeObject(new { uploadKey }), Encoding.UTF8, "application/json");
@@ -412,7 +412,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
 
                 // Link to Issue
                 using (var request = new HttpRequestMessage(HttpMethod.Post,
-                    $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}/attachments/{attachmentID}?task=post-upload-process"))
+                    $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}/attachments/{attachmentID}?task=post-upload-process"))
                 {
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                     request.Content = new StringContent(string.Empty);
@@ -442,7 +442,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             var results = new List<(string, string, string, bool)>();
             try
             {
-                string url = $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/attachments/{issueId}/items";
+                string url = $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/attachments/{issueId}/items";
                 using (HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, url))
                 {
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
@@ -524,7 +524,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 string bucketKey = cleaned.Substring(0, slash);
                 string objectKey = cleaned.Substring(slash + 1);
 
-                string url = $"https://developer.api.autodesk.com/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3download";
+                string url = $"{Properties.Settings.Default.ApsBaseUrl}/oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3download";
                 using (HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, url))
                 {
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);

@@ -16,7 +16,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
         /// <summary>
         /// All requests go to this host; the item, manifest and metadata URLs are built on it.
         /// </summary>
-        private const string _baseUrl = "https://developer.api.autodesk.com";
+        private static string _baseUrl => Properties.Settings.Default.ApsBaseUrl;
         private readonly string _token;
         private readonly string _projectId;
 

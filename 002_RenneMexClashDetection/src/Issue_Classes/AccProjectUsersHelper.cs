@@ -87,7 +87,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 // Ordinal while collecting, because ids are compared exactly. The returned copies
                 // switch to ignore case for name lookups.
                 var usersById = new Dictionary<string, string>(StringComparer.Ordinal);
-                string nextUrl = $"https://developer.api.autodesk.com/construction/admin/v1/projects/{projectId}/users";
+                string nextUrl = $"{Properties.Settings.Default.ApsBaseUrl}/construction/admin/v1/projects/{projectId}/users";
 
                 while (!string.IsNullOrEmpty(nextUrl))
                 {
@@ -285,7 +285,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             while (true)
             {
                 using (var request = new HttpRequestMessage(HttpMethod.Get,
-                    $"https://developer.api.autodesk.com/construction/issues/v1/projects/{project}/issues?limit=100&offset={offset}"))
+                    $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{project}/issues?limit=100&offset={offset}"))
                 {
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                     using (var response = await Support_Classes.HttpRetry.SendAsync(

@@ -97,7 +97,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             var discovered = await _statusMetadataCache.ReadAsync(StatusProjectKey(projectId), async () =>
             {
                 using (var request = new HttpRequestMessage(HttpMethod.Get,
-                       $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/users/me"))
+                       $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/users/me"))
                 {
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -137,8 +137,8 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             return _issueStatusCache.ReadAsync(StatusIssueKey(projectId, issueId), async () =>
             {
                 var url = _b360
-                    ? $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}"
-                    : $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues/{issueId}";
+                    ? $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}"
+                    : $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues/{issueId}";
                 using (var request = new HttpRequestMessage(HttpMethod.Get, url))
                 {
                     request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
@@ -252,7 +252,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                using (var request = new HttpRequestMessage(HttpMethod.Get, $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issue-types?include=subtypes"))
+                using (var request = new HttpRequestMessage(HttpMethod.Get, $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issue-types?include=subtypes"))
                 {
                     request.Headers.Add("Authorization", $"Bearer {_token}");
                     request.Headers.Add("Accept", "application/json");
@@ -348,7 +348,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                     if (linkedDocuments != null) body["linkedDocuments"] = linkedDocuments;
 
 
-                    string createUrl = $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues";
+                    string createUrl = $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues";
                     using (var response = await SendIssueWriteAsync(HttpMethod.Post, createUrl, body))
                     {
                         var json = await response.Content.ReadAsStringAsync();
@@ -556,7 +556,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                     if (status == null) body.Remove("status");
                     if (description != null) body["description"] = IssueWritePolicy.Trim(description, 1000);
 
-                    var issueUrl = $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues/{issueId}";
+                    var issueUrl = $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues/{issueId}";
                     using (var response = await SendIssueWriteAsync(new HttpMethod("PATCH"), issueUrl, body))
                     {
                         var json = await response.Content.ReadAsStringAsync();
@@ -619,7 +619,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 };
 
                 string bodyJson = JsonConvert.SerializeObject(bodyObject);
-                HttpRequestMessage requestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues/{issueId}");
+                HttpRequestMessage requestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues/{issueId}");
                 requestMessage.Content = new StringContent(bodyJson, System.Text.Encoding.UTF8, "application/json");
                 using (var request = requestMessage)
                 {
@@ -677,7 +677,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 if (status != null) bodyObject["status"] = status;
 
                 // 4) Perform the PATCH
-                using (var response = await SendIssueWriteAsync(new HttpMethod("PATCH"), $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues/{issueId}", bodyObject))
+                using (var response = await SendIssueWriteAsync(new HttpMethod("PATCH"), $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues/{issueId}", bodyObject))
                 {
                     var updateJson = await response.Content.ReadAsStringAsync();
                     // 5) Check for errors
@@ -722,7 +722,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                     ["assignedToType"] = userID == null ? null : "user"
                 };
                 // 4) Perform the PATCH
-                using (var response = await SendIssueWriteAsync(new HttpMethod("PATCH"), $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues/{issueId}", bodyObject))
+                using (var response = await SendIssueWriteAsync(new HttpMethod("PATCH"), $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues/{issueId}", bodyObject))
                 {
                     var updateJson = await response.Content.ReadAsStringAsync();
                     // 5) Check for errors
@@ -751,7 +751,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             try
             {
                 var issuesInfo = new Dictionary<string, IssueValue>();
-                var BaseURL = $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues";
+                var BaseURL = $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues";
                 var offset = 0;
                 var url = $"{BaseURL}?limit=100";
 
@@ -906,7 +906,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             {
                 var count = 0;
                 var issueComments = new List<(string body, string createAt, string createdBy)>();
-                var BaseURL = $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues/{issueId}/comments?limit=20&offset=";
+                var BaseURL = $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues/{issueId}/comments?limit=20&offset=";
                 var url = $"{BaseURL}{count}";
 
                 while (!string.IsNullOrEmpty(url))
@@ -976,7 +976,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             }
             try
             {
-                string BaseURL = $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues/{issueId}/comments";
+                string BaseURL = $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues/{issueId}/comments";
                 // 1) Build the JSON body for the comment
                 var bodyObject = new { body = IssueWritePolicy.Trim(body, 100000) };
                 string bodyJson = JsonConvert.SerializeObject(bodyObject);
@@ -1021,7 +1021,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             lock (_displayIdCache) { if (_displayIdCache.TryGetValue(issueId, out string cached)) return cached; }
             try
             {
-                var issueURL = $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues/{issueId}";
+                var issueURL = $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues/{issueId}";
 
                 using (var getReq = new HttpRequestMessage(HttpMethod.Get, issueURL))
                 {
@@ -1059,7 +1059,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             }
             try
             {
-                var issueURL = $"https://developer.api.autodesk.com/construction/issues/v1/projects/{projectId}/issues/{issueId}";
+                var issueURL = $"{Properties.Settings.Default.ApsBaseUrl}/construction/issues/v1/projects/{projectId}/issues/{issueId}";
 
 
                 using (var getReq2 = new HttpRequestMessage(HttpMethod.Get, issueURL))
@@ -1106,7 +1106,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var projectUrl = $"https://developer.api.autodesk.com/project/v1/hubs/b.{accountId}/projects/b.{projectId}";
+                var projectUrl = $"{Properties.Settings.Default.ApsBaseUrl}/project/v1/hubs/b.{accountId}/projects/b.{projectId}";
                 using (var getReq = new HttpRequestMessage(HttpMethod.Get, projectUrl))
                 {
                     getReq.Headers.Add("Authorization", $"Bearer {_token}");
@@ -1135,7 +1135,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             try
             {
                 var issuesInfo = new Dictionary<string, IssueValue>();
-                var BaseURL = $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues";
+                var BaseURL = $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues";
                 var offset = 0;
                 var url = $"{BaseURL}?limit=100";
 
@@ -1256,7 +1256,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
         public async Task<string> B360GetIssueSubtypeIdAsync(string containerId, string subtypeName)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            using (var req = new HttpRequestMessage(HttpMethod.Get, $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issue-types?include=subtypes"))
+            using (var req = new HttpRequestMessage(HttpMethod.Get, $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issue-types?include=subtypes"))
             {
                 req.Headers.Add("Authorization", $"Bearer {_token}");
                 req.Headers.Add("Accept", "application/json");
@@ -1309,7 +1309,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                     issueBody = new { title, description, issueSubtypeId = subtypeId, status, assignedTo = userID, assignedToType = "user", locationDetails = location };
                 }
 
-                string createUrl = $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues";
+                string createUrl = $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues";
                 var postReq = new HttpRequestMessage(HttpMethod.Post, createUrl);
                 postReq.Content = new StringContent(JsonConvert.SerializeObject(issueBody), System.Text.Encoding.UTF8, "application/json");
                 using (var request = postReq)
@@ -1348,7 +1348,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 if (status == null) body.Remove("status");
                 if (description != null) body["description"] = description;
 
-                var patchReq = new HttpRequestMessage(new HttpMethod("PATCH"), $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}");
+                var patchReq = new HttpRequestMessage(new HttpMethod("PATCH"), $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}");
                 patchReq.Content = new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
                 using (var request = patchReq)
                 {
@@ -1390,7 +1390,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 }
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                var requestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}");
+                var requestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}");
                 requestMessage.Content = new StringContent(JsonConvert.SerializeObject(new { status = status }), System.Text.Encoding.UTF8, "application/json");
                 using (var request = requestMessage)
                 {
@@ -1427,7 +1427,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 };
                 if (status != null) bodyObject["status"] = status;
 
-                var requestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}");
+                var requestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}");
                 requestMessage.Content = new StringContent(JsonConvert.SerializeObject(bodyObject), System.Text.Encoding.UTF8, "application/json");
                 using (var request = requestMessage)
                 {
@@ -1455,7 +1455,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var requestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}");
+                var requestMessage = new HttpRequestMessage(new HttpMethod("PATCH"), $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}");
                 requestMessage.Content = new StringContent(JsonConvert.SerializeObject(new { assignedTo = userID, assignedToType = "user" }), System.Text.Encoding.UTF8, "application/json");
                 using (var request = requestMessage)
                 {
@@ -1483,7 +1483,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             {
                 var count = 0;
                 var issueComments = new List<(string body, string createAt, string createdBy)>();
-                var BaseURL = $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}/comments?limit=20&offset=";
+                var BaseURL = $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}/comments?limit=20&offset=";
                 var url = $"{BaseURL}{count}";
 
                 while (!string.IsNullOrEmpty(url))
@@ -1540,7 +1540,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
         {
             try
             {
-                string commentsUrl = $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}/comments";
+                string commentsUrl = $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}/comments";
                 var postReq = new HttpRequestMessage(HttpMethod.Post, commentsUrl);
                 postReq.Content = new StringContent(JsonConvert.SerializeObject(new { body = body }), System.Text.Encoding.UTF8, "application/json");
                 using (var request = postReq)
@@ -1569,7 +1569,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
         {
             try
             {
-                var issueURL = $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}";
+                var issueURL = $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}";
                 using (var getReq = new HttpRequestMessage(HttpMethod.Get, issueURL))
                 {
                     getReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
@@ -1598,7 +1598,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
         {
             try
             {
-                var issueURL = $"https://developer.api.autodesk.com/issues/v2/containers/{containerId}/issues/{issueId}";
+                var issueURL = $"{Properties.Settings.Default.ApsBaseUrl}/issues/v2/containers/{containerId}/issues/{issueId}";
                 using (var getReq = new HttpRequestMessage(HttpMethod.Get, issueURL))
                 {
                     getReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
