@@ -1,5 +1,5 @@
 // Stand-in for the Autodesk cloud services 002 calls (sign-in, ACC and BIM 360 issues, project users, Data
-// Management, OSS storage, Model Derivative), which can't be reached here. It listens on loopback, keeps what is
+// Management items and storage, OSS storage, Model Derivative manifests and metadata), which can't be reached here. It listens on loopback, keeps what is
 // written in memory and answers from it, the endpoints and fields the add-in reads only. Sign-in is a plain stand-in:
 // the authorisation step sends a code at once to the redirect address the add-in listens on.
 using System;
@@ -178,6 +178,18 @@ namespace SELTELOR.Stubs
                 if (m.Groups[3].Success)
                     return (200, new { data = new[] { new { type = "folders", id = "folder-files", attributes = new { name = "Project Files" }, relationships = new { parent = new { data = new { type = "folders", id = "folder-root" } } } } } });
                 return (200, new { data = new { type = "projects", id = "b." + project.Id, relationships = new { issues = new { data = new { type = "issueContainerId", id = project.ContainerId } } } } });
+            }
+            // A model file of a project: its tip version, translated for viewing with one 3D view.
+            if ((m = Regex.Match(path, "^/data/v1/projects/b\\.([^/]+)/items/(.+)$")).Success)
+            {
+                string lineage = Uri.UnescapeDataString(m.Groups[2].Value);
+                return (200, new { data = new { type = "items", id = lineage, relationships = new { tip = new { data = new { type = "versions", id = lineage.Replace("dm.lineage", "fs.file:vf") + "?version=1" } } } } });
+            }
+            if ((m = Regex.Match(path, "^/modelderivative/v2/designdata/([^/]+)/(manifest|metadata)$")).Success)
+            {
+                string guid = "view-" + m.Groups[1].Value.GetHashCode().ToString("x");
+                if (m.Groups[2].Value == "metadata") return (200, new { data = new { type = "metadata", metadata = new[] { new { name = "{3D}", role = "3d", guid } } } });
+                return (200, new { status = "success", derivatives = new[] { new { outputType = "svf2", children = new[] { new { type = "geometry", role = "3d", name = "{3D}", guid, viewableID = guid + "-id", children = new object[0] } } } } });
             }
             if ((m = Regex.Match(path, "^/data/v1/projects/b\\.([^/]+)/storage$")).Success && method == "POST")
                 return (201, new { data = new { type = "objects", id = "urn:adsk.objects:os.object:wip.dm.prod/" + Guid.NewGuid() + Path.GetExtension((string)JObject.Parse(body)["data"]["attributes"]["name"]) } });

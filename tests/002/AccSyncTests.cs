@@ -44,7 +44,9 @@ public class AccSyncTests
         AccServiceReplacement.Project p = Service.AddProject(project, bim360);
         p.Users.Add(new JObject { ["autodeskId"] = "U-ALICE", ["name"] = "Alice" });
         p.Users.Add(new JObject { ["autodeskId"] = "U-BOB", ["name"] = "Bob" });
-        var root = new ModelItem("Tower.rvt");
+        // The model as the cloud holds it: its file name carries the model file's lineage.
+        var root = new ModelItem("Tower.rvt").With("LcOaNode", "Item", "LcOaNodeSourceFile", "File Name",
+            VariantData.FromDisplayString("https://nwacc.example/urn:adsk.wipprod:dm.lineage:TOWER-1/Tower.rvt"));
         ModelItem duct = root.Add(new ModelItem("Duct") { Geometry = new BoundingBox3D(new Point3D(0, 0, 0), new Point3D(1, 1, 1)) });
         ModelItem beam = root.Add(new ModelItem("Beam") { Geometry = new BoundingBox3D(new Point3D(0.5, 0, 0), new Point3D(1.5, 1, 1)) });
         ModelItem pipe = root.Add(new ModelItem("Pipe") { Geometry = new BoundingBox3D(new Point3D(5, 0, 0), new Point3D(6, 1, 1)) });
@@ -72,16 +74,21 @@ public class AccSyncTests
         Assert.Equal((project, Account, false), (Pane<string>("projectId"), Pane<string>("accountId"), Pane<bool>("B360")));
 
         // Create, as the sync does for an unlinked clash: the assignee's id from the project members, the clash and test
-        // in the description; then the link comment on the clash, and a file attached.
+        // in the description, a pushpin on the clashing model at the clash point; then the link comment on the clash,
+        // and a file attached.
         var issues = new IssueService(token);
         Dictionary<string, string> members = await new AccProjectUsersHelper(token).GetAllProjectUsersAsync(project);
         Assert.True(AccProjectUsersHelper.TryResolveAssignee(project, "Alice", out string alice));
         var clash = (ClashResult)test.Children[0];
-        string id = await issues.CreateIssueAsyncMembs(Account, project, alice, "Duct through beam", $"{clash.Guid}/{test.Guid}", null, "", "", clash.Center, "Level 1~East~", "open");
+        object pin = await IssuePinBuilder.BuildAsync(new[] { clash.Center.X, clash.Center.Y, clash.Center.Z }, clash.Item1, project, token,
+            RenneMex.Properties.Settings.Default.IssuePinTransforms);
+        string id = await issues.CreateIssueAsyncMembs(Account, project, alice, "Duct through beam", $"{clash.Guid}/{test.Guid}", null, "", "", clash.Center, "Level 1~East~", "open", pin);
         AccSyncService.WriteIssueLink(tests, clash, id);
         JObject created = Service.Issue(project, id);
         Assert.Equal(("Duct through beam", "open", "U-ALICE", "subtype-clash"), ((string)created["title"], (string)created["status"], (string)created["assignedTo"], (string)created["issueSubtypeId"]));
         Assert.Equal(id, AccSyncService.LinkedIssueId(((ClashResult)GroupingFunctions.GetClashTests(tests).Keys.Single().Children[0]).Comments));
+        Assert.Contains("dm.lineage:TOWER-1", created["linkedDocuments"].ToString());
+        Assert.NotNull((await issues.GetIssuesInfoAync(project))[id].PinPosition);
 
         string file = Path.Combine(TestEnvironment.Root, "markup.png");
         File.WriteAllBytes(file, new byte[] { 137, 80, 78, 71, 1, 2, 3 });
