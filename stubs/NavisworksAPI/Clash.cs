@@ -156,17 +156,7 @@ namespace Autodesk.Navisworks.Api.Clash
         public DocumentClashTestsData Value => new DocumentClashTestsData(_root);
 
         /// <summary>The test, group or result with that Guid, or null.</summary>
-        public SavedItem ResolveGuid(Guid guid) => Find(_root, guid);
-
-        private static SavedItem Find(GroupItem group, Guid guid)
-        {
-            foreach (SavedItem child in group.Children)
-            {
-                if (child.Guid == guid) return child;
-                if (child is GroupItem g && Find(g, guid) is SavedItem found) return found;
-            }
-            return null;
-        }
+        public SavedItem ResolveGuid(Guid guid) => _root.Find(guid);
         public SavedItemCollection Tests => _root.Children;
 
         private sealed class TestsRoot : GroupItem

@@ -178,6 +178,17 @@ namespace Autodesk.Navisworks.Api
     {
         public SavedItemCollection Children { get; private set; } = new SavedItemCollection();
 
+        /// <summary>The item with that Guid anywhere below this group, or null.</summary>
+        internal SavedItem Find(Guid guid)
+        {
+            foreach (SavedItem child in Children)
+            {
+                if (child.Guid == guid) return child;
+                if (child is GroupItem g && g.Find(guid) is SavedItem found) return found;
+            }
+            return null;
+        }
+
         protected T CopyChildren<T>(T copy) where T : GroupItem
         {
             copy.DisplayName = DisplayName;

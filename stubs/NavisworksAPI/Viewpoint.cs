@@ -249,17 +249,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
         public FolderItem Value => RootItem;
 
         /// <summary>The saved item with that Guid anywhere under the root, or null.</summary>
-        public SavedItem ResolveGuid(Guid guid) => Find(RootItem, guid);
-
-        private static SavedItem Find(GroupItem group, Guid guid)
-        {
-            foreach (SavedItem child in group.Children)
-            {
-                if (child.Guid == guid) return child;
-                if (child is GroupItem g && Find(g, guid) is SavedItem found) return found;
-            }
-            return null;
-        }
+        public SavedItem ResolveGuid(Guid guid) => RootItem.Find(guid);
 
         public void AddCopy(GroupItem parent, SavedItem item) => Insert(parent, parent.Children.Count, item.CreateCopy());
         public void AddCopy(SavedItem item) => AddCopy(RootItem, item);
