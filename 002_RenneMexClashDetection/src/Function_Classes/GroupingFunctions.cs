@@ -116,10 +116,10 @@ namespace RenneMex.Clash_Detection.Function_Classes
                 return ProximityGrouping.Group(points, proximity)
                     .Select((indexes, i) => ("Proximity " + (i + 1), indexes.Select(n => results[n]).ToList())).ToList();
             }
-            return results.GroupBy(r => Key(r, mode)).Select(g => (g.Key, g.ToList())).ToList();
+            return results.GroupBy(KeyFor(mode)).Select(g => (g.Key, g.ToList())).ToList();
         }
 
-        private static string Key(ClashResult result, GroupingMode mode)
+        private static Func<ClashResult, string> KeyFor(GroupingMode mode)
         {
             GridSystem grid = Application.MainDocument.Grids.ActiveSystem;
             switch (mode)
@@ -128,12 +128,11 @@ namespace RenneMex.Clash_Detection.Function_Classes
                     // The highest level at or below the clash; a clash below every level takes the lowest.
                     var levels = grid.Levels.Select(l => new KeyValuePair<string, double>(l.DisplayName, l.Elevation + grid.Origin.Z))
                         .OrderBy(l => l.Value).ToList();
-                    string level = ClashGeometry.GetLevel(result.Center.Z, levels);
-                    return level.Length == 0 ? "No level" : level;
+                    return result => ClashGeometry.GetLevel(result.Center.Z, levels) is string level && level.Length > 0 ? level : "No level";
                 case GroupingMode.GridIntersection:
-                    return grid.ClosestIntersection(result.Center)?.DisplayName ?? "No grid";
+                    return result => grid.ClosestIntersection(result.Center)?.DisplayName ?? "No grid";
                 default:
-                    return "Clashes";
+                    return result => "Clashes";
             }
         }
     }
