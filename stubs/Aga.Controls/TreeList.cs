@@ -34,7 +34,6 @@ namespace Aga.Controls.Tree
         public object Tag { get; }
         public TreeNode Parent { get; }
         public int Level { get; }
-        public bool IsExpandable => _tree.Model != null && _tree.Model.HasChildren(Tag);
 
         public ReadOnlyCollection<TreeNode> Nodes
         {

@@ -23,8 +23,6 @@ namespace LiveCharts
     {
         public double X { get; set; }
         public double Y { get; set; }
-        public object Instance { get; set; }
-        public Wpf.Series SeriesView { get; set; }
     }
 
     public class SeriesCollection : ObservableCollection<Wpf.Series> { }
@@ -46,7 +44,7 @@ namespace LiveCharts.Wpf
 
         /// <summary>The points of the series: index as X, value as Y.</summary>
         public IEnumerable<ChartPoint> Points => (Values ?? new object[0]).Cast<object>()
-            .Select((v, i) => new ChartPoint { X = i, Y = Convert.ToDouble(v), Instance = v, SeriesView = this });
+            .Select((v, i) => new ChartPoint { X = i, Y = Convert.ToDouble(v) });
     }
 
     public class PieSeries : Series
@@ -72,8 +70,6 @@ namespace LiveCharts.Wpf
         public IList<string> Labels { get; set; }
         public Func<double, string> LabelFormatter { get; set; }
         public double MinValue { get; set; } = double.NaN;
-        public double MaxValue { get; set; } = double.NaN;
-        public string Title { get; set; }
     }
 
     public class AxesCollection : ObservableCollection<Axis> { }

@@ -184,8 +184,6 @@ namespace Autodesk.Navisworks.Api.Clash
             Raise(copy);
         }
 
-        public void TestsInsertCopy(int index, SavedItem item) => TestsInsertCopy(_root, index, item);
-
         public void TestsReplaceWithCopy(SavedItem parentItem, int index, SavedItem item)
         {
             var parent = (GroupItem)parentItem;
@@ -195,8 +193,6 @@ namespace Autodesk.Navisworks.Api.Clash
             parent.Children.Insert(index, copy);
             Raise(copy);
         }
-
-        public void TestsReplaceWithCopy(int index, SavedItem item) => TestsReplaceWithCopy(_root, index, item);
 
         public void TestsEditTestFromCopy(ClashTest test, ClashTest from)
         {
@@ -212,8 +208,6 @@ namespace Autodesk.Navisworks.Api.Clash
             parent.Children.Remove(item);
             Raise(parent);
         }
-
-        public void TestsRemove(SavedItem item) => TestsRemove(item.Parent ?? _root, item);
 
         public void TestsClear() { _root.Children.Clear(); Raise(_root); }
 

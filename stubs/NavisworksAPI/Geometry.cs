@@ -17,11 +17,8 @@ namespace Autodesk.Navisworks.Api
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public static Point3D Origin => new Point3D(0, 0, 0);
         public Point3D Add(Vector3D v) => new Point3D(X + v.X, Y + v.Y, Z + v.Z);
         public Vector3D Subtract(Point3D p) => new Vector3D(X - p.X, Y - p.Y, Z - p.Z);
-        public double DistanceTo(Point3D p) => Subtract(p).Length;
-        public Vector3D ToVector3D() => new Vector3D(X, Y, Z);
         public override string ToString() => $"{X},{Y},{Z}";
     }
 
@@ -41,17 +38,13 @@ namespace Autodesk.Navisworks.Api
         public double Y { get; }
         public double Z { get; }
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public double LengthSquared => X * X + Y * Y + Z * Z;
-        public bool IsZero => LengthSquared == 0;
         /// <summary>A new vector of unit length; this one is left as it is.</summary>
         public Vector3D Normalize() { double l = Length; return l == 0 ? new Vector3D() : new Vector3D(X / l, Y / l, Z / l); }
         public double Dot(Vector3D v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3D Cross(Vector3D v) => new Vector3D(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-        public Vector3D Negate() => new Vector3D(-X, -Y, -Z);
         public Vector3D Multiply(double s) => new Vector3D(X * s, Y * s, Z * s);
         public Vector3D Add(Vector3D v) => new Vector3D(X + v.X, Y + v.Y, Z + v.Z);
         public Vector3D Subtract(Vector3D v) => new Vector3D(X - v.X, Y - v.Y, Z - v.Z);
-        public Point3D ToPoint3D() => new Point3D(X, Y, Z);
     }
 
     public class UnitVector3D : Vector3D
@@ -70,8 +63,6 @@ namespace Autodesk.Navisworks.Api
         public bool IsEmpty => Min == null || Max == null || Min.X > Max.X || Min.Y > Max.Y || Min.Z > Max.Z;
         public Point3D Center => new Point3D((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
         public Vector3D Size => Max.Subtract(Min);
-        public bool Contains(Point3D p) => !IsEmpty && p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z;
-        public bool Intersects(BoundingBox3D b) => !IsEmpty && !b.IsEmpty && Min.X <= b.Max.X && b.Min.X <= Max.X && Min.Y <= b.Max.Y && b.Min.Y <= Max.Y && Min.Z <= b.Max.Z && b.Min.Z <= Max.Z;
         public BoundingBox3D Extend(Point3D p) => Extend(new BoundingBox3D(p, p));
         public BoundingBox3D Extend(BoundingBox3D b) => IsEmpty ? b : b == null || b.IsEmpty ? this : new BoundingBox3D(
             new Point3D(Math.Min(Min.X, b.Min.X), Math.Min(Min.Y, b.Min.Y), Math.Min(Min.Z, b.Min.Z)),

@@ -1,7 +1,6 @@
 // Stand-in for the Navisworks API: command, input and render plugins, the ribbon attributes, key
 // modifiers, and the overlay graphics a render plugin draws with (drawing is recorded, not shown).
 using System;
-using System.Collections.Generic;
 
 namespace Autodesk.Navisworks.Api
 {
@@ -27,28 +26,23 @@ namespace Autodesk.Navisworks.Api
         public BoundingBox2D Bounds { get; }
     }
 
-    /// <summary>What a render plugin draws on; each call is kept in Drawn (the stand-in draws nothing).</summary>
+    /// <summary>What a render plugin draws on (the stand-in draws nothing).</summary>
     public class Graphics
     {
         public Graphics(int windowWidth, int windowHeight) { WindowWidth = windowWidth; WindowHeight = windowHeight; }
         public int WindowWidth { get; }
         public int WindowHeight { get; }
-        public List<string> Drawn { get; } = new List<string>();
-        private Color _color;
-        private double _alpha = 1;
-
         public void BeginWindowContext() { }
         public void EndWindowContext() { }
-        public void Color(Color color, double alpha) { _color = color; _alpha = alpha; }
-        public void Circle(Point2D center, double radius, bool filled) => Drawn.Add($"circle {center.X:0.#},{center.Y:0.#} r{radius} {_color} a{_alpha:0.##}");
+        public void Color(Color color, double alpha) { }
+        public void Circle(Point2D center, double radius, bool filled) { }
         public bool CanRenderText2D(TextFontInfo font, string text) => !string.IsNullOrEmpty(text);
 
         /// <summary>An estimate: each character takes about half the font height.</summary>
         public TextExtents2D Text2DExtents(TextFontInfo font, string text) =>
             new TextExtents2D(new BoundingBox2D(new Point2D(0, 0), new Point2D(text.Length * font.Height * 0.55, font.Height)));
 
-        public void Text2D(TextFontInfo font, string text, Point2D position, double rotation, double alignment) =>
-            Drawn.Add($"text {position.X:0.#},{position.Y:0.#} {text}");
+        public void Text2D(TextFontInfo font, string text, Point2D position, double rotation, double alignment) { }
     }
 }
 
@@ -94,7 +88,6 @@ namespace Autodesk.Navisworks.Api.Plugins
         public virtual bool MouseDown(View view, KeyModifiers modifiers, ushort button, int x, int y, double timeOffset) => false;
         public virtual bool MouseDrag(View view, KeyModifiers modifiers, int x, int y, double timeOffset) => false;
         public virtual bool MouseUp(View view, KeyModifiers modifiers, ushort button, int x, int y, double timeOffset) => false;
-        public virtual bool MouseMove(View view, KeyModifiers modifiers, int x, int y, double timeOffset) => false;
     }
 
     public abstract class RenderPlugin : Plugin

@@ -56,12 +56,9 @@ namespace Autodesk.Navisworks.Api
 
     public class Comment
     {
-        public Comment(string body, CommentStatus status) { Body = body; Status = status; CreationDate = DateTime.Now; }
+        public Comment(string body, CommentStatus status) { Body = body; Status = status; }
         public string Body { get; }
         public CommentStatus Status { get; }
-        public string Author { get; set; } = Environment.UserName;
-        public DateTime CreationDate { get; }
-        public int Id { get; internal set; }
     }
 
     public class CommentCollection : NativeHandle, IEnumerable<Comment>

@@ -66,7 +66,6 @@ namespace Autodesk.Navisworks.Api
         /// <summary>Perspective: the vertical field of view in radians; orthographic: the height seen.</summary>
         public double HeightField { get; set; } = Math.PI / 4;
         public double AspectRatio { get; set; } = 16.0 / 9.0;
-        public double FocalDistance { get; set; } = 10;
         public ViewpointRenderStyle RenderStyle { get; set; }
         public Tool Tool { get; set; }
         public ClipPlaneSet ClipPlanes { get; set; } = new ClipPlaneSet();
@@ -103,7 +102,6 @@ namespace Autodesk.Navisworks.Api
             double distance = Projection == ViewpointProjection.Perspective ? radius / Math.Tan(Math.Min(HeightField, AspectRatio * HeightField) / 2) : radius * 2;
             if (Projection == ViewpointProjection.Orthographic) HeightField = radius * 2;
             Position = box.Center.Add(_direction.Multiply(-distance));
-            FocalDistance = distance;
         }
 
         public string GetCamera() => string.Format(CultureInfo.InvariantCulture,
@@ -113,7 +111,7 @@ namespace Autodesk.Navisworks.Api
         public Viewpoint CreateCopy() => new Viewpoint
         {
             Position = Position, _direction = _direction, _up = _up, Projection = Projection, HeightField = HeightField, AspectRatio = AspectRatio,
-            FocalDistance = FocalDistance, RenderStyle = RenderStyle, Tool = Tool, ClipPlanes = ClipPlanes.Copy(),
+            RenderStyle = RenderStyle, Tool = Tool, ClipPlanes = ClipPlanes.Copy(),
             ContainsVisibilityOverrides = ContainsVisibilityOverrides, ContainsAppearanceOverrides = ContainsAppearanceOverrides,
         };
 
@@ -165,13 +163,13 @@ namespace Autodesk.Navisworks.Api
         public IntPtr Handle => IntPtr.Zero;
         public int Width { get; set; } = 1280;
         public int Height { get; set; } = 720;
-        public ViewRedrawRequests PendingRedraw { get; private set; }
         private LcOaViewer Viewer => new LcOaViewer(this);
         internal Viewpoint Camera => _document.CurrentViewpoint.Value;
 
         public Viewpoint CreateViewpointCopy() => Camera.CreateCopy();
         public void CopyViewpointFrom(Viewpoint viewpoint) => _document.CurrentViewpoint.CopyFrom(viewpoint);
-        public void RequestDelayedRedraw(ViewRedrawRequests requests) => PendingRedraw |= requests;
+        /// <summary>The stand-in draws nothing, so there is nothing to redraw.</summary>
+        public void RequestDelayedRedraw(ViewRedrawRequests requests) { }
         public string GetRedlines() => _redlines;
 
         /// <summary>Takes redlines given as the JSON collection the host writes; anything else is refused.</summary>
@@ -300,11 +298,10 @@ namespace Autodesk.Navisworks.Api.Interop
 {
     public enum LcUCIPExecutionContext { ISREQUIRED, ISOPTIONAL }
 
-    /// <summary>The host's own commands by id (its navigation tools); the stand-in keeps the ones run.</summary>
+    /// <summary>The host's own commands by id (its navigation tools); the stand-in has none to run.</summary>
     public static class LcRmFrameworkInterface
     {
-        public static System.Collections.Generic.List<string> Executed { get; } = new System.Collections.Generic.List<string>();
-        public static bool ExecuteCommand(string commandId, LcUCIPExecutionContext context) { Executed.Add(commandId); return true; }
+        public static bool ExecuteCommand(string commandId, LcUCIPExecutionContext context) => true;
     }
 
     /// <summary>The native viewer behind a View (reached by reflection from its non-public Viewer property).</summary>
