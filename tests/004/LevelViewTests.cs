@@ -84,6 +84,22 @@ public class LevelViewTests
     }
 
     [Fact]
+    public void ATemplateOfA3DViewIsOfferedAndTakenByTheCreatedViews()
+    {
+        Document doc = Model();
+        View3D view = Views(doc).Single();
+        View template = Change(doc, () => view.CreateViewTemplate());
+
+        TemplateItem offered = Assert.Single(ModelQueries.GetTemplates(doc));
+        Assert.Equal(template.Id, offered.Id);
+
+        CreationRequest request = Request(doc, scopeBoxes: false);
+        request.TemplateId = offered.Id;
+        LevelViewService.Create(doc, request);
+        Assert.All(Views(doc).Where(v => v.Name.StartsWith("3D_")), v => Assert.Equal(template.Id, v.ViewTemplateId));
+    }
+
+    [Fact]
     public void SlicesRunFromEachLevelToTheNextWithOffsets()
     {
         var settings = new SliceSettings { BottomOffset = -1, TopOffset = 0.5, TopLevelHeight = 12, IncludeTopLevel = false };

@@ -1,5 +1,8 @@
+using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.UI;
+using SELTELOR.RoomTag3D.Commands;
 using SELTELOR.RoomTag3D.Services;
 using Xunit;
 using static SELTELOR.Tests.Revit.RevitModel;
@@ -34,9 +37,9 @@ public class RoomTagTests
     }
 
     /// <summary>The request as the window builds it: every model from the host, all levels and phases.</summary>
-    private static PlacementRequest Request(Document doc, ExistingTagMode mode = ExistingTagMode.Update, bool deleteOrphans = false)
+    private static PlacementRequest Request(Document doc, ExistingTagMode mode = ExistingTagMode.Update, bool deleteOrphans = false, int source = 0)
     {
-        ModelSource host = ModelSource.Collect(doc)[0];
+        ModelSource host = ModelSource.Collect(doc)[source];
         return new PlacementRequest
         {
             RoomSource = host, SlabSource = host, CeilingSource = host,
@@ -91,6 +94,53 @@ public class RoomTagTests
         PlacementResult deleted = RoomTagPlacer.Place(doc, Request(doc, deleteOrphans: true));
         Assert.Equal(1, deleted.OrphansDeleted);
         Assert.Single(Tags(doc));
+    }
+
+    /// <summary>What the summary's "Select the items that need a look" link selects.</summary>
+    private static ICollection<Reference> SelectAttention(Document doc, PlacementRequest request, PlacementResult result)
+    {
+        var uiDoc = new UIDocument(doc);
+        typeof(PlaceRoomTagsCommand).GetMethod("SelectAttention", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { uiDoc, request.RoomSource, result });
+        return uiDoc.Selection.GetReferences();
+    }
+
+    [Fact]
+    public void ItemsToReviewSelectTheOrphanTagAndTheRoomWithNoSlabAbove()
+    {
+        var (doc, _, lab, _, _) = Model();
+        var penthouse = new Room(doc, new Level(doc, "Penthouse", 25), new[] { Rectangle(0, 0, 10, 10, 25) }, "301", "Plant");
+        RoomTagPlacer.Place(doc, Request(doc));
+        ElementId labTag = Tag(doc, "201").Id;
+        Change(doc, () => doc.Delete(lab.Id));
+        PlacementRequest request = Request(doc);
+        request.UseRoomHeightFallback = false;
+
+        PlacementResult result = RoomTagPlacer.Place(doc, request);
+
+        Assert.Equal((1, 1), (result.NoSlabAbove, result.OrphansKept));
+        Assert.Equal(new[] { labTag, penthouse.Id }, SelectAttention(doc, request, result).Select(r => r.ElementId));
+    }
+
+    [Fact]
+    public void RoomsOfALinkedModelAreTaggedInTheHostWhereTheLinkPlacesThem()
+    {
+        var (linked, _, _, _, _) = Model();
+        var penthouse = new Room(linked, new Level(linked, "Penthouse", 25), new[] { Rectangle(0, 0, 10, 10, 25) }, "301", "Plant");
+        var host = new Document("Site");
+        var link = new RevitLinkInstance(host, new RevitLinkType(host, linked), Transform.CreateTranslation(new XYZ(100, 0, 0)));
+        PlacementRequest request = Request(host, source: 1);
+        request.UseRoomHeightFallback = false;
+
+        PlacementResult result = RoomTagPlacer.Place(host, request);
+
+        Assert.Equal(2, result.Placed);
+        Assert.True(((LocationPoint)Tag(host, "101").Location).Point.IsAlmostEqualTo(new XYZ(105, 5, 8.5)));
+        Assert.Equal("Offices", Tag(host, "101").LookupParameter("EZ Room Source").AsString());
+        Assert.Empty(new FilteredElementCollector(linked).OfClass(typeof(FamilyInstance)).ToElements());
+        // The linked room with no slab above is selected through the link.
+        Reference room = Assert.Single(SelectAttention(host, request, result));
+        Assert.Equal((link.Id, penthouse.Id), (room.ElementId, room.LinkedElementId));
     }
 
     [Fact]

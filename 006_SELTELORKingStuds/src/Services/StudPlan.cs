@@ -56,9 +56,6 @@ public sealed class StudPlan
     public int DoubleStudOpenings { get; set; }
     public int Skipped { get; private set; }
 
-    /// <summary>Why openings were skipped, with how many each.</summary>
-    public Dictionary<string, int> SkipReasons { get; } = new();
-
     public List<string> Errors { get; } = new();
     public List<Placement> ToCreate { get; } = new();
     public List<ElementId> ToDelete { get; } = new();
@@ -66,8 +63,6 @@ public sealed class StudPlan
     public void Skip(string? reason)
     {
         Skipped++;
-        string key = reason ?? "skipped";
-        SkipReasons[key] = SkipReasons.TryGetValue(key, out int n) ? n + 1 : 1;
     }
 }
 

@@ -439,8 +439,8 @@ namespace Fireproofing.Views
             }
             finally
             {
-                Show();
-                Activate();
+                // Hiding ended the modal loop the command waits in: come back modal, so Run stays inside the command.
+                ShowDialog();
             }
         }
 

@@ -207,7 +207,9 @@ namespace Autodesk.Revit.DB
             Document.RequireTransaction();
             string name = Name + " Template";
             for (int n = 2; Document.Collect<View>().Any(v => v.Name == name); n++) name = Name + " Template " + n;
-            return new View(Document, name, ViewType, GenLevel) { IsTemplate = true };
+            View template = this is View3D ? new View3D(Document, name) : new View(Document, name, ViewType, GenLevel);
+            template.IsTemplate = true;
+            return template;
         }
 
         public ElementId Duplicate(ViewDuplicateOption option)
