@@ -32,6 +32,8 @@ public static class ManagerWindowHost
 
         var thread = new Thread(() =>
         {
+            // The first load awaits before Dispatcher.Run(): it must come back to this thread.
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher));
             var dialogs = new WpfDialogService();
             MainViewModel viewModel = CreateViewModel(Queue, dialogs, new JsonSettingsRepository(), license);
             var window = new MainWindow(viewModel);

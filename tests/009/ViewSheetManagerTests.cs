@@ -1,7 +1,10 @@
+using System.IO.Compression;
+using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using SELTELOR.ViewSheetManager;
 using SELTELOR.ViewSheetManager.Core.Grid;
+using SELTELOR.ViewSheetManager.Core.Planning;
 using SELTELOR.ViewSheetManager.Core.Services;
 using SELTELOR.ViewSheetManager.Core.Settings;
 using SELTELOR.ViewSheetManager.Core.ViewModels;
@@ -20,13 +23,15 @@ public class ViewSheetManagerTests
     private sealed class Dialogs : IDialogService
     {
         public readonly List<string> Errors = new();
+        /// <summary>The file the user picks in the open and save dialogs.</summary>
+        public string FilePath;
         public void ShowError(string title, string message) => Errors.Add(message);
         public void ShowInfo(string title, string message) { }
         public bool Confirm(string title, string message) => true;
         public void CopyToClipboard(string text) { }
         public string GetClipboardText() => string.Empty;
-        public string PickFile(string title, string filter) => null;
-        public string PickSaveFile(string title, string filter, string defaultName) => null;
+        public string PickFile(string title, string filter) => FilePath;
+        public string PickSaveFile(string title, string filter, string defaultName) => FilePath;
         public void OpenFile(string path) { }
         public void OpenFolder(string path) { }
     }
@@ -176,6 +181,83 @@ public class ViewSheetManagerTests
     }
 
     [Fact]
+    public async Task WritesTheViewsExcelTemplateAndImportsAFilledWorkbook()
+    {
+        Session s = await Open();
+        s.Vm.SelectedNavigation = s.Vm.Navigation[2];
+        var creator = (ViewCreatorViewModel)s.Vm.ViewsPage.Creator;
+        s.Dialogs.FilePath = Path.Combine(TestEnvironment.Root, Guid.NewGuid() + ".xlsx");
+
+        creator.ExcelTemplateCommand.Execute(null);
+
+        using (ZipArchive zip = ZipFile.OpenRead(s.Dialogs.FilePath))
+        using (Stream workbook = zip.GetEntry("xl/workbook.xml")!.Open())
+        {
+            var names = XDocument.Load(workbook).Descendants().Where(e => e.Name.LocalName == "sheet").Select(e => (string)e.Attribute("name")).ToList();
+            Assert.Equal("Views", names[0]);
+            Assert.Equal(3, names.Count);
+            Assert.All(names, n => Assert.InRange(n.Length, 1, 31));
+        }
+        string[] headers;
+        using (Stream template = File.OpenRead(s.Dialogs.FilePath))
+            headers = XlsxFile.ReadFirstSheet(template)[0];
+        object[] filled = headers.Select(h => (object)(h.TrimEnd(' ', '*') switch
+            { "View Name" => "Pour Plan", "View Type" => "Structural Plan", "Level" => "Level 2", _ => "" })).ToArray();
+        using (Stream stream = File.Create(s.Dialogs.FilePath))
+            XlsxPackage.Write(stream, new[] { new XlsxSheetData("Views") { Rows = { headers, filled } } });
+
+        creator.ImportCsvCommand.Execute(null);
+        creator.CsvImport.ImportCommand.Execute(null);
+        creator.CreateCommand.Execute(null);
+
+        Assert.Empty(s.Dialogs.Errors);
+        ViewPlan plan = new FilteredElementCollector(s.Doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Single(v => v.Name == "Pour Plan");
+        Assert.Equal((ViewType.EngineeringPlan, "Level 2"), (plan.ViewType, plan.GenLevel.Name));
+    }
+
+    [Fact]
+    public async Task RenamesAndRescalesViewsInTheManageTableButNotToATakenName()
+    {
+        Session s = await Open();
+        s.Vm.SelectedNavigation = s.Vm.Navigation[2];
+        s.Vm.ViewsPage.IsManageMode = true;
+        TableManagerViewModel manager = s.Vm.ViewsPage.Manager;
+        View Plan(string name) => new FilteredElementCollector(s.Doc).OfClass(typeof(ViewPlan)).Cast<View>().Single(v => v.Name == name);
+        View planA = Plan("Plan A"), planB = Plan("Plan B");
+        GridRow a = manager.VisibleRows.Single(r => r.ElementId == planA.Id.Value);
+        GridRow b = manager.VisibleRows.Single(r => r.ElementId == planB.Id.Value);
+
+        b[Column(manager, "view.name")] = "plan c";
+        manager.ApplyChangesCommand.Execute(null);
+
+        Assert.Equal(RowState.Error, b.State);
+        Assert.Single(s.Dialogs.Errors);
+        Assert.Equal("Plan B", planB.Name);
+
+        b[Column(manager, "view.name")] = "Plan D";
+        a[Column(manager, "view.scale")] = "1/4\" = 1'-0\"";
+        manager.ApplyChangesCommand.Execute(null);
+
+        Assert.Single(s.Dialogs.Errors);
+        Assert.Equal(("Plan D", 48), (planB.Name, planA.Scale));
+        Assert.Equal(0, manager.PendingChanges);
+    }
+
+    [Fact]
+    public async Task AFeetAndFractionalInchesProjectGetsArchitecturalScales()
+    {
+        Session s = await Open();
+        ParameterCreationViewModel wizard = s.Vm.ParameterCreation;
+        s.Vm.SelectedNavigation = s.Vm.Navigation[2];
+        var creator = (ViewCreatorViewModel)s.Vm.ViewsPage.Creator;
+
+        Assert.Equal(ScaleCatalog.Imperial.Select(o => o.Label), creator.Columns.Single(c => c.Key == "view.scale").Choices);
+        Assert.Equal(ScaleCatalog.Imperial, wizard.Scales);
+        // The requested 1:50 and 1:20 are not in the list: the nearest scales are taken.
+        Assert.Equal((48, 16), (wizard.PlanScale.Scale, wizard.SectionScale.Scale));
+    }
+
+    [Fact]
     public async Task MovesAViewportToAnotherSheetThenRenumbersLeftToRight()
     {
         Session s = await Open();
@@ -241,7 +323,7 @@ public class ViewSheetManagerTests
         s.Vm.AutoSaveInputs();
 
         UserSettings saved = new JsonSettingsRepository(s.SettingsFile).Load();
-        Assert.Equal(50 / 304.8, saved.Layout.MarginLeft, 6);
+        Assert.Equal(50 / 12.0, saved.Layout.MarginLeft, 6);
         Assert.Equal("D", saved.RenumberPrefix);
         Session next = await Open(s.SettingsFile);
         Assert.Equal("D", next.Vm.Renumber.Prefix);

@@ -21,7 +21,8 @@ public sealed class ProjectMetadataService {
     private static readonly HashSet<string> ImperialLengthUnits = new(StringComparer.Ordinal) {
         UnitTypeId.Inches.TypeId,
         UnitTypeId.FractionalInches.TypeId,
-        UnitTypeId.Feet.TypeId
+        UnitTypeId.Feet.TypeId,
+        UnitTypeId.FeetFractionalInches.TypeId
     };
 
     public ProjectSnapshot Load(Document doc) {

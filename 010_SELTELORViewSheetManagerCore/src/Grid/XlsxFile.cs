@@ -27,7 +27,8 @@ internal static class XlsxFile
         }
         foreach (var (name, lines) in notes ?? Array.Empty<(string, IReadOnlyList<string>)>())
         {
-            var note = new XlsxSheetData(name) { Widths = new[] { 100d } };
+            // A workbook's sheet names hold at most 31 characters.
+            var note = new XlsxSheetData(name.Length > 31 ? name.Substring(0, 31) : name) { Widths = new[] { 100d } };
             note.Rows.AddRange(lines.Select(l => new object?[] { l }));
             sheets.Add(note);
         }

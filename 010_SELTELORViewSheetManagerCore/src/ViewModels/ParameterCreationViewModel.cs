@@ -151,8 +151,8 @@ public sealed class ParameterCreationViewModel : PageViewModel
         SectionTemplate = SectionTemplates[0];
         TitleBlock = BulkValidation.FindTitleBlock(snapshot, _settings.DefaultTitleBlockName) ?? TitleBlocks.FirstOrDefault();
         var request = new DocumentationRequest();
-        PlanScale = Scales.FirstOrDefault(s => s.Scale == request.PlanScale) ?? Scales.FirstOrDefault();
-        SectionScale = Scales.FirstOrDefault(s => s.Scale == request.SectionScale) ?? Scales.FirstOrDefault();
+        PlanScale = Scales.OrderBy(s => Math.Abs(s.Scale - request.PlanScale)).FirstOrDefault();
+        SectionScale = Scales.OrderBy(s => Math.Abs(s.Scale - request.SectionScale)).FirstOrDefault();
     }
 
     private static void Fill<T>(ObservableCollection<T> target, IEnumerable<T> items)
