@@ -258,7 +258,7 @@ internal sealed class ElevationSheetGenerator
                 result.PenetrationSizes += sizes.Created;
                 result.PenetrationSizesUpdated += sizes.Updated;
             }
-            if (_opts.DimensionEzPenetrations && floorLevel is not null)
+            if (_opts.DimensionEzPenetrations)
             {
                 PenetrationDimensionResult dims = new PenetrationDimensioner(_doc, _opts, _sources, false)
                     .Dimension(view, face, _roomSource, content, floorZ, topZ, floorLevel, phase, warn);

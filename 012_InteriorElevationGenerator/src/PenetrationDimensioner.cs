@@ -47,7 +47,7 @@ internal sealed class PenetrationDimensioner
         Schema.Lookup(SchemaGuid) is { } schema && dimension.GetEntity(schema) is { } entity && entity.IsValid();
 
     public PenetrationDimensionResult Dimension(View view, WallFace face, ModelSource roomSource, List<WallContent> content,
-        double floorZ, double topZ, Level floorLevel, ElementId? hostPhaseId, Action<string> warning)
+        double floorZ, double topZ, Level? floorLevel, ElementId? hostPhaseId, Action<string> warning)
     {
         var result = new PenetrationDimensionResult();
         Schema schema = Schema.Lookup(SchemaGuid) ?? BuildSchema();
@@ -66,8 +66,10 @@ internal sealed class PenetrationDimensioner
                     : PenetrationDimensionDatums.Grid(item.Center, face.Direction, _sources, hostPhaseId, warning);
                 Reference? own = InstanceReference(item, FamilyInstanceReferenceType.CenterLeftRight);
                 double z = item.Box.Max.Z + 0.5 * paper;
-                XYZ from = datum is null ? item.Center : new XYZ(datum.Point.X, datum.Point.Y, z);
-                Place(view, schema, owned, id + ":H", datum, own, Line.CreateBound(from, new XYZ(item.Center.X, item.Center.Y, z) + face.Direction * 0.001), result, warning);
+                XYZ at = new XYZ(item.Center.X, item.Center.Y, z);
+                // Both ends at the opening's depth: the datum is brought along the face's direction.
+                XYZ from = datum is null ? item.Center : at + face.Direction * (datum.Point - at).DotProduct(face.Direction);
+                Place(view, schema, owned, id + ":H", datum, own, Line.CreateBound(from, at + face.Direction * 0.001), result, warning);
             }
             // Doors and windows stand on the floor or sit in the wall: only fixtures get a height.
             if (_architectural ? !item.IsOpening : _opts.DimensionPenetrationBottom)

@@ -45,6 +45,13 @@ public class InteriorElevationTests
         return (doc, room, options);
     }
 
+    private static RoomResult Generate(Document doc, Room room, GeneratorOptions options)
+    {
+        var generator = new ElevationSheetGenerator(doc, options);
+        generator.Generate(new List<Room> { room }, null);
+        return generator.Results.Single();
+    }
+
     private static List<T> All<T>(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>().ToList();
 
     [Fact]
@@ -76,18 +83,20 @@ public class InteriorElevationTests
         Assert.Equal(new[] { "Room 101 Office", "Done" }, progress);
     }
 
-    [Fact]
-    public void TagsATrackedPenetrationWithTheBuiltInTagShowingItsIdAndSize()
+    /// <summary>A 0.5 ft sleeve centred 5 ft along the north wall at 4 ft, with the record EZ Wall Penetrations keeps on the openings it tracks.</summary>
+    private static FamilyInstance TrackedSleeve(Document doc)
     {
-        var (doc, room, options) = Model();
         Wall north = All<Wall>(doc).Single(w => ((LocationCurve)w.Location).Curve.GetEndPoint(0).Y > 12);
         FamilySymbol sleeve = LoadFamily(doc, "Wall_Round_Penetration", "category=OST_GenericModel", "parameter=Sleeve_Diameter:Length=0.5");
-        // The record EZ Wall Penetrations keeps on the openings it tracks.
-        var builder = new Autodesk.Revit.DB.ExtensibleStorage.SchemaBuilder(PenetrationIdentityReader.RecordSchemaId);
-        builder.SetSchemaName("EZ_WallPenetration");
-        builder.AddSimpleField(PenetrationIdentityReader.RecordField, typeof(string));
-        var schema = builder.Finish();
-        FamilyInstance opening = Change(doc, () =>
+        var schema = Autodesk.Revit.DB.ExtensibleStorage.Schema.Lookup(PenetrationIdentityReader.RecordSchemaId);
+        if (schema is null)
+        {
+            var builder = new Autodesk.Revit.DB.ExtensibleStorage.SchemaBuilder(PenetrationIdentityReader.RecordSchemaId);
+            builder.SetSchemaName("EZ_WallPenetration");
+            builder.AddSimpleField(PenetrationIdentityReader.RecordField, typeof(string));
+            schema = builder.Finish();
+        }
+        return Change(doc, () =>
         {
             FamilyInstance instance = doc.Create.NewFamilyInstance(new XYZ(5, 12.25, 4), sleeve, north, All<Level>(doc)[0], Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
             var record = new Autodesk.Revit.DB.ExtensibleStorage.Entity(schema);
@@ -95,6 +104,18 @@ public class InteriorElevationTests
             instance.SetEntity(record);
             return instance;
         });
+    }
+
+    /// <summary>The values of the dimensions that end on the element (in the host or through a link), smallest first.</summary>
+    private static List<double> Measured(Document doc, Element element) => All<Dimension>(doc)
+        .Where(d => d.References.Cast<Reference>().Any(r => r.ElementId == element.Id || r.LinkedElementId == element.Id))
+        .Select(d => Math.Round(d.Value!.Value, 6)).OrderBy(v => v).ToList();
+
+    [Fact]
+    public void TagsATrackedPenetrationWithTheBuiltInTagShowingItsIdAndSize()
+    {
+        var (doc, room, options) = Model();
+        FamilyInstance opening = TrackedSleeve(doc);
         var generator = new ElevationSheetGenerator(doc, options);
 
         generator.Generate(new List<Room> { room }, null);
@@ -109,6 +130,59 @@ public class InteriorElevationTests
         // The built-in tag shows the size itself, so no size note is added beside it.
         Assert.Equal(0, result.PenetrationSizes);
         Assert.Empty(All<TextNote>(doc));
+    }
+
+    [Fact]
+    public void LocatesTheDoorAndTheSleeveFromTheNearestWallEndAndTheSleeveFromTheFloor()
+    {
+        var (doc, room, options) = Model();
+        FamilyInstance sleeve = TrackedSleeve(doc);
+        options.PenetrationHorizontalDatum = PenetrationHorizontalDatum.NearestWallEdge;
+        options.DimensionPenetrationBottom = true;
+
+        new ElevationSheetGenerator(doc, options).Generate(new List<Room> { room }, null);
+
+        FamilyInstance door = All<FamilyInstance>(doc).Single(f => f.Category.Id.Value == (long)BuiltInCategory.OST_Doors);
+        Assert.Equal(new[] { 10.0 }, Measured(doc, door));
+        // 5 ft from the west wall's face; its bottom (the stand-in's sleeve rises from its point) 4 ft above Level 1.
+        Assert.Equal(new[] { 4.0, 5.0 }, Measured(doc, sleeve));
+    }
+
+    [Fact]
+    public void LocatesTheSleeveFromTheNearestGrid()
+    {
+        var (doc, room, options) = Model();
+        FamilyInstance sleeve = TrackedSleeve(doc);
+        Change(doc, () => { Grid.Create(doc, Line.CreateBound(new XYZ(3, -5, 0), new XYZ(3, 20, 0))); Grid.Create(doc, Line.CreateBound(new XYZ(12, -5, 0), new XYZ(12, 20, 0))); });
+        options.PenetrationHorizontalDatum = PenetrationHorizontalDatum.NearestGrid;
+
+        RoomResult result = Generate(doc, room, options);
+
+        Assert.Equal(1, result.PenetrationDimensions);
+        Assert.Equal(new[] { 2.0 }, Measured(doc, sleeve));
+    }
+
+    [Fact]
+    public void ALinkedRoomWhoseFloorIsAtNoHostLevelIsDimensionedFromItsOwnLevel()
+    {
+        var (linked, room, options) = Model();
+        FamilyInstance sleeve = TrackedSleeve(linked);
+        var host = new Document("Site");
+        new Phase(host, "New Construction");
+        new Level(host, "Ground", 0);
+        new ViewFamilyType(host, "Floor Plan", ViewFamily.FloorPlan);
+        new ViewFamilyType(host, "Interior Elevation", ViewFamily.Elevation);
+        options.TitleBlockId = LoadFamily(host, "E1 30x42", "category=OST_TitleBlocks", "section=3.5,2.5").Id;
+        options.TagTypes.Clear();
+        // The linked floor stands 2 ft above the host's Ground level.
+        options.LinkedInstance = new RevitLinkInstance(host, new RevitLinkType(host, linked), Transform.CreateTranslation(new XYZ(30, 0, 2)));
+        options.PenetrationHorizontalDatum = PenetrationHorizontalDatum.NearestWallEdge;
+        options.DimensionPenetrationBottom = true;
+
+        RoomResult result = Generate(host, room, options);
+
+        Assert.True(result.Created, result.Reason);
+        Assert.Equal(new[] { 4.0, 5.0 }, Measured(host, sleeve));
     }
 
     [Fact]

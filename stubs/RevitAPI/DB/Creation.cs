@@ -140,7 +140,7 @@ namespace Autodesk.Revit.Creation
             return (toHost.OfPoint(l.point), toHost.OfVector(l.along), toHost.OfVector(l.across), l.grid);
         }
 
-        /// <summary>Where a reference lies, for measuring along a line: a face's plane, a line, or a point.</summary>
+        /// <summary>Where a reference lies, for measuring along a line: a face's plane, a grid, a line, or a point.</summary>
         private XYZ Position(Reference reference, Line line)
         {
             if (reference.GlobalPoint != null) return reference.GlobalPoint;
@@ -152,9 +152,12 @@ namespace Autodesk.Revit.Creation
                 element = link.GetLinkDocument().GetElement(reference.LinkedElementId);
             }
             if (element == null) return null;
-            if (reference.FaceIndex >= 0 && element.GetGeometryObjectFromReference(reference) is PlanarFace face)
+            // A face is its plane; a grid is the vertical plane through its line.
+            (XYZ origin, XYZ normal)? plane = reference.FaceIndex >= 0 && element.GetGeometryObjectFromReference(reference) is PlanarFace face ? (face.Origin, face.FaceNormal)
+                : element is Grid grid && grid.Curve is Line g ? (g.Origin, new XYZ(-g.Direction.Y, g.Direction.X, 0)) : null;
+            if (plane is { } p)
             {
-                XYZ origin = toHost.OfPoint(face.Origin), normal = toHost.OfVector(face.FaceNormal);
+                XYZ origin = toHost.OfPoint(p.origin), normal = toHost.OfVector(p.normal);
                 double denom = normal.DotProduct(line.Direction);
                 if (Math.Abs(denom) < 1e-9) return null;
                 return line.Origin + line.Direction * ((origin - line.Origin).DotProduct(normal) / denom);

@@ -337,7 +337,7 @@ namespace Autodesk.Revit.DB
             FaceIndex >= 0 ? ElementReferenceType.REFERENCE_TYPE_SURFACE : LinkedElementId != ElementId.InvalidElementId
                 ? ElementReferenceType.REFERENCE_TYPE_NONE : ElementReferenceType.REFERENCE_TYPE_NONE;
 
-        public Reference CreateLinkReference(RevitLinkInstance link) => new Reference(link.Id, ElementId, FaceIndex, HatchIndex) { GlobalPoint = GlobalPoint };
+        public Reference CreateLinkReference(RevitLinkInstance link) => new Reference(link.Id, ElementId, FaceIndex, HatchIndex) { GlobalPoint = GlobalPoint == null ? null : link.GetTotalTransform().OfPoint(GlobalPoint) };
 
         public Reference CreateReferenceInLink() => new Reference(LinkedElementId, ElementId.InvalidElementId, FaceIndex, HatchIndex) { GlobalPoint = GlobalPoint };
 
