@@ -82,7 +82,7 @@ namespace Autodesk.Navisworks.Api
         public DocumentModels Models { get; }
         public DocumentParts.DocumentSelectionSets SelectionSets { get; }
 
-        public Transaction BeginTransaction(string name) => new Transaction(name);
+        public Transaction BeginTransaction(string name) => new Transaction();
 
         /// <summary>Every item of every model, parents before their children.</summary>
         internal IEnumerable<ModelItem> AllItems() => Models.SelectMany(m => m.RootItem.DescendantsAndSelf);
@@ -276,10 +276,8 @@ namespace Autodesk.Navisworks.Api
     /// <summary>One write to the document; its changes are kept whether or not it is committed here.</summary>
     public class Transaction : IDisposable
     {
-        internal Transaction(string name) { Name = name; }
-        public string Name { get; }
-        public bool IsCommitted { get; private set; }
-        public void Commit() => IsCommitted = true;
+        internal Transaction() { }
+        public void Commit() { }
         public void Dispose() { }
     }
 

@@ -18,7 +18,6 @@ namespace Autodesk.Navisworks.Api.ComApi
             Application.ActiveDocument == null ? null : States.GetValue(Application.ActiveDocument, d => new InwOpState3(d));
 
         public static InwOaPath ToInwOaPath(ModelItem item) => new InwOaPath(item);
-        public static ModelItem ToModelItem(InwOaPath path) => path.Item;
     }
 }
 
@@ -74,9 +73,8 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
     public class InwOpState3 : InwOpState
     {
         internal InwOpState3(Document document) : base(document) { }
-        public int EditDepth { get; private set; }
-        public void BeginEdit(string name) => EditDepth++;
-        public void EndEdit() => EditDepth = Math.Max(0, EditDepth - 1);
+        public void BeginEdit(string name) { }
+        public void EndEdit() { }
         public object GetGUIPropertyNode(InwOaPath path, bool includeUserDefined) => new InwGUIPropertyNode2(path.Item);
     }
 

@@ -248,6 +248,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
             SavedItem copy = item.CreateCopy();
             copy.Parent = parent;
             parent.Children.Add(copy);
+            RaiseChanged();
         }
 
         public void ReplaceWithCopy(GroupItem parent, int index, SavedItem item)
@@ -255,6 +256,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
             SavedItem copy = item.CreateCopy();
             copy.Parent = parent;
             parent.Children.Set(index, copy);
+            RaiseChanged();
         }
     }
 }

@@ -1,9 +1,11 @@
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.ComApi;
 using Autodesk.Navisworks.Api.Interop.ComApi;
+using GarriRex.Models;
 using GarriRex.Services;
 using Xunit;
 using Application = Autodesk.Navisworks.Api.Application;
+using AColor = Autodesk.Navisworks.Api.Color;
 
 namespace SELTELOR.Tests.FourD;
 
@@ -53,6 +55,58 @@ public class FourDTests
         Assert.DoesNotContain(footing1.PropertyCategories, c => c.DisplayName == "SELTELOR");
         Assert.Equal((null, "P2"), (Value(wall, "EZ-4D"), Value(wall, "Phase")));
         Assert.Equal("01 Foundations", Value(footing2, "EZ-4D"));
+    }
+
+    [Fact]
+    public async Task ReadsOrdersAndMergesTheStepsThenSavesOneViewpointPerStepAndRegeneratesOne()
+    {
+        var root = new ModelItem("Site.nwc") { IsCollection = true };
+        ModelItem Item(string name) => root.Add(new ModelItem(name) { IsComposite = true });
+        ModelItem footing = Item("Footing 1"), core = Item("Core wall"), wall = Item("Wall 1"), roof = Item("Roof");
+        var doc = new Document("Site.nwd");
+        doc.Models.Append("Site.nwc", root);
+        Application.Activate(doc);
+        var writer = new PropertyWritingService();
+        foreach (var (item, step) in new[] { (roof, "03 Roof"), (wall, "02 Walls"), (footing, "01 Foundations"), (core, "02 Core") })
+        {
+            doc.CurrentSelection.CopyFrom(new[] { item });
+            writer.AssignToCurrentSelection(step);
+        }
+
+        // As the window loads the steps, sorts them, merges the two wall steps and applies the colour scheme.
+        var extractor = new PropertyExtractionService();
+        var sorter = new GroupingSortingService();
+        sorter.LoadGroups(await extractor.GetGarriRexGroupsAsync(null, null));
+        sorter.Sort(SortStrategy.Alpha, SortDirection.Ascending);
+        sorter.Merge(new[] { 1, 2 });
+        List<string> scheme = new ColorScheme().Colors;
+        for (int i = 0; i < sorter.Groups.Count; i++)
+            sorter.Groups[i].StepColor = SettingsService.ParseColor(scheme[i], sorter.Groups[i].StepColor);
+        var options = new GenerationOptions { PastColor = SettingsService.ParseColor("#FF808080", default) };
+        var generator = new ViewpointGenerationService();
+
+        await generator.GenerateAsync(sorter.Groups.ToList(), options, CancellationToken.None);
+
+        FolderItem run = (FolderItem)((FolderItem)doc.SavedViewpoints.RootItem.Children.Single(c => c.DisplayName == "EZ-4D")).Children.Single();
+        Assert.Equal(("001 Run", "001 Run"), (run.DisplayName, generator.LastRunFolderName));
+        List<SavedViewpoint> views = run.Children.Cast<SavedViewpoint>().ToList();
+        Assert.Equal(new[] { "001 - EZ-4D - 01 Foundations", "002 - EZ-4D - 02 Core", "003 - EZ-4D - 03 Roof" }, views.Select(v => v.DisplayName));
+        AColor Scheme(int i) => AColor.FromByteRGB(Convert.ToByte(scheme[i].Substring(3, 2), 16), Convert.ToByte(scheme[i].Substring(5, 2), 16), Convert.ToByte(scheme[i].Substring(7, 2), 16));
+        // Step 1: the footing in its colour, the rest still to come and hidden.
+        Assert.Equal(Scheme(0), views[0].ColorOf(footing));
+        Assert.True(views[0].Hides(core) && views[0].Hides(wall) && views[0].Hides(roof));
+        // Step 2: both walls in the step's colour, the footing built (grey), the roof hidden.
+        Assert.Equal((Scheme(1), Scheme(1), AColor.FromByteRGB(128, 128, 128)), (views[1].ColorOf(core), views[1].ColorOf(wall), views[1].ColorOf(footing)));
+        Assert.True(views[1].Hides(roof) && !views[1].Hides(wall));
+
+        // A new colour for step 2 replaces only its viewpoint.
+        sorter.Groups[1].StepColor = System.Windows.Media.Color.FromRgb(0, 0, 255);
+        generator.RegenerateStep(1, sorter.Groups.ToList(), options);
+
+        List<SavedViewpoint> after = run.Children.Cast<SavedViewpoint>().ToList();
+        Assert.Equal((views[0], views[2]), (after[0], after[2]));
+        Assert.NotSame(views[1], after[1]);
+        Assert.Equal((views[1].DisplayName, AColor.FromByteRGB(0, 0, 255)), (after[1].DisplayName, after[1].ColorOf(wall)));
     }
 
     private static DocumentSession Session(params string[] steps) => new DocumentSession

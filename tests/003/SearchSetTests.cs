@@ -27,58 +27,47 @@ public class SearchSetTests
         return doc;
     }
 
-    /// <summary>
-    /// The services give the WPF dispatcher a turn after each 35 ms of work, and there is none on Linux: a first pass
-    /// compiles their code, so the pass that counts stays well inside one slice even on a busy machine.
-    /// </summary>
-    private static async Task<T> Warm<T>(Func<Task<T>> run)
-    {
-        try { await run(); }
-        catch (Exception e) when (e is TypeLoadException or FileNotFoundException) { }
-        return await run();
-    }
-
     [Fact]
-    public async Task ScansAPropertyAndBuildsASearchPerValueThatFindsItsItems()
+    public async Task CreatesASearchSetPerScannedValueInANewFolderThenUpdatesOrSkipsThem()
     {
         Document doc = Model();
         var model = new NavisworksModelService();
 
-        DiscoveryResult discovery = await Warm(() => model.DiscoverAsync(10, null, CancellationToken.None, force: true, useCache: false));
+        DiscoveryResult discovery = await model.DiscoverAsync(10, null, CancellationToken.None, force: true, useCache: false);
         PropertyDefinition category = discovery.AllProperties.Single(p => p.DisplayPath == "Element > Category");
-        ValueScanResult scan = await Warm(() => new PropertyScanService(model).ScanAsync(category, false, 10, false, null, CancellationToken.None));
+        ValueScanResult scan = await new PropertyScanService(model).ScanAsync(category, false, 10, false, null, CancellationToken.None);
         Assert.Equal(new[] { ("Ducts", 2), ("Pipes", 1), ("Walls", 3) }, scan.Values.Select(v => (v.Value, v.ElementCount)));
 
-        // The definitions as the Create button builds them from the selected rows.
+        // The request as the Create button builds it from the selected rows.
         var naming = new NamingOptions { Prefix = "CAT - " };
         List<string> folder = FolderPath.Parse("Coordination > Categories");
-        List<SearchSetDefinition> definitions = BundleBuilder.Group(scan.Values.Select(v => new BundleInput(v.Value, NameFormatter.Compose(v.Value, naming), v.ElementCount)))
-            .Select(b => new SearchSetDefinition
-            {
-                Name = b.Name, FolderPath = folder, ExpectedCount = b.ExpectedCount,
-                Conditions = { new SearchConditionDefinition { Property = scan.Property, Operator = SearchOperator.Equals, Values = b.Values.ToList(), IgnoreCase = !scan.CaseSensitive } }
-            }).ToList();
-        var service = new SearchSetService(model);
-        foreach (SearchSetDefinition definition in definitions)
+        GenerationRequest Request(DuplicateHandling handling) => new GenerationRequest
         {
-            using Search search = service.BuildSearch(definition, scan);
-            // The count check of a generation run: what the saved search finds against the scan.
-            var row = new GenerationResultItem { ExpectedCount = definition.ExpectedCount, FoundCount = search.FindAll(doc, false).Count };
-            Assert.False(row.HasCountMismatch, definition.Name);
-        }
+            FolderPath = folder, DuplicateHandling = handling, Scan = scan,
+            Definitions = BundleBuilder.Group(scan.Values.Select(v => new BundleInput(v.Value, NameFormatter.Compose(v.Value, naming), v.ElementCount)))
+                .Select(b => new SearchSetDefinition
+                {
+                    Name = b.Name, FolderPath = folder, ExpectedCount = b.ExpectedCount,
+                    Conditions = { new SearchConditionDefinition { Property = scan.Property, Operator = SearchOperator.Equals, Values = b.Values.ToList(), IgnoreCase = !scan.CaseSensitive } }
+                }).ToList()
+        };
+        var service = new SearchSetService(model);
+        List<SelectionSet> Sets() => ((GroupItem)((GroupItem)doc.SelectionSets.RootItem.Children.Single()).Children.Single()).Children.Cast<SelectionSet>().ToList();
 
-        // A set "CAT - Pipes" already in the folder: updated in Update mode, left alone in Skip mode.
-        var existingFolder = new FolderItem { DisplayName = "Coordination" };
-        doc.SelectionSets.AddCopy(doc.SelectionSets.RootItem, existingFolder);
-        var categories = new FolderItem { DisplayName = "Categories" };
-        doc.SelectionSets.AddCopy((GroupItem)doc.SelectionSets.RootItem.Children[0], categories);
-        doc.SelectionSets.AddCopy((GroupItem)((GroupItem)doc.SelectionSets.RootItem.Children[0]).Children[0], new SelectionSet { DisplayName = "CAT - Pipes" });
-        List<string> existing = service.GetExistingSetNames(folder);
-        Assert.Equal(new[] { "CAT - Pipes" }, existing);
-        Assert.Equal(new[] { PlannedAction.Create, PlannedAction.Update, PlannedAction.Create },
-            GenerationPlanner.Plan(definitions, existing, DuplicateHandling.UpdateConditions).Select(p => p.Action));
-        Assert.Equal(new[] { PlannedAction.Create, PlannedAction.Skip, PlannedAction.Create },
-            GenerationPlanner.Plan(definitions, existing, DuplicateHandling.Skip).Select(p => p.Action));
+        GenerationResult created = await service.GenerateAsync(Request(DuplicateHandling.UpdateConditions), null, CancellationToken.None);
+
+        Assert.Equal((3, 0), (created.Created, created.Warnings));
+        Assert.Equal(new[] { ("CAT - Ducts", 2), ("CAT - Pipes", 1), ("CAT - Walls", 3) }, Sets().Select(s => (s.DisplayName, s.GetSelectedItems(doc).Count)));
+        List<Guid> ids = Sets().Select(s => s.Guid).ToList();
+
+        GenerationResult updated = await service.GenerateAsync(Request(DuplicateHandling.UpdateConditions), null, CancellationToken.None);
+        Assert.Equal((0, 3), (updated.Created, updated.Updated));
+        Assert.Equal(ids, Sets().Select(s => s.Guid));
+
+        List<SelectionSet> before = Sets();
+        GenerationResult skipped = await service.GenerateAsync(Request(DuplicateHandling.Skip), null, CancellationToken.None);
+        Assert.Equal(3, skipped.Skipped);
+        Assert.Equal(before, Sets());
     }
 
     [Fact]
