@@ -113,6 +113,19 @@ namespace SELTELOR.UI
             readOnly.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("EZ.Brush.TextPrimary")));
             readOnly.Setters.Add(new Setter(TextBox.TextWrappingProperty, TextWrapping.Wrap));
             resources["EZReadOnlyTextBoxStyle"] = readOnly;
+
+            // The plain buttons of the dialogs: a borderline one (the token picker's) and a toolbar one.
+            var ghost = new Style(typeof(Button));
+            ghost.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Transparent));
+            ghost.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("EZ.Brush.TextPrimary")));
+            ghost.Setters.Add(new Setter(Control.BorderBrushProperty, new DynamicResourceExtension("EZ.Brush.Border")));
+            resources["GhostButton"] = ghost;
+
+            var toolbar = new Style(typeof(Button));
+            toolbar.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("EZ.Brush.SurfaceSubtle")));
+            toolbar.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("EZ.Brush.TextPrimary")));
+            toolbar.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(10, 3, 10, 3)));
+            resources["ToolbarButton"] = toolbar;
         }
     }
 

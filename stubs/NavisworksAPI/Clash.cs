@@ -196,7 +196,7 @@ namespace Autodesk.Navisworks.Api.Clash
 
         public void TestsEditTestFromCopy(ClashTest test, ClashTest from)
         {
-            test.DisplayName = from.DisplayName; test.TestType = from.TestType; test.Tolerance = from.Tolerance;
+            test.DisplayName = from.DisplayName; test.TestType = from.TestType; test.Status = from.Status; test.Tolerance = from.Tolerance;
             test.MergeComposites = from.MergeComposites; test.CustomTestName = from.CustomTestName;
             test.SelectionA = from.SelectionA.Copy(); test.SelectionB = from.SelectionB.Copy();
             Raise(test);
@@ -273,8 +273,8 @@ namespace Autodesk.Navisworks.Api.Clash
 
         /// <summary>
         /// Runs the test: a pair of items of A and B (or of A with itself when self-intersecting) clashes
-        /// when their boxes come within the tolerance. Results already there keep their status; a pair that
-        /// no longer clashes is Resolved.
+        /// when their boxes overlap by more than the tolerance, or in a Clearance test come closer than it.
+        /// Results already there keep their status; a pair that no longer clashes is Resolved.
         /// </summary>
         public void TestsRunTest(ClashTest test)
         {
@@ -290,7 +290,7 @@ namespace Autodesk.Navisworks.Api.Clash
                     if (x == y) continue;
                     BoundingBox3D bx = x.BoundingBox(), by = y.BoundingBox();
                     double gap = Gap(bx, by);
-                    if (gap > test.Tolerance) continue;
+                    if (test.TestType == ClashTestType.Clearance ? gap >= test.Tolerance : gap >= -test.Tolerance) continue;
                     ClashResult result = existing.FirstOrDefault(r => (r.Item1 == x && r.Item2 == y) || (r.Item1 == y && r.Item2 == x));
                     if (result == null)
                     {

@@ -20,8 +20,8 @@ namespace Autodesk.Navisworks.Api
     {
         public ClipPlaneState State { get; set; }
         public ClipPlaneAlignment Alignment { get; private set; } = ClipPlaneAlignment.UserSpecified;
-        /// <summary>The point of the plane nearest the origin.</summary>
-        public Point3D Origin => new Point3D(-Normal.X * Distance, -Normal.Y * Distance, -Normal.Z * Distance);
+        /// <summary>The point of the plane nearest the origin: the plane is normal·p = distance.</summary>
+        public Point3D Origin => new Point3D(Normal.X * Distance, Normal.Y * Distance, Normal.Z * Distance);
         public UnitVector3D Normal { get; private set; } = new UnitVector3D(0, 0, 1);
         public double Distance { get; private set; }
 
@@ -30,8 +30,8 @@ namespace Autodesk.Navisworks.Api
             Alignment = alignment; Normal = normal; Distance = distance;
         }
 
-        /// <summary>A point is cut away on the side the normal points to: normal·p + distance &gt; 0.</summary>
-        public bool Clips(Point3D p) => State == ClipPlaneState.Enabled && Normal.X * p.X + Normal.Y * p.Y + Normal.Z * p.Z + Distance > 0;
+        /// <summary>The side the normal points to is kept: a point is cut away where normal·p &lt; distance.</summary>
+        public bool Clips(Point3D p) => State == ClipPlaneState.Enabled && Normal.X * p.X + Normal.Y * p.Y + Normal.Z * p.Z < Distance;
 
         internal ClipPlane Copy() => new ClipPlane { State = State, Alignment = Alignment, Normal = Normal, Distance = Distance };
     }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 using Autodesk.Navisworks.Api.Data;
@@ -45,22 +46,23 @@ public class ClashManagerTests
     private static ClashTest Current(ClashTest test) =>
         GroupingFunctions.GetClashTests(Application.MainDocument.GetClash().TestsData).Keys.Single(t => t.Guid == test.Guid);
 
+    /// <summary>A write to the document's database, as the pane's windows make them.</summary>
+    private static void Write(string sql, params object[] values)
+    {
+        using (NavisworksTransaction transaction = Application.MainDocument.Database.BeginTransaction(DatabaseChangedAction.Edited))
+        {
+            NavisworksCommand command = transaction.Connection.CreateCommand();
+            for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + (i + 1), values[i]);
+            command.CommandText = sql;
+            command.ExecuteNonQuery();
+            transaction.Commit();
+        }
+    }
+
     [Fact]
     public void TheClashDatabaseKeepsItsTablesInTheDocument()
     {
         Tower();
-        DocumentDatabase db = Application.MainDocument.Database;
-        void Write(string sql, params object[] values)
-        {
-            using (NavisworksTransaction transaction = db.BeginTransaction(DatabaseChangedAction.Edited))
-            {
-                NavisworksCommand command = transaction.Connection.CreateCommand();
-                for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + (i + 1), values[i]);
-                command.CommandText = sql;
-                command.ExecuteNonQuery();
-                transaction.Commit();
-            }
-        }
 
         // Assignees, levels and zones as the assignee, level and zone windows write them.
         ClashDatabaseService.EnsureAssigneesTable();
@@ -112,6 +114,85 @@ public class ClashManagerTests
         GroupingFunctions.UnGroupClashes(Current(test));
         Assert.All(Current(test).Children, c => Assert.IsType<ClashResult>(c));
         Assert.Equal(3, Current(test).Children.Count);
+    }
+
+    [Fact]
+    public void GroupingByLevelTakesTheLevelsTheLevelsWindowSaved()
+    {
+        var (_, test, _, _) = Tower();
+        ClashDatabaseService.EnsureLevelsTable();
+        foreach (var (name, elevation) in new[] { ("Ground", 0.0), ("Mezzanine", 3.5) })
+            Write("INSERT INTO levels(display_name, elevation, system_guid) VALUES(@p1, @p2, @p3);", name, elevation, "g");
+
+        GroupingFunctions.GroupClashes(test, GroupingMode.Level, GroupingMode.None, false, 0, 0);
+
+        Assert.Equal(new[] { ("Ground [2]", 1), ("Mezzanine [1]", 2) },
+            Current(test).Children.OfType<ClashResultGroup>().Select(g => (g.DisplayName, g.Children.Count)).OrderBy(g => g.DisplayName));
+    }
+
+    [Fact]
+    public void EachClashFallsInItsZoneOfTheZonesSetOrInNoZone()
+    {
+        var (doc, test, _, _) = Tower();
+        var volumes = new ModelItem("Zones.nwc");
+        ModelItem east = Box(volumes, "East", -1, -1, 2, 6);
+        doc.Models.Append("Zones.nwc", volumes);
+        doc.SelectionSets.AddCopy(doc.SelectionSets.RootItem, new SelectionSet(new[] { east }) { DisplayName = "Zones" });
+        // As the pane starts over on a document, then assigns the zones after a run.
+        ZoneService.ZonesModels = null;
+        ZoneService.Zone_Primitives = new Dictionary<string, List<(Point3D, Point3D, Point3D)>>();
+        ZoneService.Zone_BoundingBoxes = new Dictionary<string, (Point3D, Point3D)>();
+
+        ZoneService.getZones();
+        ZoneService.runprimitives();
+
+        Assert.Equal(new[] { ("Duct 1", "East"), ("Duct 2", "East"), ("Pipe 1", "No Zone") },
+            Current(test).Children.Cast<ClashResult>().Select(r => (r.Item1.DisplayName, ZoneService.runZones(ZoneService.ZonesModels, r.Center))).OrderBy(z => z.DisplayName));
+    }
+
+    [Fact]
+    public void AClashViewpointKeepsItsLevelBetweenTheSectionPlanes()
+    {
+        var (doc, test, _, _) = Tower();
+        FieldInfo levels = typeof(GroupingFunctions).Assembly.GetType("RenneMex.Clash_Detection.UI.ClashManager")!.GetField("d_Levels")!;
+        levels.SetValue(null, new Dictionary<string, double> { ["Level 1"] = 0, ["Level 2"] = 3 });
+        try
+        {
+            ClashResult clash = Current(test).Children.Cast<ClashResult>().Single(r => r.Item1.DisplayName == "Duct 1");
+
+            // As the sync saves a clash's view: its level's section, less the default offsets (1.5 ft at the top, 2 ft below).
+            Guid id = ViewpointService.CreateClash(Current(test), clash, "Level 2", "No Zone", new ViewpointExportOptions { CircleClash = false });
+
+            ClipPlaneSet planes = ((SavedViewpoint)doc.SavedViewpoints.ResolveGuid(id)).Viewpoint.ClipPlanes;
+            Point3D At(double z) => new Point3D(clash.Center.X, clash.Center.Y, z);
+            Assert.Equal((false, false, false), (planes.Clips(clash.Center), planes.Clips(At(2.4)), planes.Clips(At(4.37))));
+            Assert.Equal((true, true), (planes.Clips(At(1)), planes.Clips(At(4.4))));
+            Assert.False(doc.CurrentViewpoint.Value.ClipPlanes.Clips(clash.Center));
+        }
+        finally { levels.SetValue(null, null); }
+    }
+
+    [Fact]
+    public void AHardTestPassesAGapThatAClearanceTestReports()
+    {
+        var root = new ModelItem("Plant.rvt");
+        ModelItem duct = Box(root, "Duct", 0, 0, 0), beam = Box(root, "Beam", 1.02, 0, 0);
+        var doc = new Document("Plant.nwd", "Plant.nwd");
+        doc.Models.Append("Plant.rvt", root);
+        Application.Activate(doc);
+        DocumentClashTests tests = doc.GetClash().TestsData;
+        foreach (ClashTestType type in new[] { ClashTestType.Hard, ClashTestType.Clearance })
+        {
+            var test = new ClashTest { DisplayName = type.ToString(), TestType = type, Tolerance = 0.05 };
+            test.SelectionA.Selection.CopyFrom(new[] { duct });
+            test.SelectionB.Selection.CopyFrom(new[] { beam });
+            tests.TestsAddCopy(test);
+        }
+
+        foreach (ClashTest test in GroupingFunctions.GetClashTests(tests).Keys.ToList()) tests.TestsRunTest(test);
+
+        Assert.Equal(new[] { ("Clearance", 1), ("Hard", 0) },
+            GroupingFunctions.GetClashTests(tests).Keys.Select(t => (t.DisplayName, t.Children.Count)).OrderBy(t => t.DisplayName));
     }
 
     [Fact]
