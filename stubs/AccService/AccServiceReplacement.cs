@@ -1,4 +1,4 @@
-// Stand-in for the Autodesk cloud services 002 calls (sign-in, ACC and BIM 360 issues, project users, Data
+// Stand-in for the Autodesk cloud services 002 calls (sign-in, ACC and BIM 360 issues with their comments and attachments, project users, Data
 // Management items and storage, OSS storage, Model Derivative manifests and metadata), which can't be reached here. It listens on loopback, keeps what is
 // written in memory and answers from it, the endpoints and fields the add-in reads only. Sign-in is a plain stand-in:
 // the authorisation step sends a code at once to the redirect address the add-in listens on.
@@ -31,6 +31,14 @@ namespace SELTELOR.Stubs
             public List<JObject> Issues = new List<JObject>();
             public Dictionary<string, List<JObject>> Comments = new Dictionary<string, List<JObject>>();
             public Dictionary<string, List<JObject>> Attachments = new Dictionary<string, List<JObject>>();
+            /// <summary>Issue types as the service lists them: {id, title, subtypes: [{id, title}]}.</summary>
+            public List<JObject> IssueTypes = new List<JObject>();
+            /// <summary>Top folders as Data Management lists them: {type, id, attributes: {name}, relationships: {parent}}.</summary>
+            public List<JObject> TopFolders = new List<JObject>();
+            /// <summary>Model items: each lineage urn with its tip version urn.</summary>
+            public Dictionary<string, string> Tips = new Dictionary<string, string>();
+            /// <summary>Translated versions: each version urn with its Model Derivative manifest.</summary>
+            public Dictionary<string, JObject> Manifests = new Dictionary<string, JObject>();
             public string[] PermittedStatuses = { "draft", "open", "pending", "in_progress", "completed", "in_review", "not_approved", "in_dispute", "closed" };
         }
 
@@ -78,11 +86,6 @@ namespace SELTELOR.Stubs
         public JObject Issue(string projectId, string issueId)
         {
             lock (_gate) return _projects[projectId].Issues.FirstOrDefault(i => (string)i["id"] == issueId);
-        }
-
-        public byte[] Object(string key)
-        {
-            lock (_gate) return _objects.TryGetValue(key, out byte[] bytes) ? bytes : null;
         }
 
         private void Serve()
@@ -165,7 +168,8 @@ namespace SELTELOR.Stubs
             string auth = request.Headers["Authorization"] ?? "";
             if (!auth.StartsWith("Bearer ") || !_tokens.Contains(auth.Substring(7))) return (401, new { error = "unauthorized" });
 
-            if ((m = Regex.Match(path, "^/construction/issues/v1/projects/([^/]+)/(.*)$")).Success) return IssuesV1(Find(m.Groups[1].Value), m.Groups[2].Value, method, body, request);
+            if ((m = Regex.Match(path, "^/construction/issues/v1/projects/([^/]+)/(.*)$")).Success) return Issues(Find(m.Groups[1].Value), false, m.Groups[2].Value, method, body, request);
+            if ((m = Regex.Match(path, "^/issues/v2/containers/([^/]+)/(.*)$")).Success) return Issues(Find(m.Groups[1].Value), true, m.Groups[2].Value, method, body, request);
             if ((m = Regex.Match(path, "^/construction/admin/v1/projects/([^/]+)/users$")).Success)
             {
                 Project project = Find(m.Groups[1].Value);
@@ -175,21 +179,26 @@ namespace SELTELOR.Stubs
             if ((m = Regex.Match(path, "^/project/v1/hubs/b\\.([^/]+)/projects/b\\.([^/]+)(/topFolders)?$")).Success)
             {
                 Project project = Find(m.Groups[2].Value);
-                if (m.Groups[3].Success)
-                    return (200, new { data = new[] { new { type = "folders", id = "folder-files", attributes = new { name = "Project Files" }, relationships = new { parent = new { data = new { type = "folders", id = "folder-root" } } } } } });
+                if (m.Groups[3].Success) return (200, new { data = project.TopFolders });
                 return (200, new { data = new { type = "projects", id = "b." + project.Id, relationships = new { issues = new { data = new { type = "issueContainerId", id = project.ContainerId } } } } });
             }
-            // A model file of a project: its tip version, translated for viewing with one 3D view.
+            // A model file of a project: its tip version, and the derivatives of a version (the urn in URL-safe base64).
             if ((m = Regex.Match(path, "^/data/v1/projects/b\\.([^/]+)/items/(.+)$")).Success)
             {
                 string lineage = Uri.UnescapeDataString(m.Groups[2].Value);
-                return (200, new { data = new { type = "items", id = lineage, relationships = new { tip = new { data = new { type = "versions", id = lineage.Replace("dm.lineage", "fs.file:vf") + "?version=1" } } } } });
+                return Find(m.Groups[1].Value).Tips.TryGetValue(lineage, out string tip)
+                    ? (200, (object)new { data = new { type = "items", id = lineage, relationships = new { tip = new { data = new { type = "versions", id = tip } } } } })
+                    : (404, new { errors = new[] { new { detail = "no item " + lineage } } });
             }
             if ((m = Regex.Match(path, "^/modelderivative/v2/designdata/([^/]+)/(manifest|metadata)$")).Success)
             {
-                string guid = "view-" + m.Groups[1].Value.GetHashCode().ToString("x");
-                if (m.Groups[2].Value == "metadata") return (200, new { data = new { type = "metadata", metadata = new[] { new { name = "{3D}", role = "3d", guid } } } });
-                return (200, new { status = "success", derivatives = new[] { new { outputType = "svf2", children = new[] { new { type = "geometry", role = "3d", name = "{3D}", guid, viewableID = guid + "-id", children = new object[0] } } } } });
+                string urn = m.Groups[1].Value.Replace('-', '+').Replace('_', '/');
+                string version = Encoding.UTF8.GetString(Convert.FromBase64String(urn + new string('=', (4 - urn.Length % 4) % 4)));
+                JObject manifest = _projects.Values.Select(p => p.Manifests.TryGetValue(version, out JObject held) ? held : null).FirstOrDefault(held => held != null);
+                if (manifest == null) return (404, new { diagnostic = "no derivatives for " + version });
+                if (m.Groups[2].Value == "manifest") return (200, manifest);
+                var views = manifest.SelectTokens("$..children[?(@.type == 'geometry')]").Select(n => new { name = (string)n["name"], role = (string)n["role"], guid = (string)n["guid"] });
+                return (200, new { data = new { type = "metadata", metadata = views } });
             }
             if ((m = Regex.Match(path, "^/data/v1/projects/b\\.([^/]+)/storage$")).Success && method == "POST")
                 return (201, new { data = new { type = "objects", id = "urn:adsk.objects:os.object:wip.dm.prod/" + Guid.NewGuid() + Path.GetExtension((string)JObject.Parse(body)["data"]["attributes"]["name"]) } });
@@ -199,19 +208,18 @@ namespace SELTELOR.Stubs
                 if (m.Groups[3].Value == "download") return (200, new { url = signed, status = "complete" });
                 return method == "GET" ? (200, (object)new { uploadKey = Guid.NewGuid().ToString("N"), urls = new[] { signed } }) : (200, new { objectKey = m.Groups[2].Value });
             }
-            if ((m = Regex.Match(path, "^/issues/v2/containers/([^/]+)/issues(?:/([^/]+))?$")).Success) return IssuesV2(m.Groups[1].Value, m.Groups[2].Success ? m.Groups[2].Value : null, method, body);
             return (404, new { error = "not found" });
         }
 
         private Project Find(string id) =>
             _projects.TryGetValue(id, out Project project) ? project : _projects.Values.FirstOrDefault(p => p.ContainerId == id) ?? throw new KeyNotFoundException("No project " + id);
 
-        private (int, object) IssuesV1(Project project, string rest, string method, string body, HttpListenerRequest request)
+        /// <summary>ACC issues (Issues v1) and BIM 360 issues (Issues v2 in the project's container), in the one plain form the add-in sends and reads.</summary>
+        private (int, object) Issues(Project project, bool v2, string rest, string method, string body, HttpListenerRequest request)
         {
             Match m;
-            if (project.Bim360) return (404, new { detail = "not an ACC project" });
-            if (rest == "issue-types")
-                return (200, new { results = new[] { new { id = "type-coordination", title = "Coordination", subtypes = new[] { new { id = "subtype-clash", title = "Clash" } } } } });
+            if (project.Bim360 != v2) return (404, new { detail = v2 ? "not a BIM 360 container" : "not an ACC project" });
+            if (rest == "issue-types") return (200, new { results = project.IssueTypes });
             if (rest == "users/me") return (200, new { id = UserId, issues = new { @new = new { permittedStatuses = project.PermittedStatuses } } });
             if (rest == "issues" && method == "POST")
             {
@@ -269,27 +277,24 @@ namespace SELTELOR.Stubs
             }
             if ((m = Regex.Match(rest, "^attachments/([^/]+)/items$")).Success)
                 return (200, new { attachments = project.Attachments.TryGetValue(m.Groups[1].Value, out List<JObject> items) ? items : new List<JObject>() });
-            return (404, new { error = "not found" });
-        }
-
-        // BIM 360 issues are JSON:API documents: the fields sit under attributes.
-        private (int, object) IssuesV2(string containerId, string issueId, string method, string body)
-        {
-            Project project = Find(containerId);
-            if (issueId == null && method == "POST")
+            // BIM 360: an issue's attachment record gives the storage urn; the upload is then processed on that record.
+            if (v2 && (m = Regex.Match(rest, "^issues/([^/]+)/attachments(?:/([^/]+))?$")).Success && method == "POST")
             {
-                JObject data = (JObject)JObject.Parse(body)["data"];
-                data["id"] = Guid.NewGuid().ToString();
-                ((JObject)data["attributes"])["identifier"] = ++_displayId;
-                project.Issues.Add(data);
-                return (201, new { data });
+                if (!project.Issues.Any(i => (string)i["id"] == m.Groups[1].Value)) return (404, new { detail = "no issue" });
+                if (!project.Attachments.TryGetValue(m.Groups[1].Value, out List<JObject> list)) project.Attachments[m.Groups[1].Value] = list = new List<JObject>();
+                if (m.Groups[2].Success)
+                {
+                    JObject held = list.FirstOrDefault(a => (string)a["id"] == m.Groups[2].Value);
+                    if (held == null) return (404, new { detail = "no attachment" });
+                    held["processed"] = true;
+                    return (200, held);
+                }
+                var record = new JObject { ["id"] = Guid.NewGuid().ToString(), ["name"] = JObject.Parse(body)["fileName"] };
+                record["urn"] = "urn:adsk.objects:os.object:wip.dm.prod/" + record["name"];
+                list.Add(record);
+                return (201, record);
             }
-            if (issueId == null) return (200, new { data = project.Issues, meta = new { record_count = project.Issues.Count } });
-            JObject issue = project.Issues.FirstOrDefault(i => (string)i["id"] == issueId);
-            if (issue == null) return (404, new { errors = new[] { new { detail = "not found" } } });
-            if (method == "PATCH")
-                foreach (JProperty change in ((JObject)JObject.Parse(body)["data"]["attributes"]).Properties()) issue["attributes"][change.Name] = change.Value;
-            return (200, new { data = issue });
+            return (404, new { error = "not found" });
         }
 
         public void Dispose() => _listener.Close();

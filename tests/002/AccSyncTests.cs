@@ -44,6 +44,15 @@ public class AccSyncTests
         AccServiceReplacement.Project p = Service.AddProject(project, bim360);
         p.Users.Add(new JObject { ["autodeskId"] = "U-ALICE", ["name"] = "Alice" });
         p.Users.Add(new JObject { ["autodeskId"] = "U-BOB", ["name"] = "Bob" });
+        // What the project holds: its issue types, its top folders, and the model file with its tip version translated.
+        p.IssueTypes.Add(JObject.FromObject(new { id = "type-coordination", title = "Coordination",
+            subtypes = new[] { new { id = "subtype-clash", title = "Clash" }, new { id = "subtype-coordination", title = "Coordination" } } }));
+        p.TopFolders.Add(JObject.FromObject(new { type = "folders", id = "folder-files", attributes = new { name = "Project Files" },
+            relationships = new { parent = new { data = new { type = "folders", id = "folder-root" } } } }));
+        const string tip = "urn:adsk.wipprod:fs.file:vf.TOWER-1?version=3";
+        p.Tips["urn:adsk.wipprod:dm.lineage:TOWER-1"] = tip;
+        p.Manifests[tip] = JObject.FromObject(new { status = "success", derivatives = new[] { new { outputType = "svf2",
+            children = new[] { new { type = "geometry", role = "3d", name = "{3D}", guid = "view-3d", viewableID = "view-3d-id", children = new object[0] } } } } });
         // The model as the cloud holds it: its file name carries the model file's lineage.
         var root = new ModelItem("Tower.rvt").With("LcOaNode", "Item", "LcOaNodeSourceFile", "File Name",
             VariantData.FromDisplayString("https://nwacc.example/urn:adsk.wipprod:dm.lineage:TOWER-1/Tower.rvt"));
@@ -136,12 +145,31 @@ public class AccSyncTests
     }
 
     [Fact]
-    public async Task ABim360ProjectIsFoundByTheIssueTypesAnswering404AndUsesItsIssueContainer()
+    public async Task OnABim360ProjectAClashBecomesAnIssueInItsContainerWhoseStatusGoesUpAndComesBack()
     {
-        var (project, _, _) = await SignedInModel(bim360: true);
-        Assert.True(Pane<bool>("B360"));
+        var (project, tests, test) = await SignedInModel(bim360: true);
+        // Found by the ACC issue types answering 404: the issues live in the project's container.
+        Assert.Equal((true, project), (Pane<bool>("B360"), Pane<string>("projectId")));
         Assert.False(string.IsNullOrEmpty(Pane<string>("containerId")));
-        Assert.Equal(project, Pane<string>("projectId"));
+        string token = Pane<string>("accessToken");
+        var issues = new IssueService(token);
+        Dictionary<string, string> members = await new AccProjectUsersHelper(token).GetAllProjectUsersAsync(project);
+        var clash = (ClashResult)test.Children[0];
+
+        string id = await issues.CreateIssueAsyncMembs(Account, project, "U-ALICE", "Duct through beam", $"{clash.Guid}/{test.Guid}", null, "", "", clash.Center, "Level 1~East~", "open");
+        AccSyncService.WriteIssueLink(tests, clash, id);
+        JObject created = Service.Issue(project, id);
+        Assert.Equal(("Duct through beam", "open", "U-ALICE", "subtype-coordination"), ((string)created["title"], (string)created["status"], (string)created["assignedTo"], (string)created["issueSubtypeId"]));
+        Assert.Contains(Service.Requests, r => r == $"POST /issues/v2/containers/{Pane<string>("containerId")}/issues");
+
+        Assert.True(await issues.UpdateIssueAsyncMembs(Account, project, "U-ALICE", id, AccSyncService.IssueStatusFor(ClashResultStatus.Approved), "Duct through beam", null));
+        Assert.Equal("closed", (string)Service.Issue(project, id)["status"]);
+
+        Service.Issue(project, id)["status"] = "open";
+        Service.Issue(project, id)["assignedTo"] = "U-BOB";
+        await AccSyncService.PullIssuesToClashesAsync(await issues.GetIssuesInfoAync(project), members.ToDictionary(m => m.Value, m => m.Key), issues);
+        ClashResult pulled = GroupingFunctions.GetClashTests(tests).Keys.Single().Children.Cast<ClashResult>().Single(c => c.Guid == clash.Guid);
+        Assert.Equal((ClashResultStatus.Active, "Bob"), (pulled.Status, pulled.AssignedTo));
     }
 
     [Fact]
