@@ -125,12 +125,9 @@ namespace RenneMex.Clash_Detection.Function_Classes
             switch (mode)
             {
                 case GroupingMode.Level:
-                    // The levels the Levels window saved, else the grid system's, as the pane reads them; the highest
-                    // level at or below the clash; a clash below every level takes the lowest.
-                    ClashDatabaseService.EnsureLevelsTable();
-                    Dictionary<string, double> saved = ClashDatabaseService.LoadLevels();
-                    var levels = (saved.Count > 0 ? saved : grid.Levels.Select(l => new KeyValuePair<string, double>(l.DisplayName, l.Elevation + grid.Origin.Z)))
-                        .OrderBy(l => l.Value).ToList();
+                    // The levels as the pane reads them; the highest level at or below the clash; a clash below every
+                    // level takes the lowest.
+                    var levels = ClashDatabaseService.LoadLevelsOrGridLevels().ToList();
                     return result => ClashGeometry.GetLevel(result.Center.Z, levels) is string level && level.Length > 0 ? level : "No level";
                 case GroupingMode.GridIntersection:
                     return result => grid.ClosestIntersection(result.Center)?.DisplayName ?? "No grid";

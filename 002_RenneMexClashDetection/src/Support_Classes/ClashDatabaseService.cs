@@ -159,6 +159,37 @@ namespace RenneMex.Clash_Detection.Support_Classes
             return ClashDbMappers.MapLevels(Query("SELECT display_name, elevation, system_guid FROM levels"));
         }
 
+        /// <summary>
+        /// The levels the Levels window saved, as the pane and the grouping by level read them.
+        /// </summary>
+        public static Dictionary<string, double> LoadLevelsOrGridLevels()
+        {
+            EnsureLevelsTable();
+            Dictionary<string, double> d_Levels = LoadLevels();
+
+            // When the database has no levels, they are taken from the active grid system.
+            // Each elevation is offset by the grid origin Z. For example, origin Z 10 and
+            // level elevation 3 are stored as 13.
+            if (d_Levels.Count == 0)
+            {
+                var gs = Autodesk.Navisworks.Api.Application.MainDocument.Grids.ActiveSystem;
+                if (gs != null)
+                {
+                    var levels = gs.Levels;
+                    var baseOrigin = gs.Origin.Z;
+                    foreach (var level in levels)
+                        if (!d_Levels.ContainsKey(level.DisplayName))
+                            d_Levels.Add(level.DisplayName, level.Elevation + baseOrigin);
+                }
+            }
+
+            // Levels are rebuilt in ascending elevation order, so the dictionary is filled
+            // lowest level first.
+            return d_Levels
+                .OrderBy(x => x.Value)
+                .ToDictionary(x => x.Key, x => x.Value);
+        }
+
         public static (Dictionary<Guid, string> Zones, HashSet<string> Fingerprint) LoadClashZones()
         {
             return ClashDbMappers.MapClashZones(Query("SELECT zone, clash_guid FROM clash_zones"));

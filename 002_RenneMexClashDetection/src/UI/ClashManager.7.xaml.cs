@@ -662,30 +662,7 @@ namespace RenneMex.Clash_Detection.UI
             {
                 try
                 {
-                    ClashDatabaseService.EnsureLevelsTable();
-                    d_Levels = ClashDatabaseService.LoadLevels();
-
-                    // When the database has no levels, they are taken from the active grid system.
-                    // Each elevation is offset by the grid origin Z. For example, origin Z 10 and
-                    // level elevation 3 are stored as 13.
-                    if (d_Levels.Count == 0)
-                    {
-                        var gs = Autodesk.Navisworks.Api.Application.MainDocument.Grids.ActiveSystem;
-                        if (gs != null)
-                        {
-                            var levels = gs.Levels;
-                            var baseOrigin = gs.Origin.Z;
-                            foreach (var level in levels)
-                                if (!d_Levels.ContainsKey(level.DisplayName))
-                                    d_Levels.Add(level.DisplayName, level.Elevation + baseOrigin);
-                        }
-                    }
-
-                    // Levels are rebuilt in ascending elevation order, so the dictionary is filled
-                    // lowest level first.
-                    d_Levels = d_Levels
-                        .OrderBy(x => x.Value)
-                        .ToDictionary(x => x.Key, x => x.Value);
+                    d_Levels = ClashDatabaseService.LoadLevelsOrGridLevels();
                 }
                 catch (Exception e)
                 {
