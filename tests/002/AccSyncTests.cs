@@ -99,6 +99,13 @@ public class AccSyncTests
         Assert.Contains("dm.lineage:TOWER-1", created["linkedDocuments"].ToString());
         Assert.NotNull((await issues.GetIssuesInfoAync(project))[id].PinPosition);
 
+        // The camera the cloud viewer saved is read back where the culture writes a decimal comma.
+        created["linkedDocuments"][0]["details"]["viewerState"] = JObject.FromObject(new { viewport = new { eye = new[] { 1.5, 2.25, 3.0 }, target = new[] { 0.5, 0.25, 0.0 }, fieldOfView = 45.5 } });
+        System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Equal(45.5, (await issues.GetIssuesInfoAync(project))[id].PinCamera?.FovDegrees); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+
         string file = Path.Combine(TestEnvironment.Root, "markup.png");
         File.WriteAllBytes(file, new byte[] { 137, 80, 78, 71, 1, 2, 3 });
         await AccAttachmentHelper.QueueFileAttach(token, Account, project, id, file);

@@ -142,7 +142,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 double fov = 0;
                 var f = vp["fieldOfView"];
                 // A missing or unparsable fieldOfView leaves fov at 0.
-                if (f != null) double.TryParse(f.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out fov);
+                if (f != null) double.TryParse((f as JValue)?.ToString(CultureInfo.InvariantCulture) ?? f.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out fov);
                 var cts = ReadCutplanes(dvs["cutplanes"]);
                 return (eye, target, up, fov, cts);
             }
@@ -159,7 +159,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             for (int i = 0; i < 3; i++)
             {
                 var tok = t[keys[i]];
-                if (tok == null || !double.TryParse(tok.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out vals[i])) return null;
+                if (tok == null || !double.TryParse((tok as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out vals[i])) return null;
             }
             // An all-zero offset counts as absent, so callers skip the addition and cannot tell a
             // zero offset from a missing one.
@@ -200,7 +200,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 var p = new double[4];
                 bool ok = true;
                 for (int i = 0; i < 4; i++)
-                    if (!double.TryParse(a[i]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out p[i])) { ok = false; break; }
+                    if (!double.TryParse((a[i] as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out p[i])) { ok = false; break; }
                 if (ok) list.Add(p);
             }
             return list.ToArray();
@@ -215,7 +215,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             if (a.Count < 3) return null;
             var v = new double[3];
             for (int i = 0; i < 3; i++)
-                if (!double.TryParse(a[i]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out v[i])) return null;
+                if (!double.TryParse((a[i] as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out v[i])) return null;
             return v;
         }
 
