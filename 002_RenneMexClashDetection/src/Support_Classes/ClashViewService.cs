@@ -641,7 +641,12 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 // mode — hideElements only acts when the setting says Hide Other, so leaving
                 // the old hidden set behind broke a switch out of it (2026-07-27 audit).
                 if (ClashManager.mInverted.Count > 0)
+                {
                     Autodesk.Navisworks.Api.Application.MainDocument.Models.SetHidden(ClashManager.mInverted, false);
+                    ClashManager.mInverted = new Autodesk.Navisworks.Api.ModelItemCollection();
+                    _lastHideMI1 = null;
+                    _lastHideMI2 = null;
+                }
                 // The order matters: unhide the last cover, reset overrides, then re-hide the
                 // operator's hidden elements. The mode is re-applied from that clean state.
                 Autodesk.Navisworks.Api.Application.MainDocument.Models.ResetAllTemporaryMaterials();
@@ -1294,6 +1299,11 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 {
                     // The stored overrides are the display truth; drop the caches so the
                     // next apply starts fresh.
+                    if (!vp.ContainsVisibilityOverrides && ClashManager.mInverted.Count > 0)
+                    {
+                        Autodesk.Navisworks.Api.Application.MainDocument.Models.SetHidden(ClashManager.mInverted, false);
+                        hideElements();
+                    }
                     ClearDisplayCache();
                     ClashManager.RefreshInverted = true;
                     return true;
