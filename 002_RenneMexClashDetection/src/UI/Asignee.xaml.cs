@@ -644,7 +644,8 @@ namespace RenneMex.Clash_Detection.UI
                 // SelectAll works through the list's items, which follow the current search
                 // filter.
                 lbAvailable.SelectAll();
-                tb_name.Text = "Multiple Assignees Selected";
+                if (lbAvailable.SelectedItems.Count > 0)
+                    tb_name.Text = "Multiple Assignees Selected";
                 AddRow();
                 if (tb_name.IsEnabled)
                 {
