@@ -41,6 +41,7 @@ namespace RenneMex.Clash_Detection.UI
             // dispose it. Every status and assignee edit in the loop goes into this single
             // transaction and is committed once.
             var transactionManager = Autodesk.Navisworks.Api.Application.MainDocument.BeginTransaction("Change Status");
+            bool committed = false;
             try
             {
                 var clash = Autodesk.Navisworks.Api.Application.MainDocument.GetClash();
@@ -121,6 +122,7 @@ namespace RenneMex.Clash_Detection.UI
                 // The commit must happen before the refresh below, otherwise the rebuilt rows
                 // would still show the old statuses.
                 transactionManager.Commit(); // commit ONCE for all edits
+                committed = true;
 
                 // restore the virtualized selection
                 int reselected = 0;
@@ -174,10 +176,9 @@ namespace RenneMex.Clash_Detection.UI
             {
                 LogError(ex);
                 transactionManager.Dispose(); // roll back on failure
-                // The catch returns before the ScrollIntoView call, but it still hands back the
-                // IDs collected so far. The caller therefore syncs issues even though the
-                // Navisworks edit was rolled back.
-                return (clashIds, issueStatus);
+                // The catch returns before the ScrollIntoView call. An edit that was rolled back
+                // hands back no IDs, so nothing is synced for it.
+                return (committed ? clashIds : new List<string>(), issueStatus);
             }
             finally
             {
