@@ -262,10 +262,11 @@ namespace RenneMex.Clash_Detection.UI
             {
 
                 // The cast assumes testlistview holds ClashTestItem entries in assignee mode. A
-                // missing selection, or a name that is not a key in dictionaryofAssignees, throws
-                // when the dictionary is read.
+                // missing selection, or a name that is not a key in dictionaryofAssignees, leaves
+                // the list empty.
                 ClashTestItem? selectedItem = (ClashTestItem?)testlistview.SelectedItem;
 
+                if (selectedItem != null && dictionaryofAssignees.ContainsKey(selectedItem.Name))
                 foreach (var test in clashTests.Keys)
                 {
                     foreach (var group in test.Children)
