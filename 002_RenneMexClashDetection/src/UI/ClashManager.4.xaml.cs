@@ -357,7 +357,7 @@ namespace RenneMex.Clash_Detection.UI
                             ClashTest parentTest = clickedItem.ClashTest;
 
                             // Multi-select: check if the clicked item is part of a multi-selection
-                            if (clashListView.SelectedItems.Count > 1)
+                            if (clashListView.SelectedItems.Count > 1 && clashListView.SelectedItems.Cast<TreeNode>().Where(x => x.Tag as ClashItem == clickedItem).Count() > 0)
                             {
                                 if (clashListView.SelectedItems.Cast<TreeNode>().Where(x => x.Tag as ClashItem == clickedItem).Count() > 0)
                                 {

@@ -316,13 +316,12 @@ namespace RenneMex.Clash_Detection.UI
                     {
                         allGroups = clitem.ClashTest;
                         //This proved to be a nightmare as it was hard to make Navisworks update if it was a group of Clashes. It needed a special instance.
-                        if (clashListView.SelectedItems.Count > 1)
+                        if (clashListView.SelectedItems.Count > 1 && clashListView.SelectedItems.Cast<TreeNode>().Where(x => x.Tag as ClashItem == clitem).Count() > 0)
                         {
                             //Check to see if the selected Clashes contain the Current Clash Pulled Up in terms of literal symboblism
                             var containsthisclash = clashListView.SelectedItems.Cast<TreeNode>().Where(x => x.Tag as ClashItem == clitem);
                             // The multi-select edit is applied only when the combo box's own row
-                            // is part of the selection. Otherwise nothing is changed, although the
-                            // transaction still commits.
+                            // is part of the selection. Otherwise the single edit below runs.
                             if (containsthisclash.Count() > 0)
                             {
                                 //Iterated for Every Clash in Selected Item
