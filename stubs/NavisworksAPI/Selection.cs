@@ -42,14 +42,18 @@ namespace Autodesk.Navisworks.Api
 
         internal Selection Copy() { var copy = new Selection { SelectionSources = SelectionSources.Copy() }; copy.ExplicitSelection.AddRange(ExplicitSelection); return copy; }
 
-        /// <summary>The items the selection stands for, with their descendants.</summary>
-        public IEnumerable<ModelItem> Resolve(Document document)
+        /// <summary>The items the selection names: those of its sets, or its explicit items.</summary>
+        public ModelItemCollection GetSelectedItems(Document document)
         {
-            IEnumerable<ModelItem> roots = HasSelectionSources
+            var items = new ModelItemCollection();
+            items.AddRange(HasSelectionSources
                 ? SelectionSources.SelectMany(s => s.Set is SelectionSet set ? (IEnumerable<ModelItem>)set.GetSelectedItems(document) : Enumerable.Empty<ModelItem>())
-                : ExplicitSelection;
-            return roots.SelectMany(r => r.DescendantsAndSelf).Distinct();
+                : ExplicitSelection);
+            return items;
         }
+
+        /// <summary>The items the selection stands for, with their descendants.</summary>
+        public IEnumerable<ModelItem> Resolve(Document document) => GetSelectedItems(document).SelectMany(r => r.DescendantsAndSelf).Distinct();
     }
 
     public enum CommentStatus { New, Active, Approved, Resolved }

@@ -74,10 +74,14 @@ namespace RenneMex.Clash_Detection.UI
                                     set.Add(doc.SelectionSets.CreateSelectionSource(si.Set));
                         }
 
-                        // The set copy runs after the model-item copy, so when both kinds are
-                        // selected the sets are applied last.
-                        if (sel.Count > 0) _clashTest.SelectionB.Selection.CopyFrom(sel);
+                        // When both kinds are selected, the sets are resolved to their model items
+                        // and merged with the picked items.
                         if (set.Count > 0) _clashTest.SelectionB.Selection.CopyFrom(set);
+                        if (sel.Count > 0)
+                        {
+                            if (set.Count > 0) sel.AddRange(_clashTest.SelectionB.Selection.GetSelectedItems(doc));
+                            _clashTest.SelectionB.Selection.CopyFrom(sel);
+                        }
 
                         // Status Old marks the stored results as out of date, because the compared
                         // geometry has changed.

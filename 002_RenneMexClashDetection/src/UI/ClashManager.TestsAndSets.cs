@@ -550,7 +550,7 @@ namespace RenneMex.Clash_Detection.UI
                     var newclashtest = (Autodesk.Navisworks.Api.Clash.ClashTest)clashtest.CreateCopy();
 
                     // Model items and search sets are gathered apart; when both kinds are picked
-                    // the set sources are copied last and replace the model items.
+                    // the sets are resolved to their model items and merged with the picked items.
                     var sib = new ModelItemCollection();
                     var sis = new SelectionSourceCollection();
                     foreach (var item in multiSelectTreeView.SelectedItems)
@@ -566,13 +566,14 @@ namespace RenneMex.Clash_Detection.UI
                         }
                     }
 
-                    if (sib.Count > 0)
-                    {
-                        newclashtest.SelectionA.Selection.CopyFrom(sib);
-                    }
                     if (sis.Count > 0)
                     {
                         newclashtest.SelectionA.Selection.CopyFrom(sis);
+                    }
+                    if (sib.Count > 0)
+                    {
+                        if (sis.Count > 0) sib.AddRange(newclashtest.SelectionA.Selection.GetSelectedItems(Autodesk.Navisworks.Api.Application.MainDocument));
+                        newclashtest.SelectionA.Selection.CopyFrom(sib);
                     }
 
                     // The status is set to Old so the edited test is shown as needing a rerun for
