@@ -443,13 +443,16 @@ namespace RenneMex.Clash_Detection.UI
         {
             try
             {
-                // The list is cleared first so the saved names replace the all-checked set that
-                // fillInitialLevel just built.
-                _hiddenLevel.Clear();
                 DocumentDatabase database = Autodesk.Navisworks.Api.Application.MainDocument.Database;
                 NavisworksDataAdapter da = new NavisworksDataAdapter("SELECT display_name, elevation, system_guid  FROM levels", database.Value);
                 DataTable dt = new DataTable();
                 da.Fill(dt);
+                // When saved rows exist, the list is cleared so the saved names replace the
+                // all-checked set that fillInitialLevel just built.
+                if (dt.Rows.Count > 0)
+                {
+                    _hiddenLevel.Clear();
+                }
                 string guid = null;
                 foreach (DataRow dr in dt.Rows)
                 {
