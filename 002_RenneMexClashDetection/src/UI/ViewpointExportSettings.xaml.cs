@@ -372,7 +372,18 @@ namespace RenneMex.Clash_Detection.UI
                 // this check in SharedViewChanged, stops this window from reloading its own
                 // publish while it is in progress.
                 _publishingShared = true;
-                try { Support_Classes.SharedViewPreferences.Update(Options, this, true); }
+                try
+                {
+                    // Where saved circles are unsupported, other windows receive the user's circle
+                    // choice rather than this dialog's forced-off value.
+                    var shared = Options;
+                    if (!_configureOnly && !Support_Classes.ViewpointService.SupportsSavedCircleMarkup)
+                    {
+                        shared = JsonConvert.DeserializeObject<Support_Classes.ViewpointExportOptions>(JsonConvert.SerializeObject(Options));
+                        shared.CircleClash = _savedCirclePreference;
+                    }
+                    Support_Classes.SharedViewPreferences.Update(shared, this, true);
+                }
                 finally { _publishingShared = false; }
                 if (!_configureOnly)
                 {
