@@ -68,6 +68,12 @@ public class SearchSetTests
         GenerationResult skipped = await service.GenerateAsync(Request(DuplicateHandling.Skip), null, CancellationToken.None);
         Assert.Equal(3, skipped.Skipped);
         Assert.Equal(before, Sets());
+
+        // Not equal to two values leaves out both: the walls alone.
+        var others = new SearchSetDefinition { Name = "Not ducts or pipes", FolderPath = folder,
+            Conditions = { new SearchConditionDefinition { Property = scan.Property, Operator = SearchOperator.NotEquals, Values = new List<string> { "Ducts", "Pipes" } } } };
+        await service.GenerateAsync(new GenerationRequest { FolderPath = folder, DuplicateHandling = DuplicateHandling.Skip, Scan = scan, Definitions = new List<SearchSetDefinition> { others } }, null, CancellationToken.None);
+        Assert.Equal(3, Sets().Single(s => s.DisplayName == others.Name).GetSelectedItems(doc).Count);
     }
 
     [Fact]

@@ -181,7 +181,8 @@ namespace EZSearchSets.Services
             if (definition.Conditions.Count == 0)
                 throw new UserFacingException($"\"{definition.Name}\" has no search conditions.");
 
-            // Each group ANDs one alternative of every condition; the groups are joined by OR.
+            // Each group ANDs one alternative of every condition (all of them for a negated
+            // condition); the groups are joined by OR.
             var groups = new System.Collections.Generic.List<System.Collections.Generic.List<SearchCondition>>
             {
                 new System.Collections.Generic.List<SearchCondition>(),
@@ -191,12 +192,18 @@ namespace EZSearchSets.Services
             {
                 System.Collections.Generic.List<SearchCondition> alternatives = BuildAlternatives(condition, scan);
 
-                // Forms the cross product: each existing group is copied once per alternative,
-                // with that alternative appended. The seed is one empty group, so after the first
-                // condition there is one group per alternative.
-                groups = groups
-                    .SelectMany(g => alternatives.Select(a => new System.Collections.Generic.List<SearchCondition>(g) { a }))
-                    .ToList();
+                // A negated condition must exclude every value, so all its alternatives are
+                // appended to each group and ANDed. Otherwise this forms the cross product: each
+                // existing group is copied once per alternative, with that alternative appended.
+                // The seed is one empty group, so after the first condition there is one group
+                // per alternative.
+                groups = condition.Operator == SearchOperator.NotEquals || condition.Operator == SearchOperator.NotContains
+                    ? groups
+                        .Select(g => new System.Collections.Generic.List<SearchCondition>(g.Concat(alternatives)))
+                        .ToList()
+                    : groups
+                        .SelectMany(g => alternatives.Select(a => new System.Collections.Generic.List<SearchCondition>(g) { a }))
+                        .ToList();
 
                 // Groups multiply by each condition's alternative count, so the check runs after
                 // every condition. Example: three conditions with 10, 10 and 6 alternatives give
