@@ -801,7 +801,7 @@ namespace EZSearchSets.ViewModels
             CreateFolderIfMissing = preset.CreateFolderIfMissing;
             SelectedDuplicateHandling = DuplicateOptions.FirstOrDefault(o => o.Value == preset.DuplicateHandling) ?? DuplicateOptions[0];
             Naming = (preset.Naming ?? new NamingOptions()).Clone();
-            RaiseNamingProperties();
+            OnNamingChanged();
             _suppressPreview = false;
 
             // The preset waits here until a scan consumes it in LoadRows. If no discovery exists
