@@ -257,12 +257,7 @@ namespace EZSearchSets.Views.Controls
             // before the list existed.
             if (List == null) return;
             FrameworkElementFactory grid = new FrameworkElementFactory(typeof(Grid));
-            FrameworkElementFactory c0 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            c0.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-            FrameworkElementFactory c1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            c1.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-            grid.AppendChild(c0);
-            grid.AppendChild(c1);
+            grid.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(AddItemColumns));
 
             FrameworkElementFactory main = new FrameworkElementFactory(typeof(TextBlock));
             // Without a path the item is bound directly, matching GetText's use of ToString.
@@ -287,6 +282,14 @@ namespace EZSearchSets.Views.Controls
             // Filtering depends on the display path, so the view is refreshed.
             _view?.Refresh();
             UpdateSelectedText();
+        }
+
+        private static void AddItemColumns(object sender, RoutedEventArgs e)
+        {
+            Grid g = (Grid)sender;
+            if (g.ColumnDefinitions.Count > 0) return;
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         }
 
         private string GetText(object item, string path)
