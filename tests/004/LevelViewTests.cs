@@ -67,6 +67,13 @@ public class LevelViewTests
         // Without "update existing" the names are taken, so new views get a suffix.
         LevelViewService.Create(doc, Request(doc, scopeBoxes: true));
         Assert.Contains(Views(doc), v => v.Name == "3D_Zone A_L1 (2)");
+
+        // Two scope boxes under a pattern without the scope: with "update existing", the second view of a name gets a suffix.
+        new ScopeBox(doc, "Zone B", new XYZ(20, -5, -10), new XYZ(40, 5, 40));
+        CreationRequest shared = Request(doc, scopeBoxes: true, updateExisting: true);
+        shared.NamePattern = "3D_{Level}";
+        CreationResult both = LevelViewService.Create(doc, shared);
+        Assert.Equal((6, 0), (both.Created.Count, both.Updated.Count));
     }
 
     [Fact]

@@ -169,7 +169,9 @@ public static class LevelViewService
             // is made instead.
             bool isUpdate = request.UpdateExisting &&
                             existing.TryGetValue(name, out var previous) &&
-                            !previous.IsTemplate;
+                            !previous.IsTemplate &&
+                            !result.Created.Concat(result.Updated)
+                                .Contains(name, StringComparer.OrdinalIgnoreCase);
 
             View3D view;
             ElementId previousTemplate = ElementId.InvalidElementId;
