@@ -241,6 +241,13 @@ public class ViewSheetManagerTests
         Assert.Single(s.Dialogs.Errors);
         Assert.Equal(("Plan D", 48), (planB.Name, planA.Scale));
         Assert.Equal(0, manager.PendingChanges);
+
+        // A takes B's name while B's new name was taken after the scan: B cannot get its name back, so nothing is kept.
+        Change(s.Doc, () => ViewPlan.Create(s.Doc, planA.GetTypeId(), planA.GenLevel.Id).Name = "Plan E");
+        a[Column(manager, "view.name")] = "Plan D";
+        b[Column(manager, "view.name")] = "Plan E";
+        manager.ApplyChangesCommand.Execute(null);
+        Assert.Equal(("Plan A", "Plan D"), (planA.Name, planB.Name));
     }
 
     [Fact]

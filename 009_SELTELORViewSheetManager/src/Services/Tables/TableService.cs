@@ -135,6 +135,7 @@ public abstract class TableService
         using (var tx = WarningCollector.Start(doc, UndoName, collector))
         {
             var originals = new Dictionary<CellChange, string?>();
+            var restoreFailed = false;
 
             // First pass: every unique value is moved to a random temporary value so that swaps
             // such as A↔B cannot collide.
@@ -180,6 +181,7 @@ public abstract class TableService
                     if (Run(doc, () => column.Write(element, originals[change], ctx)) is { } restoreFailure)
                     {
                         Log.Warn($"Could not restore {column.Info.Header} of element {change.ElementId}: {restoreFailure}");
+                        restoreFailed = true;
                     }
                 }
                 outcomes[change] = freeFailure;
@@ -187,7 +189,7 @@ public abstract class TableService
 
             // A failed commit discards all sub-transactions, so earlier per-change successes are
             // overwritten below.
-            var status = tx.Commit();
+            var status = restoreFailed ? tx.RollBack() : tx.Commit();
             if (status != TransactionStatus.Committed)
             {
                 // The whole batch is gone, so every change is reported as failed.
