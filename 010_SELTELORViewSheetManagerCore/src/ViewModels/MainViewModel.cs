@@ -346,8 +346,16 @@ namespace SELTELOR.ViewSheetManager.Core.ViewModels
             LoadFromSettings();
             // Reset writes to disk right away and does not confirm first; the fields are reloaded
             // before this so AutoSave reparses the default values rather than the user's old text.
-            AutoSave(true);   // Reset restores defaults and saves immediately — it never asks
-            ValidationMessage = "Defaults restored and saved.";
+            try
+            {
+                AutoSave(true);   // Reset restores defaults and saves immediately — it never asks
+                ValidationMessage = "Defaults restored and saved.";
+            }
+            catch (System.Exception ex)
+            {
+                Log.Error("Saving settings failed.", ex);
+                Dialogs.ShowError("Settings", "Settings could not be saved: " + ex.Message);
+            }
         }
 
         /// <summary>Silently stores valid layout edits — it never blocks on a bad field.</summary>
