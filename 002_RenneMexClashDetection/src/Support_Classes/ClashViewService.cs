@@ -269,7 +269,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
         /// Applies an issue's recorded model-centred half-spaces to the current camera as its
         /// section planes, inverting the viewer state's pin→camera basis so they render the same
         /// way. An empty list DISABLES the section planes — without that a clash whose camera
-        /// used none (#284) sits under whatever section the camera already had.
+        /// used none sits under whatever section the camera already had.
         /// </summary>
         public static void ApplySectionPlanes(double[][] cutplanes, PinTransform forwardXf)
         {
@@ -291,7 +291,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 if (want == 0 || forwardXf == null)
                 {
                     // No captured camera in this viewpoint's space, or an old viewpoint that
-                    // recorded none. An empty recording must DISABLE the section (#284).
+                    // recorded none. An empty recording must DISABLE the section.
                     set.Enabled = false;
                 }
                 else
@@ -639,7 +639,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 Properties.Settings.Default.Save();
                 // Pull the hidden layer and any temporary overrides before re-applying the
                 // mode — hideElements only acts when the setting says Hide Other, so leaving
-                // the old hidden set behind broke a switch out of it (2026-07-27 audit).
+                // the old hidden set behind broke a switch out of it.
                 if (ClashManager.mInverted.Count > 0)
                 {
                     Autodesk.Navisworks.Api.Application.MainDocument.Models.SetHidden(ClashManager.mInverted, false);
@@ -1016,7 +1016,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
                     _lastMode = -1;
                     // Drill-down covers are relative to current visibility. A cached cover
                     // surviving a mode round-trip restored the old full scene and inverted its
-                    // roots afresh, hiding every visible model (observed 2026-08-07).
+                    // roots afresh, hiding every visible model.
                     _coverKey1 = null;
                     _coverKey2 = null;
                     _coverCache = null;
@@ -1317,7 +1317,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
                 }
                 else
                 {
-                    // Clear stale state left by another issue in the same session (UAT 2026-07-16).
+                    // Clear stale state left by another issue in the same session.
                     if (ClashManager.mInverted.Count > 0)
                     {
                         Autodesk.Navisworks.Api.Application.MainDocument.Models.SetHidden(ClashManager.mInverted, false);
