@@ -435,7 +435,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
         // READ: list an issue's existing image and PDF attachments and get
         // signed download URLs.
         // Returns tuples of (display name, storage urn, signed url, whether it is an image).
-        public async Task<List<(string displayName, string storageUrn, string signedUrl, bool isPdf)>> ListIssueAttachmentsAsync(string accountId, string projectId, string issueId)
+        public async Task<List<(string displayName, string storageUrn, string signedUrl, bool isImage)>> ListIssueAttachmentsAsync(string accountId, string projectId, string issueId)
         {
             // Failures are logged and whatever was gathered so far is returned, so a partial list
             // is possible and an empty list may mean an error.

@@ -131,7 +131,7 @@ namespace RenneMex.Clash_Detection.Support_Classes
         }
 
         /// <summary>
-        /// Moves a plane a·x+b·y+c·z=d from viewable to world space, and returns it with a unit
+        /// Moves a plane a·x+b·y+c·z+d=0 from viewable to world space, and returns it with a unit
         /// normal.
         /// </summary>
         public double[] PlaneToWorld(double[] plane)
@@ -144,8 +144,8 @@ namespace RenneMex.Clash_Detection.Support_Classes
             double qz = _lInv[2] * a + _lInv[5] * b + _lInv[8] * c;
 
             double w = K * qx, x = K * qy, y = K * qz;
-            // The offset shifts by the normal dotted with T, since a point w satisfies n·(w - T) =
-            // d.
+            // The offset shifts by the normal dotted with T, since a point w satisfies n·(w - T) +
+            // d = 0.
             double e = d - (w * T[0] + x * T[1] + y * T[2]);
 
             double m = Math.Sqrt(w * w + x * x + y * y);
