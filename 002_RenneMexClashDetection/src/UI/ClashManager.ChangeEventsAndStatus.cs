@@ -335,7 +335,7 @@ namespace RenneMex.Clash_Detection.UI
                 {
                     // Remembers which nodes to reselect, and which group nodes to expand, after
                     // the refresh rebuilds the tree.
-                    List<(Guid guid, bool IsGroup)> ExpandNutNuts = new List<(Guid guid, bool IsGroup)>();
+                    List<(Guid guid, bool IsGroup)> reselectTargets = new List<(Guid guid, bool IsGroup)>();
 
                     // Cache test↔result parents ONCE per commit: the per-clash IndexTestChildren rebuild
                     // made each Replace O(tests × results), so bulk multi-select status edits crawled O(n²).
@@ -479,7 +479,7 @@ namespace RenneMex.Clash_Detection.UI
 
                                             // Recorded as a group so the group is expanded again
                                             // and the edited child stays visible.
-                                            ExpandNutNuts.Add((groupresult.Guid, true));
+                                            reselectTargets.Add((groupresult.Guid, true));
 
                                             if (groupresult is ClashResultGroup groupresult1)
                                             {
@@ -525,7 +525,7 @@ namespace RenneMex.Clash_Detection.UI
                                         }
                                         else
                                         {
-                                            ExpandNutNuts.Add((testResult.Guid, false));
+                                            reselectTargets.Add((testResult.Guid, false));
                                         }
                                         // Only clashes that carry an issue comment are queued for
                                         // cloud sync.
@@ -642,7 +642,7 @@ namespace RenneMex.Clash_Detection.UI
                                     // without a null check.
                                     SavedItem groupresult = parentTest.Children.Where(x =>
                                         x.Guid == ((SavedItem)clickedItem.ClashResult).Parent.Guid).FirstOrDefault();
-                                    ExpandNutNuts.Add((groupresult.Guid, true));
+                                    reselectTargets.Add((groupresult.Guid, true));
                                     if (groupresult is ClashResultGroup groupresult1)
                                     {
                                         rootSavedItem = groupresult1.Children
@@ -686,7 +686,7 @@ namespace RenneMex.Clash_Detection.UI
                                 }
                                 else
                                 {
-                                    ExpandNutNuts.Add((rootSavedItem.Guid, false));
+                                    reselectTargets.Add((rootSavedItem.Guid, false));
                                 }
 
                                 if (issueid != "")
@@ -708,17 +708,17 @@ namespace RenneMex.Clash_Detection.UI
 
                     // Reapplies the expansion and selection lost when the commit rebuilt the tree.
                     // Nodes no longer present are skipped.
-                    foreach ((Guid guid, bool IsGroup) nutnut in ExpandNutNuts)
+                    foreach ((Guid guid, bool IsGroup) target in reselectTargets)
                     {
-                        TreeNode bearToLight = FindClashNode(nutnut.guid);
-                        if (bearToLight is not null)
+                        TreeNode node = FindClashNode(target.guid);
+                        if (node is not null)
                         {
-                            if (nutnut.IsGroup)
+                            if (target.IsGroup)
                             {
-                                bearToLight.IsExpanded = true;
+                                node.IsExpanded = true;
                             }
 
-                            clashListView.SelectedItems.Add(bearToLight);
+                            clashListView.SelectedItems.Add(node);
                         }
                     }
                 }

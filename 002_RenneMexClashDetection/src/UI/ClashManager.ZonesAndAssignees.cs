@@ -305,7 +305,7 @@ namespace RenneMex.Clash_Detection.UI
 
                 DocumentClash clash = Application.MainDocument.GetClash();
                 DocumentClashTests tests = clash.TestsData;
-                ClashTest allGroups;
+                ClashTest parentTest;
                 //Identifies who was assigned 
                 if (sender is System.Windows.Controls.ComboBox cmbbx)
                 {
@@ -314,7 +314,7 @@ namespace RenneMex.Clash_Detection.UI
                     var cliptem = cmbbx.DataContext;
                     if (cliptem is ClashItem clitem)
                     {
-                        allGroups = clitem.ClashTest;
+                        parentTest = clitem.ClashTest;
                         //This proved to be a nightmare as it was hard to make Navisworks update if it was a group of Clashes. It needed a special instance.
                         if (clashListView.SelectedItems.Count > 1 && clashListView.SelectedItems.Cast<TreeNode>().Where(x => x.Tag as ClashItem == clitem).Count() > 0)
                         {
@@ -330,9 +330,9 @@ namespace RenneMex.Clash_Detection.UI
                                     string clashid = "";
                                     TreeNode node = (TreeNode)item;
                                     clitem = (ClashItem)node.Tag;
-                                    allGroups = clitem.ClashTest;
+                                    parentTest = clitem.ClashTest;
                                     //Find the Item in the ClashTest
-                                    IndexTestChildren(savedItemsByParentTest, allGroups).TryGetValue(clitem.Guid, out SavedItem item2);
+                                    IndexTestChildren(savedItemsByParentTest, parentTest).TryGetValue(clitem.Guid, out SavedItem item2);
                                     if (item2 is ClashResult newclashresult)
                                     {
                                         //Get the ClashID to update the assignee on ACC side
@@ -368,7 +368,7 @@ namespace RenneMex.Clash_Detection.UI
                                     if (item2 == null)
                                     {
                                         //get the item that it is part of.
-                                        IndexTestChildren(savedItemsByParentTest, allGroups).TryGetValue(clitem.ClashResult.Parent.Guid, out SavedItem item5);
+                                        IndexTestChildren(savedItemsByParentTest, parentTest).TryGetValue(clitem.ClashResult.Parent.Guid, out SavedItem item5);
                                         if (item5 != null)
                                         {
                                             // True marks a group, so its tree node is expanded
@@ -408,7 +408,7 @@ namespace RenneMex.Clash_Detection.UI
                         {
                             //Same as above but for a Single Item
                             string clashid = "";
-                            var item2 = allGroups.Children.Where(x => x.Guid == clitem.Guid).FirstOrDefault();
+                            var item2 = parentTest.Children.Where(x => x.Guid == clitem.Guid).FirstOrDefault();
                             //this is duplicated here because TestEditResultsAssignedTo does not keep track of a ClashResultGroup and ClashResult
 
                             if (item2 is ClashResult newclashresult)
@@ -439,7 +439,7 @@ namespace RenneMex.Clash_Detection.UI
                             }
                             if (item2 == null)
                             {
-                                var item4 = allGroups.Children.Where(x => x.Guid == clitem.ClashResult.Parent.Guid).FirstOrDefault();
+                                var item4 = parentTest.Children.Where(x => x.Guid == clitem.ClashResult.Parent.Guid).FirstOrDefault();
                                 // item4 is null when the parent is not found among the test's
                                 // direct children, and .Guid then throws. The multi-select branch
                                 // checks for null first.
