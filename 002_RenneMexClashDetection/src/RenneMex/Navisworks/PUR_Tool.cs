@@ -200,13 +200,13 @@ namespace RenneMex.Navisworks
             {
                 // Vertical steps are 0.75 of MoveScale (1.5 / 2), so with MoveScale 4 the camera
                 // rises by 3 units per tick.
-                pt = new Point3D(pt.X, pt.Y, pt.Z + ((double)1.5 * MoveScale / 2));
+                pt = new Point3D(pt.X, pt.Y, pt.Z + (1.5 * MoveScale / 2));
                 changed = true;
             }
 
             if (pressedKeys.Contains(RenneMex.Properties.Settings.Default.Q) || pressedKeys.Contains((ushort)'q'))
             {
-                pt = new Point3D(pt.X, pt.Y, pt.Z - ((double)1.5 * MoveScale / 2));
+                pt = new Point3D(pt.X, pt.Y, pt.Z - (1.5 * MoveScale / 2));
                 changed = true;
             }
 
