@@ -315,8 +315,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 if (_b360)
                 {
                     // Call B360's implementation
-                    string B360result = await B360CreateIssueAsyncMembs(containerId, userID, title, description, snapshot, urn1, urn2, clashCenter, location, status);
-                    return B360result;
+                    return await B360CreateIssueAsyncMembs(containerId, userID, title, description, snapshot, urn1, urn2, clashCenter, location, status);
                 }
                 try
                 {
@@ -1036,8 +1035,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
 
                         var contents = await response.Content.ReadAsStringAsync();
                         var json = JObject.Parse(contents);
-                        string issId = (string)json["displayId"];
-                        return issId;
+                        return (string)json["displayId"];
                     }
                 }
             }
@@ -1054,8 +1052,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
             if (_b360)
             {
                 // Call B360's implementation
-                var B360result = await B360GetClash(containerId, issueId);
-                return B360result;
+                return await B360GetClash(containerId, issueId);
             }
             try
             {

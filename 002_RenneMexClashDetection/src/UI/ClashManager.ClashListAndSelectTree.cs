@@ -489,8 +489,7 @@ namespace RenneMex.Clash_Detection.UI
                 if (item is SavedItem)
 
                 {
-                    SavedItem structure = item as SavedItem;
-                    set = structure;
+                    set = item as SavedItem;
                 }
                 ReturnModel = new SelectionItem(parent)
                 {

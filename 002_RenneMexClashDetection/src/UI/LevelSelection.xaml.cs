@@ -66,8 +66,7 @@ namespace RenneMex.Clash_Detection.UI
                         // reached before the combo box is filled.
                         this.d_System.Add(gs.DisplayName, gs);
                     }
-                    Dictionary<string, GridSystem>.KeyCollection Systems = d_System.Keys;
-                    cb_system.ItemsSource = Systems;
+                    cb_system.ItemsSource = d_System.Keys;
                     cb_system.SelectedIndex = 0;
                     fillInitialLevel();
                 }

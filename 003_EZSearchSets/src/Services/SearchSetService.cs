@@ -269,8 +269,7 @@ namespace EZSearchSets.Services
 
                         if (raws == null)
                         {
-                            System.Collections.Generic.IReadOnlyList<VariantData> values1 = new[] { VariantData.FromDisplayString(entered) };
-                            raws = values1;
+                            raws = new[] { VariantData.FromDisplayString(entered) };
                         }
 
                         // Several raw values can share one displayed string; listing each
