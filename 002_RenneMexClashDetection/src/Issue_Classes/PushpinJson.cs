@@ -142,7 +142,7 @@ namespace RenneMex.Clash_Detection.Issue_Classes
                 double fov = 0;
                 var f = vp["fieldOfView"];
                 // A missing or unparsable fieldOfView leaves fov at 0.
-                if (f != null) double.TryParse((f as JValue)?.ToString(CultureInfo.InvariantCulture) ?? f.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out fov);
+                if (f != null) double.TryParse((f as JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out fov);
                 var cts = ReadCutplanes(dvs["cutplanes"]);
                 return (eye, target, up, fov, cts);
             }
