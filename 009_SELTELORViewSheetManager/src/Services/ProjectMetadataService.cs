@@ -77,7 +77,7 @@ public sealed class ProjectMetadataService {
     /// </summary>
     public static bool IsMetric(Document doc) {
         var length = doc.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId();
-        // Any unit outside the three imperial ones, including meters or millimeters, counts as
+        // Any unit outside the four imperial ones, including meters or millimeters, counts as
         // metric.
         return !ImperialLengthUnits.Contains(length.TypeId);
     }
